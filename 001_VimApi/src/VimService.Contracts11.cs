@@ -1,0 +1,21 @@
+namespace VimApi {
+    
+    
+    [System.Serializable()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:vim25")]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("svcutil", "4.6.1055.0")]
+    public enum PropertyChangeOp {
+        
+        /// <remarks/>
+        add,
+        
+        /// <remarks/>
+        remove,
+        
+        /// <remarks/>
+        assign,
+        
+        /// <remarks/>
+        indirectRemove,
+    }
+}

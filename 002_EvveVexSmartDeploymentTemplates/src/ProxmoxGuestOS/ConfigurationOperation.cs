@@ -1,0 +1,13 @@
+namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
+{
+    /// <summary>
+    /// None is value 0 and is the default for an unset field.
+    /// </summary>
+    public enum ConfigurationOperation
+    {
+        None,
+        Add,
+        Remove,
+        Edit
+    }
+}

@@ -1,0 +1,28 @@
+namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
+{
+    /// <summary>
+    /// Represents Proxmox specific Guest OS deployment configuration.
+    /// </summary>
+    public interface IProxmoxGuestOsDeploymentConfiguration : IProxmoxGuestOsConfiguration
+    {
+        /// <summary>
+        /// Settings for the virtual disk created and formatted as part of deployment.
+        /// </summary>
+        bool CreateVirtualDisk { get; set; }
+
+        bool FormatVirtualDisk { get; set; }
+
+        string VirtualDiskName { get; set; }
+
+        string VirtualDiskSize { get; set; }
+
+        /// <summary>
+        /// The id, SCSI device id and task id fields are filled in while the disk is being created.
+        /// </summary>
+        string VirtualDiskId { get; set; }
+
+        string VirtualDiskScsiDeviceIdString { get; set; }
+
+        string VirtualDiskTaskId { get; set; }
+    }
+}

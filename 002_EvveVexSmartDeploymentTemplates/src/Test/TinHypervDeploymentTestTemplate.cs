@@ -1,0 +1,16 @@
+using EvveVex.SmartDeployment.Templates.Tin;
+using EvveVex.SmartDeployment.Engine.Model;
+
+namespace EvveVex.SmartDeployment.Templates.Test
+{
+    public class TinHypervDeploymentTestTemplate : TinHypervDeploymentTemplate
+    {
+        /// <summary>
+        /// Always reports enough disk space, so deployment proceeds on any target.
+        /// </summary>
+        protected override OperationActionResult ValidateFreeSpace(OperationAction parent)
+        {
+            return OperationActionResult.Success;
+        }
+    }
+}
