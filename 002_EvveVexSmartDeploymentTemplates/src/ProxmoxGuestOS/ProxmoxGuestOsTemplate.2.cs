@@ -15,13 +15,11 @@ using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 
 namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS {
-	public abstract class ProxmoxGuestOsTemplate<T>
+	public abstract partial class ProxmoxGuestOsTemplate<T>
 		: GuestOsTemplate<T, XmlTemplate.ProxmoxXmlConfigurationTemplate>
 		where T : ProxmoxGuestOsConfiguration<T>, new() {
 
 		#region Dynamic Methods
-
-		protected abstract OperationActionResult BuildNetworkConfigurationMethod(OperationAction parent, ActionResultArguments e);
 
 		protected virtual void SetNslookupVmNames(string actionKey) {
 			SetMethod(actionKey, (parent, e) => {
