@@ -25,7 +25,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow
     /// Base of the deployment wizard engine. UI calls only set wait handles; a single loop thread
     /// started by Start acts on them, so step moves and stores run one at a time on that thread.
     /// </summary>
-    public abstract class EngineBase : Stateable<EngineBase, EngineState>, IDisposable
+    public abstract class EngineBase : Stateable<EngineBase, EngineState>, IEngine, IDisposable
     {
         public delegate void OnEngineExitedDelegate();
 
@@ -439,7 +439,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow
             Unmount(false); //Partial
         }
 
-        public void EndTemplateChange(NTree<Step> changedStep, NTree<Action> changedAction)
+        public void EndTemplateChange(NTree<Step> changedStep = null, NTree<Action> changedAction = null)
         {
             if (!IsMounted)
                 Mount(false);//Partial

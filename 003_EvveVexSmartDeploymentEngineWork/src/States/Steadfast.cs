@@ -1,5 +1,3 @@
-using EvveVex.SmartDeployment.Common;
-using EvveVex.SmartDeployment.Engine.Common;
 using System;
 using System.Threading;
 

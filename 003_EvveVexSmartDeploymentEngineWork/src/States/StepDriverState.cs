@@ -1,4 +1,3 @@
-using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using System.Text;
