@@ -15,7 +15,7 @@ namespace EvveVex.SmartDeployment.Templates
         ///     Applies the optional fragments to the supplied collection of metas.
         /// </summary>
         /// <param name="metas">The metas.</param>
-        public static string[] ApplyFragments(string[] metas)
+        public static string[] ApplyFragments(params string[] metas)
         {
             // Static, so it can be called without an action instance; the array returned by
             // Fragment.ApplyFragments is passed back unchanged.

@@ -443,7 +443,7 @@ namespace EvveVex.SmartDeployment.Templates.BaseOs
 
 		private static string GetFileHash(string filePath)
 		{
-			using(var sha1 = new SHA1Cng())
+			using(var sha1 = SHA1.Create())
 			{
 				using(var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
 				{

@@ -143,11 +143,11 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs {
                     nameof(WikInstallerPath),
                     GuestOsResources.VmConfigWikInstallerPath);
 
-            // Each data source needs its own target: Manual needs at least one hypervisor, Cluster
+            // Each data source needs its own target: BunchOfHosts needs at least one hypervisor, Cluster
             // needs valid connection data. Any other enum value is rejected.
             switch (DataSourceType)
             {
-                case HypervGuestOsConfigurationDataSourceType.Manual:
+                case HypervGuestOsConfigurationDataSourceType.BunchOfHosts:
                     if (Hypervisors == null || Hypervisors.Length==0)
                         yield return new ValidationResult(
                             InitialHypervisorsTag,

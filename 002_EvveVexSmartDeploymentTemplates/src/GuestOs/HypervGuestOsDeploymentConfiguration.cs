@@ -1,7 +1,6 @@
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
 using EvveVex.SmartDeployment.Engine.Model.Config;
-using EvveVex.SmartDeployment.Engine.Workflow.Execution;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
 using System;
 using System.Collections.Generic;

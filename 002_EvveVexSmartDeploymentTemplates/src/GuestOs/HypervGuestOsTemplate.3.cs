@@ -5,8 +5,6 @@ using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Common;
-using EvveVex.SmartDeployment.Common.API;
-using EvveVex.SmartDeployment.Common.API.Proxies;
 using System;
 using System.Linq;
 using System.Xml.Serialization;

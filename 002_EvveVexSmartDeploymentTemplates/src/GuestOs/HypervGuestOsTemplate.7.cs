@@ -443,10 +443,10 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
             SetPortIqn(
             string actionKey)
         {
-            // The IQN logic lives in PortIqnMethod.
+            // The IQN logic lives in RegisterServerPortIqnsMethod.
             SetMethod(
                 actionKey,
-                PortIqnMethod);
+                RegisterServerPortIqnsMethod);
         }
 
         /// <summary>

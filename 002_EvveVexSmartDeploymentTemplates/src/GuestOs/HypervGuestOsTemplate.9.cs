@@ -8,15 +8,10 @@ using EvveVex.Integrations.Common.Management.root.virtualization.v2;
 using EvveVex.SmartDeployment.Actions.Actions.Descriptors;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
-using EvveVex.SmartDeployment.Engine.Common.IO;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow;
-using EvveVex.SmartDeployment.Engine.Workflow.DefinitionTypes;
-using EvveVex.SmartDeployment.Engine.Workflow.StateTypes;
-using EvveVex.SmartDeployment.Templates.Actions;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
-using EvveVex.SmartDeployment.Trr.Actions.Descriptors;
 using Microsoft.Win32;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Xml.Serialization;
 using EvveVex.Integrations.Common.Management;
 using EvveVex.Integrations.Common.Net;
-using EvveVex.Integrations.Common.Storage;
 using EvveVex.SmartDeployment.Actions.Discovery;
 using EvveVex.SmartDeployment.Actions.Installation;
 using EvveVex.SmartDeployment.Actions.Utility;

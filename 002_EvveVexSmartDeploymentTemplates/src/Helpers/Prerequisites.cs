@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Templates.SAN;
 
 namespace EvveVex.SmartDeployment.Templates.Helpers
 {

@@ -78,7 +78,7 @@ namespace EvveVex.SmartDeployment.Templates.Helpers
             return FindFile(new[] { "SANsymphony*_Installation_and_Getting_Started_Guide.pdf", "SANsymphony*GettingStartedGuide.pdf" });
         }
 
-        public static string GetVersionDisplayName(Version build)
+        public static string GetVersionDisplayName(this Version build)
         {
             if (build == null)
             {
@@ -104,7 +104,7 @@ namespace EvveVex.SmartDeployment.Templates.Helpers
             return result;
         }
 
-        public static bool IsUpgradeAllowed(Version targetBuild, Version fromBuild)
+        public static bool IsUpgradeAllowed(this Version targetBuild, Version fromBuild)
         {
             bool isUpgradeAllowed = true;
 
@@ -130,7 +130,7 @@ namespace EvveVex.SmartDeployment.Templates.Helpers
         /// Gives the oldest build allowed to upgrade to the target; it keeps the target's major and
         /// minor numbers and sets the third from the target's PSP.
         /// </summary>
-        public static Version GetMinimumSupportedVersion(Version targetBuild)
+        public static Version GetMinimumSupportedVersion(this Version targetBuild)
         {
             var toBuild = targetBuild.Build / 100;
             int previousMinorUpdate = 0;

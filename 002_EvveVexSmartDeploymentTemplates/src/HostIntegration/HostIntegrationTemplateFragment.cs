@@ -22,7 +22,6 @@ using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow;
-using EvveVex.SmartDeployment.Resources;
 using EvveVex.SmartDeployment.Templates.BaseOs;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Helpers;
@@ -437,7 +436,7 @@ namespace EvveVex.SmartDeployment.Templates.HostIntegration
             {
                 // The hash is upper-case hex of SHA-1, 40 characters. A known hash maps straight
                 // to its build, and no further checks run.
-                using (var sha1 = new SHA1Cng())
+                using (var sha1 = SHA1.Create())
                 {
                     using (var fileStream = new System.IO.FileStream(Configuration.InstallerPath, System.IO.FileMode.Open))
                     {

@@ -1,7 +1,6 @@
 using System.Linq;
 using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Common.Executive;
-using EvveVex.SmartDeployment.Common.Network;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow;
@@ -12,8 +11,6 @@ using EvveVex.SmartDeployment.Templates.Config;
 using System.Net.NetworkInformation;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS;
 using EvveVex.SmartDeployment.Declarations.Models.VirtualMachine.VolumeProfileManagement;
-using EvveVex.SmartDeployment.Declarations.Models.VirtualMachine.Workflow;
-using EvveVex.SmartDeployment.Declarations.Models.StorageCluster;
 using System.Collections.Generic;
 using EvveVex.SmartDeployment.Templates.Helpers.VirtualMachinesProfilingHelper.VolumeProfileManagement;
 using EvveVex.SmartDeployment.Workflows.Extensions;
@@ -24,8 +21,6 @@ using EvveVex.Integrations.Common.Net;
 using System.Net;
 using System.Net.Sockets;
 using EvveVex.Integrations.Common.Management;
-using EvveVex.SmartDeployment.Declarations.Models.VirtualMachine;
-using EvveVex.SmartDeployment.Integrations.Common;
 using EvveVex.SmartDeployment.Declarations.Models.StorageCluster.VolumeProfileManagement;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS.ProxmoxGuestOsUpdates;
 using EvveVex.SmartDeployment.Declarations.Models.VMware.VolumeProfileManagement;
@@ -33,8 +28,6 @@ using EvveVex.SmartDeployment.Templates.VMware.VMwareUpdates;
 using EvveVex.SmartDeployment.Workflows.Extensions.Management;
 using EvveVex.SmartDeployment.Workflows.Extensions.Management.Controllers;
 using NetworkName = EvveVex.SmartDeployment.Templates.Helpers.NetworkName;
-using EvveVex.Integrations.Common.StorageMgmt;
-using EvveVex.Integrations.Common.PVTools;
 
 namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 {

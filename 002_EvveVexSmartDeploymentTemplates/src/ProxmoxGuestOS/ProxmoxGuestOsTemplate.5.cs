@@ -12,12 +12,10 @@ using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
-using EvveVex.SmartDeployment.Engine.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs;
 using EvveVex.SmartDeployment.Templates.Config;
-using EvveVex.SmartDeployment.Templates.Config.Target.XmlCore;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS.XmlTemplate;
 using Action = EvveVex.SmartDeployment.Engine.Model.Action;
 
@@ -342,7 +340,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
         }
         protected virtual void SetCreateServerGroup(string actionKey)
         {
-            SetMethod(actionKey, CreateServerGroupMethod);
+            SetMethod(actionKey, PairClientDeployServers);
         }
         protected virtual void SetWaitPorts(string actionKey)
         {

@@ -1,7 +1,6 @@
 namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 {
     using Engine.Model;
-    using Common.Core;
     using System.Windows;
     using Engine.Common;
     using Engine.Common.Collections;

@@ -4,7 +4,6 @@ using EvveVex.SmartDeployment.Actions.ProxmoxGuestOs_Common;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Templates.Base;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.Install;

@@ -1,4 +1,3 @@
-using EvveVex.SmartDeployment.Common.Output;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.Console;

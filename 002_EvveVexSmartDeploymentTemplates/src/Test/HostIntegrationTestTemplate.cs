@@ -1,8 +1,6 @@
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Workflow.Integrations;
-using EvveVex.SmartDeployment.Engine.Workflow.Integrations.Storage;
 using EvveVex.SmartDeployment.Templates.HostIntegration;
 using System;
 using System.Linq;

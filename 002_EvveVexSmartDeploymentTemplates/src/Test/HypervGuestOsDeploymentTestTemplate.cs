@@ -1,7 +1,4 @@
 using EvveVex.SmartDeployment.Templates.GuestOs;
-using EvveVex.SmartDeployment.Templates.GuestOs.Base;
-using EvveVex.SmartDeployment.Templates.GuestOs.Config;
-using EvveVex.SmartDeployment.Templates.GuestOs.Results;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;

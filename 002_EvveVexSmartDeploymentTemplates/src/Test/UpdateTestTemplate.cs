@@ -1,7 +1,5 @@
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Update;
-using EvveVex.SmartDeployment.Templates.Update.Config;
-using EvveVex.SmartDeployment.Templates.Update.Results;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;

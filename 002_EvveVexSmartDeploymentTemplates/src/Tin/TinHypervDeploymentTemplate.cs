@@ -4,7 +4,6 @@ using System.Reflection;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Actions.TIN;
 using EvveVex.SmartDeployment.Common.Entity;
-using EvveVex.SmartDeployment.Common.Output;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;
 

@@ -5,32 +5,12 @@ using System.Net;
 using EvveVex.Executive;
 using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Common.Executive;
-using EvveVex.SmartDeployment.Engine.Common.Policy;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
-using EvveVex.SmartDeployment.Engine.Common.Validation.Attributes;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Model.Actions;
-using EvveVex.SmartDeployment.Engine.Model.Actions.FileOperation;
-using EvveVex.SmartDeployment.Engine.Model.Disks;
-using EvveVex.SmartDeployment.Engine.Model.Network;
-using EvveVex.SmartDeployment.Engine.Model.Platform;
-using EvveVex.SmartDeployment.Engine.Model.Remote;
 using EvveVex.SmartDeployment.Engine.Workflow;
-using EvveVex.SmartDeployment.Templates.Actions;
-using EvveVex.SmartDeployment.Templates.Actions.Client;
-using EvveVex.SmartDeployment.Templates.Actions.Client.Validation;
-using EvveVex.SmartDeployment.Templates.Actions.Server;
-using EvveVex.SmartDeployment.Templates.Actions.Server.EulaActions;
-using EvveVex.SmartDeployment.Templates.Actions.Server.ProgramGroupOperation;
-using EvveVex.SmartDeployment.Templates.Actions.Update;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Install;
-using EvveVex.SmartDeployment.Templates.PowerShell;
-using EvveVex.SmartDeployment.Templates.PowerShell.DataObjectModel;
-using EvveVex.SmartDeployment.Templates.Query;
-using EvveVex.SmartDeployment.Templates.Server;
 using EvveVex.SmartDeployment.Templates.vCenterPlugin;
-using EvveVex.SmartDeployment.Templates.Workflow;
 
 namespace EvveVex.SmartDeployment.Templates.Update
 {

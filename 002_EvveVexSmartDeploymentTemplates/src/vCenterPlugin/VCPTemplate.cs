@@ -6,7 +6,6 @@ using EvveVex.SmartDeployment.Actions.Update;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
-using EvveVex.SmartDeployment.Engine.Common.Logging;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
 using Action = EvveVex.SmartDeployment.Engine.Model.Action;

@@ -5,7 +5,6 @@ using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
-using EvveVex.SmartDeployment.Engine.Common.Categories;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
 using System;

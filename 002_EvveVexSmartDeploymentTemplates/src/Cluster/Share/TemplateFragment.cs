@@ -120,7 +120,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.Share
                 {
                     Common.ActionResult result;
                     // Any share type other than Smb falls through to NFS.
-                    if (config.ShareType == HAShareType.Smb)
+                    if (config.ShareType == HAShareType.SMB)
                     {
                         result = new SmbShareInstallAction
                         {
@@ -143,7 +143,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.Share
                 {
                     Common.ActionResult result;
 
-                    if (config.ShareType == HAShareType.Smb)
+                    if (config.ShareType == HAShareType.SMB)
                     {
                         result = new SmbSharePrerequisite
                         {

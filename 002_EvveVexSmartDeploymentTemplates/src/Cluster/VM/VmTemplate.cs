@@ -81,7 +81,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.VM
                         {
                             // Server data is collected from the local machine, which must already
                             // be a cluster member.
-                            var computerName = Engine.Common.Helpers.Machine.FQDN;
+                            var computerName = EvveVex.SmartDeployment.Engine.Common.Helpers.Machine.FQDN;
 
                             CollectDataResult cdResult;
                             try

@@ -8,11 +8,7 @@ using EvveVex.SmartDeployment.Actions.ProxmoxGuestOs_Common;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
-using EvveVex.SmartDeployment.Exceptions;
-using EvveVex.SmartDeployment.Model;
 using EvveVex.SmartDeployment.Templates.Config;
-using EvveVex.SmartDeployment.Templates.Gui.Controls;
-using EvveVex.SmartDeployment.Templates.Gui.Util;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 
 namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS.XmlTemplate

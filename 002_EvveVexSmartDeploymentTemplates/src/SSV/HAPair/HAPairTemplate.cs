@@ -1,6 +1,5 @@
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Model.Metamodel;
 using EvveVex.SmartDeployment.Templates.BaseOs;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs;
 using EvveVex.SmartDeployment.Templates.Helpers;

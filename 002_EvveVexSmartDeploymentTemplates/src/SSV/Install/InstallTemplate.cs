@@ -1,5 +1,4 @@
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Model.Metamodel;
 using EvveVex.SmartDeployment.Templates.BaseOs;
 
 namespace EvveVex.SmartDeployment.Templates.SSV.Install

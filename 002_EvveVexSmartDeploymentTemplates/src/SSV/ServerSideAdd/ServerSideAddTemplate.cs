@@ -1,12 +1,9 @@
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Model.Metamodel;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs;
-using EvveVex.SmartDeployment.Templates.HyperConverged;
 using EvveVex.SmartDeployment.Templates.BaseOs;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Templates.ClusterStorage;
-using EvveVex.Integrations.Common.Features;
 
 namespace EvveVex.SmartDeployment.Templates.SSV.ServerSideAdd
 {

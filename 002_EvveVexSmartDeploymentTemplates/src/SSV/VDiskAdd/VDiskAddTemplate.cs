@@ -1,7 +1,5 @@
-using EvveVex.Integrations.Common.Features;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
-using EvveVex.SmartDeployment.Engine.Model.Metamodel;
 using EvveVex.SmartDeployment.Templates.BaseOs;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Templates.SSV.ServerSide;

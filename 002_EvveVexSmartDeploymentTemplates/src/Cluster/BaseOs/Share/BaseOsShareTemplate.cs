@@ -45,7 +45,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.BaseOs.Share
                 // step runs.
                 tsConfig.ShareConfiguration.ClusterNodes = new[] { Configuration.Server1.Host, Configuration.Server2.Host };
                 TwoSharesTemplate.GetFileServerConfigMethod(tsConfig);
-                return Engine.Model.OperationActionResult.Done;
+                return EvveVex.SmartDeployment.Engine.Model.OperationActionResult.Done;
             });
         }
 
@@ -56,7 +56,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.BaseOs.Share
                 // Copies file server settings from "Cluster^FileServer" into
                 // "Cluster^UpdateTemplate".
                 TwoSharesTemplate.UpdateTemplateMethod("Cluster^FileServer", "Cluster^UpdateTemplate", Configuration.TwoSharesConfiguration);
-                return Engine.Model.OperationActionResult.Done;
+                return EvveVex.SmartDeployment.Engine.Model.OperationActionResult.Done;
             });
         }
     }

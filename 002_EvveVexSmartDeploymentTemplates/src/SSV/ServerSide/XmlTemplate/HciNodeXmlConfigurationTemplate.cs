@@ -1,6 +1,4 @@
-using EvveVex.SmartDeployment.Engine.Common.Xml;
 using EvveVex.SmartDeployment.Templates.Helpers.XmlTemplate;
-using EvveVex.SmartDeployment.Templates.XmlConfigurationTemplate;
 
 namespace EvveVex.SmartDeployment.Templates.SSV.ServerSide.XmlTemplate
 {

@@ -1,5 +1,4 @@
 using EvveVex.SmartDeployment.Templates.Helpers.XmlTemplate;
-using EvveVex.SmartDeployment.Templates.XmlConfigurationTemplate;
 
 namespace EvveVex.SmartDeployment.Templates.SSV.ServerSideAdd.XmlTemplate
 {
