@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using EvveVex.SmartDeployment.Actions.TIN;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
 
