@@ -471,5 +471,17 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs {
                 return ResourceManager.GetString("XmlConfigVersionNotSupported", resourceCulture);
             }
         }
+        
+        public static string AvailableStorage {
+            get {
+                return ResourceManager.GetString("AvailableStorage", resourceCulture);
+            }
+        }
+        
+        public static string NetworkSettingsTag {
+            get {
+                return ResourceManager.GetString("NetworkSettingsTag", resourceCulture);
+            }
+        }
     }
 }

@@ -531,5 +531,14 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS {
                 return ResourceManager.GetString("XmlConfigUnknownTargetVmStorage", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to NetworkSettingsTag.
+        /// </summary>
+        internal static string NetworkSettingsTag {
+            get {
+                return ResourceManager.GetString("NetworkSettingsTag", resourceCulture);
+            }
+        }
     }
 }

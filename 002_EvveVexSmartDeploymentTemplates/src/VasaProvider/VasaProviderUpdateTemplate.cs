@@ -157,7 +157,7 @@ namespace EvveVex.SmartDeployment.Templates.VasaProvider
                 {
                     errorMessage = string.Format(VasaProviderResources.VasaProviderUpdateServersInvalid,
                                                     Configuration.Port,
-                                                    Path.GetFileName(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile),
+                                                    Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location) + ".config",
                                                     string.Empty);
                     parent.Details = errorMessage;
                 }
