@@ -1,0 +1,106 @@
+// Stand-in: the services, installed products, local users and shares of an estate machine.
+using System;
+using System.Collections.Generic;
+using System.ServiceProcess;
+
+namespace EvveVex.SmartDeployment.Stubs.Estate
+{
+    /// <summary>
+    /// A Windows service: how it starts, whether it runs, and the services it needs.
+    /// </summary>
+    public class EstateService
+    {
+        public EstateService(string name, ServiceStartMode startMode, ServiceControllerStatus status)
+        {
+            Name = name;
+            DisplayName = name;
+            StartMode = startMode;
+            Status = status;
+        }
+
+        public string Name { get; }
+
+        public string DisplayName { get; set; }
+
+        public ServiceStartMode StartMode { get; set; }
+
+        public ServiceControllerStatus Status { get; set; }
+
+        /// <summary>Names of the services this one depends on.</summary>
+        public List<string> DependsOn { get; } = new List<string>();
+
+        /// <summary>The program the service runs.</summary>
+        public string ImagePath { get; set; }
+    }
+
+    /// <summary>
+    /// An installed product (an MSI package, or a program installed otherwise).
+    /// </summary>
+    public class EstateProduct
+    {
+        public string Name { get; set; }
+
+        public Version Version { get; set; }
+
+        /// <summary>The MSI upgrade code; empty for a product not installed from an MSI.</summary>
+        public Guid UpgradeCode { get; set; }
+
+        public Guid ProductCode { get; set; } = Guid.NewGuid();
+
+        public string InstallLocation { get; set; }
+
+        public string Publisher { get; set; }
+
+        /// <summary>Installed hotfixes of the product, by name.</summary>
+        public List<string> Hotfixes { get; } = new List<string>();
+    }
+
+    /// <summary>
+    /// A local user account.
+    /// </summary>
+    public class EstateUser
+    {
+        public EstateUser(string name, string password)
+        {
+            Name = name;
+            Password = password;
+        }
+
+        public string Name { get; }
+
+        public string Password { get; set; }
+
+        public string FullName { get; set; }
+
+        public string Comment { get; set; }
+
+        /// <summary>Local groups the user is a member of (Administrators...).</summary>
+        public HashSet<string> Groups { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// How a folder is shared.
+    /// </summary>
+    public enum EstateShareKind
+    {
+        Smb,
+        Nfs
+    }
+
+    /// <summary>
+    /// A shared folder, on the machine or on a clustered file server role (its scope).
+    /// </summary>
+    public class EstateShare
+    {
+        public string Name { get; set; }
+
+        public string Path { get; set; }
+
+        public EstateShareKind Kind { get; set; }
+
+        /// <summary>The clustered role (file server) the share is scoped to; null for the machine itself.</summary>
+        public string ScopeName { get; set; }
+
+        public string Description { get; set; }
+    }
+}
