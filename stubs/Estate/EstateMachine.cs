@@ -33,6 +33,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         {
             Name = name;
             Credential = credential;
+            LastBootTime = LocalTime;
         }
 
         /// <summary>Lock for changes to this machine.</summary>
@@ -72,6 +73,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         public bool Is64Bit { get; set; } = true;
 
+        /// <summary>The .NET Framework 4.x release number (528449 for 4.8 on Server 2022); 0 for none.</summary>
+        public int NetFrameworkRelease { get; set; } = 528449;
+
         public string SystemDrive { get; set; } = "C:";
 
         public int CpuCount { get; set; } = 4;
@@ -82,10 +86,14 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The machine's clock differs from the caller's by this much.</summary>
         public TimeSpan ClockOffset { get; set; }
 
-        /// <summary>The machine's local time now.</summary>
-        public DateTime LocalTime => DateTime.Now + ClockOffset;
+        /// <summary>The machine's time zone offset from UTC.</summary>
+        public TimeSpan UtcOffset { get; set; } = TimeZoneInfo.Local.BaseUtcOffset;
 
-        public DateTime LastBootTime { get; set; } = DateTime.Now;
+        /// <summary>The machine's local time now.</summary>
+        public DateTime LocalTime => DateTime.UtcNow + UtcOffset + ClockOffset;
+
+        /// <summary>When the machine last started, in its local time.</summary>
+        public DateTime LastBootTime { get; set; }
 
         /// <summary>Whether a reboot is pending (an install asked for one).</summary>
         public bool RebootPending { get; set; }
@@ -118,6 +126,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         public List<EstateIscsiSession> IscsiSessions { get; } = new List<EstateIscsiSession>();
 
         public List<EstateShare> Shares { get; } = new List<EstateShare>();
+
+        /// <summary>The Hyper-V virtual machines of the machine.</summary>
+        public List<EstateVirtualMachine> VirtualMachines { get; } = new List<EstateVirtualMachine>();
 
         /// <summary>Names of the processes running (without .exe).</summary>
         public List<string> Processes { get; } = new List<string>();

@@ -1,4 +1,4 @@
-// Stand-in: the services, installed products, local users and shares of an estate machine.
+// Stand-in: the services, installed products, local users, shares and virtual machines of an estate machine.
 using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
@@ -102,5 +102,24 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         public string ScopeName { get; set; }
 
         public string Description { get; set; }
+    }
+
+    /// <summary>
+    /// A Hyper-V virtual machine of an estate machine.
+    /// </summary>
+    public class EstateVirtualMachine
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString().ToUpperInvariant();
+
+        public string Name { get; set; }
+
+        /// <summary>The folder that holds its configuration and disks.</summary>
+        public string DataRoot { get; set; }
+
+        /// <summary>The generation subtype (Microsoft:Hyper-V:SubType:1 or 2).</summary>
+        public string SubType { get; set; }
+
+        /// <summary>Whether it is a role of the host's cluster.</summary>
+        public bool IsClustered { get; set; }
     }
 }
