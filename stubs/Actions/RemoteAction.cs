@@ -14,12 +14,18 @@ namespace EvveVex.SmartDeployment.Common.Entity
     }
 
     /// <summary>
-    /// The plain result of a remote action.
+    /// The plain result of an action: how it ended.
     /// </summary>
-    public class RemoteActionResult : IRemoteActionResult
+    public class ActionResult : IRemoteActionResult
     {
         public ResultState State { get; set; }
+    }
 
+    /// <summary>
+    /// The plain result of a remote action.
+    /// </summary>
+    public class RemoteActionResult : ActionResult
+    {
         /// <summary>
         /// True when <paramref name="computerName"/> names the machine this runs on.
         /// </summary>

@@ -48,6 +48,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
             lock (Sync)
             {
                 return Disks.FirstOrDefault(d => string.Equals(d.Id, id, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(d.DiskUniqueId, id, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(d.Name, id, StringComparison.OrdinalIgnoreCase));
             }
         }
@@ -58,6 +59,15 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
             lock (Sync)
             {
                 return Groups.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        /// <summary>The estate machines of the nodes that are in the estate.</summary>
+        public IList<EstateMachine> NodeMachines()
+        {
+            lock (Sync)
+            {
+                return Nodes.Select(n => Estate.Current.Find(n)).Where(m => m != null).ToList();
             }
         }
 

@@ -274,6 +274,8 @@ namespace EvveVex.SmartDeployment.Actions.Validation
                 return false;
             if (machine.FileExists(path) || machine.DirectoryExists(path))
                 return true;
+            if (path.Length >= 2 && path[1] == ':')
+                return machine.Disks.SelectMany(d => d.Partitions).Any(p => char.ToUpperInvariant(p.DriveLetter) == char.ToUpperInvariant(path[0]));
             var cluster = machine.Cluster;
             if (cluster == null)
                 return machine.Shares.Any(s => ShareCovers(s, path));

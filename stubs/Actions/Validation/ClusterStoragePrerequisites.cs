@@ -1,0 +1,207 @@
+// Stand-in: the actions library's checks of a failover cluster's storage and file server roles,
+// and of shares, on the in-memory estate. Each says whether the matching install action can run.
+using System;
+using System.Linq;
+using System.Net;
+using EvveVex.SmartDeployment.Common.Entity;
+using EvveVex.SmartDeployment.Stubs.Estate;
+
+namespace EvveVex.SmartDeployment.Actions.Validation
+{
+    /// <summary>
+    /// Whether the disk <see cref="ClusterDiskId"/> (its SCSI unique id) can be clustered: every
+    /// node of this machine's cluster sees it, or it is a cluster disk already.
+    /// </summary>
+    public class ClusterAvailableDiskPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string ClusterDiskId { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            return new RemoteActionResult { State = StateOf(ClusterStorage.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
+        }
+    }
+
+    /// <summary>
+    /// Whether the disk <see cref="ClusterDiskId"/> can be added to the cluster (as
+    /// ClusterAvailableDiskPrerequisite).
+    /// </summary>
+    public class ClusterDiskPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string ClusterDiskId { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            return new RemoteActionResult { State = StateOf(ClusterStorage.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
+        }
+    }
+
+    /// <summary>
+    /// Whether the cluster can be brought online: this machine is a node of one.
+    /// </summary>
+    public class ClusterOnlinePrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public override RemoteActionResult Execute()
+        {
+            return new RemoteActionResult { State = StateOf(Connect().Cluster != null) };
+        }
+    }
+
+    /// <summary>
+    /// Whether the cluster disk <see cref="ClusterDiskId"/> can be the quorum witness: it is in
+    /// Available Storage, or the witness already.
+    /// </summary>
+    public class ClusterWitnessDiskPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string ClusterDiskId { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var cluster = Connect().Cluster;
+            var disk = cluster?.FindDisk(ClusterDiskId);
+            var passed = disk != null && (disk.Id == cluster.WitnessDiskId || disk.OwnerGroup == EstateClusterDisk.AvailableStorage);
+            return new RemoteActionResult { State = StateOf(passed) };
+        }
+    }
+
+    /// <summary>
+    /// Whether the virtual disk <see cref="DiskId"/> (serial number or SCSI unique id) is seen
+    /// by ComputerName and online.
+    /// </summary>
+    public class VirtualDiskOnlinePrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string DiskId { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var disk = Connect().FindDisk(DiskId);
+            return new RemoteActionResult { State = StateOf(disk != null && disk.IsOnline) };
+        }
+    }
+
+    /// <summary>
+    /// Whether a clustered file server <see cref="Name"/> can be made: this machine is a cluster
+    /// node, no other kind of role has the name, and no machine of the estate has one of the
+    /// addresses. A file server of that name already there passes.
+    /// </summary>
+    public class ClusterFileServerPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string Name { get; set; }
+
+        public IPAddress[] AddressList { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var cluster = Connect().Cluster;
+            return new RemoteActionResult { State = StateOf(ClusterStorage.CanAddRole(cluster, Name, ClusterGroupType.FileServer, AddressList)) };
+        }
+    }
+
+    /// <summary>
+    /// Whether a scale-out file server <see cref="Name"/> can be made (as ClusterFileServerPrerequisite).
+    /// </summary>
+    public class ClusterScaleOutFileServerPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string Name { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var cluster = Connect().Cluster;
+            return new RemoteActionResult { State = StateOf(ClusterStorage.CanAddRole(cluster, Name, ClusterGroupType.ScaleOutFileServer, null)) };
+        }
+    }
+
+    /// <summary>
+    /// Whether the cluster disk <see cref="ClusterDiskId"/> can be given to the role
+    /// <see cref="ClusterRoleName"/>: both exist and the disk is in Available Storage or that role.
+    /// </summary>
+    public class ClusterRoleDiskPrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string ClusterDiskId { get; set; }
+
+        public string ClusterRoleName { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var cluster = Connect().Cluster;
+            var disk = cluster?.FindDisk(ClusterDiskId);
+            var role = cluster?.FindGroup(ClusterRoleName);
+            var passed = disk != null && role != null
+                && (disk.OwnerGroup == EstateClusterDisk.AvailableStorage || role.Name.Equals(disk.OwnerGroup, StringComparison.OrdinalIgnoreCase));
+            return new RemoteActionResult { State = StateOf(passed) };
+        }
+    }
+
+    /// <summary>
+    /// Whether an SMB share <see cref="Name"/> of <see cref="Path"/> can be made on ComputerName:
+    /// the path is there and the name is free or already shares that path.
+    /// </summary>
+    public class SmbSharePrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string Name { get; set; }
+
+        public string Path { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            return new RemoteActionResult { State = StateOf(ClusterStorage.CanShare(Connect(), Name, Path, EstateShareKind.Smb)) };
+        }
+    }
+
+    /// <summary>
+    /// Whether an NFS share <see cref="Name"/> of <see cref="Path"/> can be made (as SmbSharePrerequisite).
+    /// </summary>
+    public class NfsSharePrerequisite : RemoteAction<RemoteActionResult>
+    {
+        public string Name { get; set; }
+
+        public string Path { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            return new RemoteActionResult { State = StateOf(ClusterStorage.CanShare(Connect(), Name, Path, EstateShareKind.Nfs)) };
+        }
+    }
+
+    /// <summary>
+    /// The rules that the storage and share checks and install actions share.
+    /// </summary>
+    internal static class ClusterStorage
+    {
+        /// <summary>Whether every node sees a disk of that unique id, or the cluster has it already.</summary>
+        public static bool IsAvailableOrClustered(EstateCluster cluster, string diskId)
+        {
+            if (cluster == null || string.IsNullOrEmpty(diskId))
+                return false;
+            if (cluster.FindDisk(diskId) != null)
+                return true;
+            var nodes = cluster.NodeMachines();
+            return nodes.Count > 0 && nodes.All(m => m.FindDisk(diskId) != null);
+        }
+
+        /// <summary>Whether a role of that name and kind can be added (or is there).</summary>
+        public static bool CanAddRole(EstateCluster cluster, string name, ClusterGroupType type, IPAddress[] addresses)
+        {
+            if (cluster == null || string.IsNullOrWhiteSpace(name))
+                return false;
+            var existing = cluster.FindGroup(name);
+            if (existing != null)
+                return existing.Type == type;
+            var taken = Estate.Current.Machines.SelectMany(m => m.NetworkAdapters.SelectMany(a => a.Addresses))
+                .Concat(cluster.Addresses).Concat(cluster.Groups.SelectMany(g => g.Addresses)).ToList();
+            return (addresses ?? new IPAddress[0]).Where(a => !a.Equals(IPAddress.Any)).All(a => !taken.Contains(a));
+        }
+
+        /// <summary>Whether a share of that name and path can be made (or is there).</summary>
+        public static bool CanShare(EstateMachine machine, string name, string path, EstateShareKind kind)
+        {
+            lock (machine.Sync)
+            {
+                if (string.IsNullOrWhiteSpace(name) || !ClusterChecks.PathExists(machine, path))
+                    return false;
+                var existing = machine.Shares.FirstOrDefault(s => s.Kind == kind && s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                return existing == null || string.Equals(EstateMachine.NormalizePath(existing.Path), EstateMachine.NormalizePath(path), StringComparison.OrdinalIgnoreCase);
+            }
+        }
+    }
+}
