@@ -30,7 +30,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         {
             Connect();
             var nodes = NodeList ?? new string[0];
-            if (!ClusterChecks.CanForm(Name, nodes, AddressList, Credential))
+            if (!ClusterRules.CanForm(Name, nodes, AddressList, Credential))
                 return new RemoteActionResult { State = ResultState.Failed };
             if (nodes.Select(n => Estate.Current.Find(n).Cluster).Any(c => c != null))
                 return new RemoteActionResult { State = StateOf(nodes.All(n => Estate.Current.Find(n).Cluster != null)) };
@@ -83,7 +83,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var node = Estate.Current.Connect(Name, Credential);
             lock (node.Sync)
             {
-                if (cluster == null || !node.Features.Contains(ClusterChecks.Feature) || (node.Cluster != null && node.Cluster != cluster))
+                if (cluster == null || !node.Features.Contains(ClusterRules.Feature) || (node.Cluster != null && node.Cluster != cluster))
                     return new RemoteActionResult { State = ResultState.Failed };
                 if (node.Cluster == null)
                 {
@@ -227,7 +227,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             {
                 if (!machine.Features.Contains("Hyper-V") || string.IsNullOrWhiteSpace(Name)
                     || machine.VirtualMachines.Any(v => v.Name.Equals(Name, StringComparison.OrdinalIgnoreCase))
-                    || !ClusterChecks.PathExists(machine, DataRoot))
+                    || !ClusterRules.PathExists(machine, DataRoot))
                     return new VirtualMachineInstallResult { State = ResultState.Failed };
                 var virtualMachine = new EstateVirtualMachine { Name = Name, DataRoot = DataRoot, SubType = SubType };
                 machine.VirtualMachines.Add(virtualMachine);

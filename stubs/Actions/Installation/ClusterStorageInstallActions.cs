@@ -21,7 +21,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         public override RemoteActionResult Execute()
         {
             var cluster = ConnectCluster();
-            if (!ClusterStorage.IsAvailableOrClustered(cluster, ClusterDiskId))
+            if (!ClusterStorageRules.IsAvailableOrClustered(cluster, ClusterDiskId))
                 return new RemoteActionResult { State = ResultState.Failed };
             lock (cluster.Sync)
             {
@@ -141,7 +141,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         public override RemoteActionResult Execute()
         {
             var machine = Connect();
-            return new RemoteActionResult { State = StateOf(ClusterRoles.Add(machine, Name, ClusterGroupType.FileServer, AddressList)) };
+            return new RemoteActionResult { State = StateOf(ClusterRoleChanges.Add(machine, Name, ClusterGroupType.FileServer, AddressList)) };
         }
     }
 
@@ -156,7 +156,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         public override RemoteActionResult Execute()
         {
             var machine = Connect();
-            return new RemoteActionResult { State = StateOf(ClusterRoles.Add(machine, Name, ClusterGroupType.ScaleOutFileServer, null)) };
+            return new RemoteActionResult { State = StateOf(ClusterRoleChanges.Add(machine, Name, ClusterGroupType.ScaleOutFileServer, null)) };
         }
     }
 
@@ -203,7 +203,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         public override RemoteActionResult Execute()
         {
             var machine = Connect();
-            return new RemoteActionResult { State = StateOf(ClusterRoles.Share(machine, Name, Path, EstateShareKind.Smb, EveryoneWrite ? "Everyone: Change" : "Everyone: Read")) };
+            return new RemoteActionResult { State = StateOf(ClusterRoleChanges.Share(machine, Name, Path, EstateShareKind.Smb, EveryoneWrite ? "Everyone: Change" : "Everyone: Read")) };
         }
     }
 
@@ -219,57 +219,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
         public override RemoteActionResult Execute()
         {
             var machine = Connect();
-            return new RemoteActionResult { State = StateOf(ClusterRoles.Share(machine, Name, Path, EstateShareKind.Nfs, null)) };
-        }
-    }
-
-    /// <summary>
-    /// Adds cluster roles and shares.
-    /// </summary>
-    internal static class ClusterRoles
-    {
-        public static bool Add(EstateMachine machine, string name, ClusterGroupType type, IPAddress[] addresses)
-        {
-            var cluster = machine.Cluster;
-            if (cluster == null)
-                return false;
-            lock (cluster.Sync)
-            {
-                if (!ClusterStorage.CanAddRole(cluster, name, type, addresses))
-                    return false;
-                if (cluster.FindGroup(name) == null)
-                {
-                    var group = new EstateClusterGroup { Name = name, Type = type, OwnerNode = machine.Name };
-                    group.Addresses.AddRange((addresses ?? new IPAddress[0]).Where(a => !a.Equals(IPAddress.Any)));
-                    cluster.Groups.Add(group);
-                }
-            }
-            return true;
-        }
-
-        public static bool Share(EstateMachine machine, string name, string path, EstateShareKind kind, string description)
-        {
-            lock (machine.Sync)
-            {
-                if (!ClusterStorage.CanShare(machine, name, path, kind))
-                    return false;
-                if (machine.Shares.Any(s => s.Kind == kind && s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
-                    return true;
-                machine.Shares.Add(new EstateShare { Name = name, Path = path, Kind = kind, ScopeName = ScopeOf(machine, path), Description = description });
-            }
-            return true;
-        }
-
-        // The file server role that owns the cluster disk the path is on.
-        private static string ScopeOf(EstateMachine machine, string path)
-        {
-            var cluster = machine.Cluster;
-            if (cluster == null || path == null || path.Length < 2 || path[1] != ':')
-                return null;
-            var disk = machine.Disks.FirstOrDefault(d => d.Partitions.Any(p => char.ToUpperInvariant(p.DriveLetter) == char.ToUpperInvariant(path[0])));
-            var clusterDisk = disk == null ? null : cluster.FindDisk(disk.UniqueId ?? string.Empty);
-            var role = clusterDisk == null ? null : cluster.FindGroup(clusterDisk.OwnerGroup);
-            return role != null && (role.Type == ClusterGroupType.FileServer || role.Type == ClusterGroupType.ScaleOutFileServer) ? role.Name : null;
+            return new RemoteActionResult { State = StateOf(ClusterRoleChanges.Share(machine, Name, Path, EstateShareKind.Nfs, null)) };
         }
     }
 }

@@ -109,19 +109,4 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             return new RemoteActionResult { State = ResultState.Success };
         }
     }
-
-    /// <summary>
-    /// Finds files in the install folders of the installed products.
-    /// </summary>
-    internal static class ProductFolders
-    {
-        /// <summary>The install folder of the first EvveVex product holding the relative path, or null.</summary>
-        public static string Holding(EstateMachine machine, string relativePath)
-        {
-            return machine.Products.Where(p => !string.IsNullOrEmpty(p.InstallLocation)
-                    && (p.Name ?? string.Empty).StartsWith("EvveVex", StringComparison.OrdinalIgnoreCase))
-                .Select(p => p.InstallLocation)
-                .FirstOrDefault(folder => machine.FileExists(System.IO.Path.Combine(folder, relativePath ?? string.Empty)));
-        }
-    }
 }

@@ -55,7 +55,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
                     result.Nodes = cluster.Nodes.Select(n => n.Split('.')[0]).ToArray();
                 }
             }
-            result.State = StateOf(ClusterChecks.CanForm(Name, NodeList ?? new string[0], AddressList, Credential));
+            result.State = StateOf(ClusterRules.CanForm(Name, NodeList ?? new string[0], AddressList, Credential));
             return result;
         }
     }
@@ -76,7 +76,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
             var cluster = Connect().Cluster;
             var node = Estate.Current.Find(Name);
             var passed = cluster != null && node != null && node.IsReachable
-                && node.Features.Contains(ClusterChecks.Feature)
+                && node.Features.Contains(ClusterRules.Feature)
                 && (node.Cluster == null || node.Cluster == cluster);
             return new RemoteActionResult { State = StateOf(passed) };
         }
@@ -133,7 +133,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
                 var machine = Estate.Current.Find(node);
                 if (machine == null || !machine.IsReachable)
                     failures.Add($"The node {node} cannot be reached.");
-                else if (!machine.Features.Contains(ClusterChecks.Feature))
+                else if (!machine.Features.Contains(ClusterRules.Feature))
                     failures.Add($"The Failover Clustering feature is not installed on {node}.");
                 else
                     machines.Add(machine);
@@ -229,70 +229,9 @@ namespace EvveVex.SmartDeployment.Actions.Validation
             {
                 passed = machine.Features.Contains("Hyper-V")
                     && !machine.VirtualMachines.Any(v => v.Name.Equals(Name, StringComparison.OrdinalIgnoreCase))
-                    && ClusterChecks.PathExists(machine, DataRoot);
+                    && ClusterRules.PathExists(machine, DataRoot);
             }
             return new RemoteActionResult { State = StateOf(passed) };
-        }
-    }
-
-    /// <summary>
-    /// The checks that the cluster prerequisites and install actions share.
-    /// </summary>
-    internal static class ClusterChecks
-    {
-        /// <summary>The Windows feature a cluster node needs.</summary>
-        public const string Feature = "Failover-Clustering";
-
-        /// <summary>
-        /// Whether a cluster <paramref name="name"/> of <paramref name="nodes"/> can be formed or
-        /// already is.
-        /// </summary>
-        public static bool CanForm(string name, string[] nodes, IPAddress[] addresses, NetworkCredential credential)
-        {
-            if (string.IsNullOrWhiteSpace(name) || nodes.Length == 0)
-                return false;
-            foreach (var node in nodes)
-            {
-                var machine = Estate.Current.Find(node);
-                if (machine == null || !machine.IsReachable || !machine.Features.Contains(Feature))
-                    return false;
-                if (machine.Cluster != null && !machine.Cluster.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-                    return false;
-            }
-            var taken = Estate.Current.Machines.Where(m => !nodes.Any(n => Estate.Current.Find(n) == m))
-                .SelectMany(m => m.NetworkAdapters.SelectMany(a => a.Addresses)).ToList();
-            return (addresses ?? new IPAddress[0]).Where(a => !a.Equals(IPAddress.Any)).All(a => !taken.Contains(a));
-        }
-
-        /// <summary>
-        /// Whether a path is a folder or file of the machine, or a share path of its cluster
-        /// (\\role\share\...) or a shared volume path.
-        /// </summary>
-        public static bool PathExists(EstateMachine machine, string path)
-        {
-            if (string.IsNullOrEmpty(path))
-                return false;
-            if (machine.FileExists(path) || machine.DirectoryExists(path))
-                return true;
-            if (path.Length >= 2 && path[1] == ':')
-                return machine.Disks.SelectMany(d => d.Partitions).Any(p => char.ToUpperInvariant(p.DriveLetter) == char.ToUpperInvariant(path[0]));
-            var cluster = machine.Cluster;
-            if (cluster == null)
-                return machine.Shares.Any(s => ShareCovers(s, path));
-            lock (cluster.Sync)
-            {
-                if (cluster.Disks.Any(d => d.IsSharedVolume && path.StartsWith(d.SharedVolumePath, StringComparison.OrdinalIgnoreCase)))
-                    return true;
-            }
-            return cluster.Nodes.Select(n => Estate.Current.Find(n)).Where(m => m != null)
-                .SelectMany(m => m.Shares).Any(s => ShareCovers(s, path));
-        }
-
-        private static bool ShareCovers(EstateShare share, string path)
-        {
-            var unc = path.Replace('/', '\\').TrimStart('\\').Split('\\');
-            return unc.Length >= 2 && unc[1].Equals(share.Name, StringComparison.OrdinalIgnoreCase)
-                && (share.ScopeName == null || unc[0].Split('.')[0].Equals(share.ScopeName, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

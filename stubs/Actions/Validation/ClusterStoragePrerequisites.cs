@@ -18,7 +18,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            return new RemoteActionResult { State = StateOf(ClusterStorage.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
         }
     }
 
@@ -32,7 +32,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            return new RemoteActionResult { State = StateOf(ClusterStorage.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.IsAvailableOrClustered(Connect().Cluster, ClusterDiskId)) };
         }
     }
 
@@ -93,7 +93,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
         public override RemoteActionResult Execute()
         {
             var cluster = Connect().Cluster;
-            return new RemoteActionResult { State = StateOf(ClusterStorage.CanAddRole(cluster, Name, ClusterGroupType.FileServer, AddressList)) };
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.CanAddRole(cluster, Name, ClusterGroupType.FileServer, AddressList)) };
         }
     }
 
@@ -107,7 +107,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
         public override RemoteActionResult Execute()
         {
             var cluster = Connect().Cluster;
-            return new RemoteActionResult { State = StateOf(ClusterStorage.CanAddRole(cluster, Name, ClusterGroupType.ScaleOutFileServer, null)) };
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.CanAddRole(cluster, Name, ClusterGroupType.ScaleOutFileServer, null)) };
         }
     }
 
@@ -144,7 +144,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            return new RemoteActionResult { State = StateOf(ClusterStorage.CanShare(Connect(), Name, Path, EstateShareKind.Smb)) };
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.CanShare(Connect(), Name, Path, EstateShareKind.Smb)) };
         }
     }
 
@@ -159,49 +159,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            return new RemoteActionResult { State = StateOf(ClusterStorage.CanShare(Connect(), Name, Path, EstateShareKind.Nfs)) };
-        }
-    }
-
-    /// <summary>
-    /// The rules that the storage and share checks and install actions share.
-    /// </summary>
-    internal static class ClusterStorage
-    {
-        /// <summary>Whether every node sees a disk of that unique id, or the cluster has it already.</summary>
-        public static bool IsAvailableOrClustered(EstateCluster cluster, string diskId)
-        {
-            if (cluster == null || string.IsNullOrEmpty(diskId))
-                return false;
-            if (cluster.FindDisk(diskId) != null)
-                return true;
-            var nodes = cluster.NodeMachines();
-            return nodes.Count > 0 && nodes.All(m => m.FindDisk(diskId) != null);
-        }
-
-        /// <summary>Whether a role of that name and kind can be added (or is there).</summary>
-        public static bool CanAddRole(EstateCluster cluster, string name, ClusterGroupType type, IPAddress[] addresses)
-        {
-            if (cluster == null || string.IsNullOrWhiteSpace(name))
-                return false;
-            var existing = cluster.FindGroup(name);
-            if (existing != null)
-                return existing.Type == type;
-            var taken = Estate.Current.Machines.SelectMany(m => m.NetworkAdapters.SelectMany(a => a.Addresses))
-                .Concat(cluster.Addresses).Concat(cluster.Groups.SelectMany(g => g.Addresses)).ToList();
-            return (addresses ?? new IPAddress[0]).Where(a => !a.Equals(IPAddress.Any)).All(a => !taken.Contains(a));
-        }
-
-        /// <summary>Whether a share of that name and path can be made (or is there).</summary>
-        public static bool CanShare(EstateMachine machine, string name, string path, EstateShareKind kind)
-        {
-            lock (machine.Sync)
-            {
-                if (string.IsNullOrWhiteSpace(name) || !ClusterChecks.PathExists(machine, path))
-                    return false;
-                var existing = machine.Shares.FirstOrDefault(s => s.Kind == kind && s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-                return existing == null || string.Equals(EstateMachine.NormalizePath(existing.Path), EstateMachine.NormalizePath(path), StringComparison.OrdinalIgnoreCase);
-            }
+            return new RemoteActionResult { State = StateOf(ClusterStorageRules.CanShare(Connect(), Name, Path, EstateShareKind.Nfs)) };
         }
     }
 }
