@@ -14,11 +14,12 @@ namespace EvveVex.SmartDeployment.Common.Entity
     }
 
     /// <summary>
-    /// The plain result of an action: how it ended.
+    /// The plain result of an action, as the templates that import this namespace name it (the
+    /// templates that write Common.ActionResult reach EvveVex.SmartDeployment.Common.ActionResult,
+    /// which this one is).
     /// </summary>
-    public class ActionResult : IRemoteActionResult
+    public class ActionResult : Common.ActionResult
     {
-        public ResultState State { get; set; }
     }
 
     /// <summary>
@@ -66,5 +67,16 @@ namespace EvveVex.SmartDeployment.Common.Entity
 
         /// <summary>Success when <paramref name="passed"/>, else Failed.</summary>
         protected static ResultState StateOf(bool passed) => passed ? ResultState.Success : ResultState.Failed;
+    }
+}
+
+namespace EvveVex.SmartDeployment.Common
+{
+    /// <summary>
+    /// The plain result of an action: how it ended.
+    /// </summary>
+    public class ActionResult : Entity.IRemoteActionResult
+    {
+        public Entity.ResultState State { get; set; }
     }
 }
