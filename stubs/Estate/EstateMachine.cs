@@ -73,6 +73,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         public bool Is64Bit { get; set; } = true;
 
+        /// <summary>The Windows PowerShell versions installed.</summary>
+        public List<Version> PowerShellVersions { get; } = new List<Version> { new Version(5, 1) };
+
         /// <summary>The .NET Framework 4.x release number (528449 for 4.8 on Server 2022); 0 for none.</summary>
         public int NetFrameworkRelease { get; set; } = 528449;
 

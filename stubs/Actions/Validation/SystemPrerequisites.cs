@@ -172,7 +172,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     /// </summary>
     public class NetFxPrerequisite : RemoteAction<NetFxResult>
     {
-        public const int NetFx45Release = 378389;
+        internal const int NetFx45Release = 378389;
 
         public override NetFxResult Execute()
         {
