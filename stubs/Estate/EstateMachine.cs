@@ -110,6 +110,12 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>Number of reboots done since the machine was added.</summary>
         public int RebootCount { get; private set; }
 
+        /// <summary>Whether the file system sends no delete notifications (trim/unmap) to disks.</summary>
+        public bool DeleteNotifyDisabled { get; set; }
+
+        /// <summary>The scripts run on the machine, each with its parameters, in order.</summary>
+        public List<string> ScriptRuns { get; } = new List<string>();
+
         /// <summary>The iSCSI initiator node name; the Windows default is derived from the name.</summary>
         public string IscsiInitiatorName { get; set; }
 

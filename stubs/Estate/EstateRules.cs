@@ -1,5 +1,5 @@
 // Stand-in: the rules of the in-memory estate that several actions share (forming a cluster, the
-// paths, disks and roles a cluster can use, shares, and the install folders of products).
+// paths, disks and roles a cluster can use, shares, the install folders of products, adapters).
 using System;
 using System.Linq;
 using System.Net;
@@ -172,6 +172,35 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                     && (p.Name ?? string.Empty).StartsWith("EvveVex", StringComparison.OrdinalIgnoreCase))
                 .Select(p => p.InstallLocation)
                 .FirstOrDefault(folder => machine.FileExists(System.IO.Path.Combine(folder, relativePath ?? string.Empty)));
+        }
+    }
+
+    /// <summary>
+    /// Finds adapters for host ports.
+    /// </summary>
+    public static class AdapterRules
+    {
+        public static EstateNetworkAdapter Find(EstateMachine machine, iSCSIPort port, bool byMac)
+        {
+            if (port == null)
+                return null;
+            if (byMac)
+                return machine.NetworkAdapters.FirstOrDefault(a => SameMac(a.MacAddress, port.MacAddress));
+            return machine.NetworkAdapters.FirstOrDefault(a => !string.IsNullOrEmpty(port.DeviceId) && string.Equals(a.DeviceId, port.DeviceId, StringComparison.OrdinalIgnoreCase))
+                ?? machine.NetworkAdapters.FirstOrDefault(a => string.Equals(a.Name, port.Name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Whether no other machine of the estate has one of the port's static addresses.</summary>
+        public static bool AddressesFree(EstateMachine machine, iSCSIPort port)
+        {
+            var taken = Estate.Current.Machines.Where(m => m != machine).SelectMany(m => m.NetworkAdapters.SelectMany(a => a.Addresses)).ToList();
+            return port.Config.IpAddress.All(a => !taken.Contains(a));
+        }
+
+        private static bool SameMac(string a, string b)
+        {
+            string Digits(string mac) => new string((mac ?? string.Empty).Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant();
+            return Digits(a).Length > 0 && Digits(a) == Digits(b);
         }
     }
 }

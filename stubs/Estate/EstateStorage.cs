@@ -43,9 +43,6 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>iSCSI, SAS, Fibre Channel, NVMe...</summary>
         public string BusType { get; set; }
 
-        /// <summary>Whether trim/unmap (delete notifications) is passed to the disk.</summary>
-        public bool DeleteNotifyEnabled { get; set; } = true;
-
         public List<EstatePartition> Partitions { get; } = new List<EstatePartition>();
 
         /// <summary>Bytes not yet given to a partition.</summary>
