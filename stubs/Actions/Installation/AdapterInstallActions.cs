@@ -1,6 +1,7 @@
 // Stand-in: the actions library's changes to a Windows machine's network adapters and iSCSI
 // initiator, made on the in-memory estate.
 using System;
+using System.IO;
 using System.Linq;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Stubs.Estate;
@@ -71,6 +72,49 @@ namespace EvveVex.SmartDeployment.Actions.Installation
                 adapter.Name = AdapterName;
             }
             return new RemoteActionResult { State = ResultState.Success };
+        }
+    }
+
+    /// <summary>
+    /// Runs the port configuration script (Set-iSCSIPortSettings: the script the library embeds
+    /// when <see cref="Embedded"/>) for the adapter named <see cref="AdapterName"/> (when
+    /// <see cref="__IdentifyByName"/>) or of device id <see cref="DeviceId"/> on ComputerName.
+    /// The estate records the run; its log goes to the local file <see cref="OutputFile"/>.
+    /// Failed when the adapter is not there.
+    /// </summary>
+    public class RunPortConfigurationScriptInstallAction : RemoteAction<RemoteActionResult>
+    {
+        public string AdapterName { get; set; }
+
+        public string DeviceId { get; set; }
+
+        public bool __IdentifyByName { get; set; }
+
+        public bool Embedded { get; set; }
+
+        public string OutputFile { get; set; }
+
+        public override RemoteActionResult Execute()
+        {
+            var machine = Connect();
+            string log;
+            lock (machine.Sync)
+            {
+                var adapter = __IdentifyByName
+                    ? machine.NetworkAdapters.FirstOrDefault(a => string.Equals(a.Name, AdapterName, StringComparison.OrdinalIgnoreCase))
+                    : machine.NetworkAdapters.FirstOrDefault(a => string.Equals(a.DeviceId, DeviceId, StringComparison.OrdinalIgnoreCase));
+                log = adapter == null
+                    ? $"{machine.Name}: no adapter {(__IdentifyByName ? AdapterName : DeviceId)}."
+                    : $"{machine.Name}: Set-iSCSIPortSettings -AdapterName '{adapter.Name}' ({(Embedded ? "embedded" : "machine")} script).";
+                if (adapter != null)
+                    machine.ScriptRuns.Add($"Set-iSCSIPortSettings -AdapterName '{adapter.Name}'");
+                if (!string.IsNullOrEmpty(OutputFile))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(OutputFile)));
+                    File.AppendAllText(OutputFile, log + Environment.NewLine);
+                }
+                return new RemoteActionResult { State = StateOf(adapter != null) };
+            }
         }
     }
 
