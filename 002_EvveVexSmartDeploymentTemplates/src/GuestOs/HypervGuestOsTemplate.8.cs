@@ -14,7 +14,7 @@ using EvveVex.Integrations.Common.Management.root.virtualization.v2;
 using EvveVex.Integrations.Common.Net;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Actions.GuestOs;
-using EvveVex.SmartDeployment.Actions.HostContext;
+using static EvveVex.SmartDeployment.Actions.HostContext;
 using EvveVex.SmartDeployment.Actions.Installation;
 using EvveVex.SmartDeployment.Actions.SMP;
 using EvveVex.SmartDeployment.Common;
