@@ -126,6 +126,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         public List<EstateProduct> Products { get; } = new List<EstateProduct>();
 
+        /// <summary>Windows updates installed, by their hotfix id (KB2919355...).</summary>
+        public HashSet<string> Hotfixes { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         public Dictionary<string, EstateUser> LocalUsers { get; } = new Dictionary<string, EstateUser>(StringComparer.OrdinalIgnoreCase);
 
         public List<EstateDisk> Disks { get; } = new List<EstateDisk>();
