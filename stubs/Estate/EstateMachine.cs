@@ -145,6 +145,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The failover cluster the machine is a node of, or null.</summary>
         public EstateCluster Cluster { get; set; }
 
+        /// <summary>The EvveVex server, certificates and VASA provider of the machine.</summary>
+        public EstateEvveVex EvveVex { get; } = new EstateEvveVex();
+
         /// <summary>
         /// Whether the machine lets <paramref name="credential"/> in: a null credential is the
         /// caller's own account, let in locally or where the machine trusts the caller.
