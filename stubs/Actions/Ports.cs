@@ -1,6 +1,8 @@
 // Stand-in: the actions library's host storage ports (iSCSI-capable Ethernet adapters and Fibre
 // Channel ports) and an adapter's IP settings.
+using System;
 using System.Net;
+using EvveVex.Integrations.Common.Net;
 
 namespace EvveVex.SmartDeployment.Actions
 {
@@ -70,8 +72,24 @@ namespace EvveVex.SmartDeployment.Actions
 
         public string MacAddress { get; }
 
-        /// <summary>The name the port is known by on an EvveVex server: its MAC address.</summary>
-        public string __PhysicalName => MacAddress;
+        /// <summary>
+        /// The name the port is known by on an EvveVex server: "MAC:" and its MAC address in pairs
+        /// joined by '-'; the MAC address as given when it is not one.
+        /// </summary>
+        public string __PhysicalName
+        {
+            get
+            {
+                try
+                {
+                    return MacAddress.ToPrefixHyphenString();
+                }
+                catch (FormatException)
+                {
+                    return MacAddress;
+                }
+            }
+        }
 
         public iSCSIPortConfig Config { get; }
 

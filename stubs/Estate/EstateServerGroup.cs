@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceProcess;
 using EvveVex.Executive.Scsi;
 
 namespace EvveVex.SmartDeployment.Stubs.Estate
@@ -80,8 +81,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                     throw new InvalidOperationException($"{machine.Name} already runs an EvveVex server.");
                 group.Servers.Add(server);
                 machine.EvveVex.Server = server;
-                machine.Services[EstateServer.ServiceName] = new EstateService(EstateServer.ServiceName,
-                    System.ServiceProcess.ServiceStartMode.Automatic, System.ServiceProcess.ServiceControllerStatus.Running);
+                machine.Services[EstateServer.ServiceName] = new EstateService(EstateServer.ServiceName, ServiceStartMode.Automatic, ServiceControllerStatus.Running);
             }
             return server;
         }

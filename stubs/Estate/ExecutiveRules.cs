@@ -3,11 +3,15 @@
 // finds, which hosts are logged in, what a host sees of a served virtual disk).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.ServiceModel;
 using System.ServiceProcess;
+using System.Text;
+using System.Threading;
 using EvveVex.Executive.Scsi;
 using EvveVex.Integrations.Common.Net;
 
@@ -51,6 +55,13 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         /// <summary>The first build whose servers serve disks to themselves over the null port.</summary>
         public static readonly Version NullPortBuild = new Version(15, 0, 200, 0);
+
+        /// <summary>The subject of the certificate EvveVex software is signed with.</summary>
+        public const string PublisherSubject = "CN=EvveVex Software, O=EvveVex";
+
+        /// <summary>The thumbprint of the publisher certificate (SHA-1 of its subject here, in upper-case hex).</summary>
+        public static string PublisherThumbprint =>
+            Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(PublisherSubject)));
 
         /// <summary>The account the caller runs as, the one a null or empty credential stands for.</summary>
         public static string CurrentUser => Environment.UserDomainName + "\\" + Environment.UserName;
@@ -99,6 +110,76 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                 session.Roles.UnionWith(user.Roles);
             }
             return session;
+        }
+
+        /// <summary>
+        /// The EvveVex server of the machine named so when the machine is reached and the
+        /// server's service runs; null otherwise.
+        /// </summary>
+        public static EstateServer RunningServer(string name)
+        {
+            var machine = FindMachine(name);
+            if (machine == null || !machine.IsReachable)
+                return null;
+            lock (machine.Sync)
+            {
+                var server = machine.EvveVex.Server;
+                return server != null && machine.Services.TryGetValue(EstateServer.ServiceName, out var service)
+                    && service.Status == ServiceControllerStatus.Running ? server : null;
+            }
+        }
+
+        /// <summary>
+        /// Whether the two servers can be in one group or are: they run the same build and one of
+        /// them is alone in its group.
+        /// </summary>
+        public static bool CanPair(EstateServer server, EstateServer partner)
+        {
+            if (server.Group == partner.Group)
+                return true;
+            return Equals(server.ProductBuild, partner.ProductBuild) && (server.Group.Servers.Count == 1 || partner.Group.Servers.Count == 1);
+        }
+
+        /// <summary>
+        /// Puts the two servers in one group: a server alone in its group joins the other's (the
+        /// partner when both are alone). False when they cannot be paired (see CanPair).
+        /// </summary>
+        public static bool Pair(EstateServer server, EstateServer partner)
+        {
+            var first = server.Group;
+            var second = partner.Group;
+            var lockFirst = string.CompareOrdinal(first.Id, second.Id) <= 0 ? first : second;
+            var lockSecond = lockFirst == first ? second : first;
+            lock (lockFirst.Sync)
+            {
+                lock (lockSecond.Sync)
+                {
+                    if (!CanPair(server, partner))
+                        return false;
+                    if (partner.Group.Servers.Count == 1)
+                        Join(partner, server.Group);
+                    else
+                        Join(server, partner.Group);
+                    return true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs <paramref name="execute"/> until its result has <paramref name="state"/> or
+        /// <paramref name="timeout"/> has passed (a second between runs) and gives the last result.
+        /// </summary>
+        public static T Wait<T>(Func<T> execute, Common.Entity.ResultState state, TimeSpan timeout) where T : Common.Entity.IRemoteActionResult
+        {
+            var end = DateTime.UtcNow + timeout;
+            while (true)
+            {
+                var result = execute();
+                var left = end - DateTime.UtcNow;
+                if (result.State == state || left <= TimeSpan.Zero)
+                    return result;
+                Thread.Sleep(left < TimeSpan.FromSeconds(1) ? left : TimeSpan.FromSeconds(1));
+            }
         }
 
         /// <summary>
@@ -214,6 +295,12 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                 found.Add(port);
             }
             return found;
+        }
+
+        /// <summary>The first iSCSI port of the server with the front-end role, or null. Call under the group's lock.</summary>
+        public static EstateServerPort FrontEndIscsiPort(EstateServer server)
+        {
+            return ReadPorts(server).FirstOrDefault(p => p.Type == ScsiPortType.iSCSI && p.Role.HasFlag(PortRole.Frontend));
         }
 
         /// <summary>The adapter of the server's machine behind a port, or null.</summary>
@@ -365,8 +452,45 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
             }
         }
 
+        /// <summary>
+        /// The servers a new virtual disk goes on: the running server named
+        /// <paramref name="serverName"/> when it has a pool, or, with no name, the first two
+        /// running servers with a pool (the disk is then mirrored). Empty when none can hold it.
+        /// Call under the group's lock.
+        /// </summary>
+        public static IList<EstateServer> PlaceDisk(EstateServerGroup group, string serverName)
+        {
+            var candidates = group.Servers.Where(s => s.IsRunning && s.Pools.Count > 0 && s.Machine?.IsReachable == true);
+            if (string.IsNullOrWhiteSpace(serverName))
+                return candidates.Take(2).ToList();
+            return candidates.Where(s => IsNamed(s, serverName)).Take(1).ToList();
+        }
+
+        /// <summary>
+        /// The servers a virtual disk is served to over their loopback: the server named
+        /// <paramref name="serverName"/>, or every server with a copy when empty; null when a
+        /// named server holds no copy. Call under the group's lock.
+        /// </summary>
+        public static IList<EstateServer> LoopTargets(EstateServerGroup group, EstateVirtualDisk disk, string serverName)
+        {
+            var holders = group.Servers.Where(s => disk.ServerIds.Contains(s.Id)).ToList();
+            if (string.IsNullOrWhiteSpace(serverName))
+                return holders;
+            var named = group.Servers.Where(s => IsNamed(s, serverName)).ToList();
+            return named.Count > 0 && named.All(holders.Contains) ? named : null;
+        }
+
+        /// <summary>
+        /// Whether the server can serve disks to its own machine: over the null port (its build
+        /// has one) or over its iSCSI loopback (set up by the port loop).
+        /// </summary>
+        public static bool CanLoop(EstateServer server, bool nullPort)
+        {
+            return nullPort ? server.ProductBuild != null && server.ProductBuild >= NullPortBuild : server.IscsiLoopback;
+        }
+
         /// <summary>The folder the server backs its configuration up to: the one set, else Backup in its install folder.</summary>
-        public static string BackupFolderOf(EstateServer server) => server.BackupFolder ?? System.IO.Path.Combine(server.InstallPath, "Backup");
+        public static string BackupFolderOf(EstateServer server) => server.BackupFolder ?? Path.Combine(server.InstallPath, "Backup");
 
         /// <summary>Whether a folder can be written on the machine: on its system drive, a drive of its partitions, or a share.</summary>
         public static bool FolderUsable(EstateMachine machine, string path)

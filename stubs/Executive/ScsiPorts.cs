@@ -1,6 +1,7 @@
-// Stand-in: the few EvveVex server (Executive API) port types that the actions' results carry:
-// the port roles and kinds, and the data of a SCSI port as the server group reports it. Only the
-// members the actions and their callers use; the EvveVex server issue extends them.
+// Stand-in: the few EvveVex server (Executive API) types that the actions' results carry:
+// the port roles and kinds, the data of a SCSI port and of a registered host as the server group
+// reports them. Only the members the actions and their callers use; the EvveVex server issue
+// extends them.
 namespace EvveVex.Executive.Scsi
 {
     /// <summary>
@@ -33,5 +34,86 @@ namespace EvveVex.Executive.Scsi
         iSCSI,
         FibreChannel,
         Loopback
+    }
+}
+
+namespace EvveVex.Executive
+{
+    using EvveVex.Executive.iSCSI;
+    using EvveVex.Executive.Scsi;
+
+    /// <summary>
+    /// A SCSI port the server group sees: a port of one of its servers or of a host. HostId is
+    /// the server or registered host it belongs to, empty for a host port seen but not registered.
+    /// </summary>
+    public class ScsiPortData
+    {
+        /// <summary>The port's SCSI name: an iSCSI name (IQN) or a WWPN.</summary>
+        public string PortName { get; set; }
+
+        public string HostId { get; set; }
+
+        public ScsiPortType PortType { get; set; }
+    }
+
+    /// <summary>
+    /// A port of a server, known by its physical name (MAC:00-15-5D-01-02-03 for an iSCSI port,
+    /// the WWPN for a Fibre Channel port), with its role.
+    /// </summary>
+    public class ServerScsiPortData : ScsiPortData
+    {
+        public string PhysicalName { get; set; }
+
+        public ServerPortProperties ServerPortProperties { get; set; }
+    }
+
+    /// <summary>
+    /// An iSCSI port of a server and its portals.
+    /// </summary>
+    public class ServeriScsiPortData : ServerScsiPortData
+    {
+        public iScsiPortConfigInfo PortConfigInfo { get; set; }
+    }
+
+    /// <summary>
+    /// A Fibre Channel port of a server.
+    /// </summary>
+    public class ServerFcPortData : ServerScsiPortData
+    {
+    }
+
+    /// <summary>
+    /// The settings of a server port.
+    /// </summary>
+    public class ServerPortProperties
+    {
+        public PortRole Role { get; set; }
+    }
+
+    /// <summary>
+    /// A host registered with the server group.
+    /// </summary>
+    public class ClientHostData
+    {
+        public string Id { get; set; }
+    }
+}
+
+namespace EvveVex.Executive.iSCSI
+{
+    /// <summary>
+    /// The portals (addresses) an iSCSI port listens on.
+    /// </summary>
+    public class iScsiPortConfigInfo
+    {
+        public iScsiPortalConfigInfo[] PortalsConfig { get; set; }
+    }
+
+    /// <summary>
+    /// One portal of an iSCSI port: its address.
+    /// </summary>
+    public class iScsiPortalConfigInfo
+    {
+        public string Address { get; set; }
     }
 }

@@ -65,8 +65,9 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     }
 
     /// <summary>
-    /// Whether the virtual disk <see cref="DiskId"/> (serial number or SCSI unique id) is seen
-    /// by ComputerName and online.
+    /// Whether the virtual disk <see cref="DiskId"/> is online: in the server group of the
+    /// EvveVex server of ComputerName, a server holding it runs; otherwise, a disk of ComputerName
+    /// of that serial number or SCSI unique id is seen and online.
     /// </summary>
     public class VirtualDiskOnlinePrerequisite : RemoteAction<RemoteActionResult>
     {
@@ -74,7 +75,17 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            var disk = Connect().FindDisk(DiskId);
+            var machine = Connect();
+            var virtualDisk = ExecutiveRules.VirtualDiskOf(machine, DiskId);
+            if (virtualDisk != null)
+            {
+                var group = machine.EvveVex.Server.Group;
+                lock (group.Sync)
+                {
+                    return new RemoteActionResult { State = StateOf(ExecutiveRules.IsOnline(group, virtualDisk)) };
+                }
+            }
+            var disk = machine.FindDisk(DiskId);
             return new RemoteActionResult { State = StateOf(disk != null && disk.IsOnline) };
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in: the actions library's data of an EvveVex server group and its servers, as the
-// collect-data check reports them.
+// collect-data and connection checks report them.
 namespace EvveVex.SmartDeployment.Actions.Validation
 {
     /// <summary>
@@ -26,5 +26,8 @@ namespace EvveVex.SmartDeployment.Actions.Validation
         public string Id { get; set; }
 
         public string Alias { get; set; }
+
+        /// <summary>The full host names of its servers.</summary>
+        public string[] HostNames { get; set; }
     }
 }
