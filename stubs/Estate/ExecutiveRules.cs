@@ -399,18 +399,6 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                 .All(s => s != null && s.IsRunning && s.Machine?.IsReachable == true);
         }
 
-        /// <summary>The virtual disk of that id of the group of the machine's EvveVex server, or null.</summary>
-        public static EstateVirtualDisk VirtualDiskOf(EstateMachine machine, string diskId)
-        {
-            var group = machine.EvveVex.Server?.Group;
-            if (group == null || string.IsNullOrEmpty(diskId))
-                return null;
-            lock (group.Sync)
-            {
-                return group.VirtualDisks.FirstOrDefault(d => d.Id.Equals(diskId, StringComparison.OrdinalIgnoreCase));
-            }
-        }
-
         /// <summary>
         /// Shows a served virtual disk to a machine as a new disk (raw, online), known by the
         /// virtual disk's id as serial number and its SCSI device id; a disk already shown is left.

@@ -75,17 +75,17 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
-            var machine = Connect();
-            var virtualDisk = ExecutiveRules.VirtualDiskOf(machine, DiskId);
-            if (virtualDisk != null)
+            if (Estate.Current.Find(ComputerName)?.EvveVex.Server != null)
             {
-                var group = machine.EvveVex.Server.Group;
+                var group = ExecutiveRules.Connect(ComputerName, Credential).Group;
                 lock (group.Sync)
                 {
-                    return new RemoteActionResult { State = StateOf(ExecutiveRules.IsOnline(group, virtualDisk)) };
+                    var virtualDisk = group.VirtualDisks.FirstOrDefault(d => d.Id.Equals(DiskId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+                    if (virtualDisk != null)
+                        return new RemoteActionResult { State = StateOf(ExecutiveRules.IsOnline(group, virtualDisk)) };
                 }
             }
-            var disk = machine.FindDisk(DiskId);
+            var disk = Connect().FindDisk(DiskId);
             return new RemoteActionResult { State = StateOf(disk != null && disk.IsOnline) };
         }
     }

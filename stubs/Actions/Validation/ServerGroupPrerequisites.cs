@@ -42,7 +42,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     {
         public ServerGroupData ServerGroup { get; set; }
 
-        /// <summary>The servers, in the order they joined the group.</summary>
+        /// <summary>The servers: the one reached first, then the others in the order they joined the group.</summary>
         public List<ServerData> Servers { get; set; }
     }
 
@@ -61,7 +61,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
                 {
                     State = ResultState.Success,
                     ServerGroup = ExecutiveReports.GroupData(session.Group),
-                    Servers = session.Group.Servers.Select(s => new ServerData
+                    Servers = session.Group.Servers.OrderBy(s => s == session.Server ? 0 : 1).Select(s => new ServerData
                     {
                         Id = s.Id,
                         HostName = ExecutiveRules.HostName(s),
