@@ -208,6 +208,10 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             machine.Products.Add(product);
             if (!product.Parts.Contains(EstateEvveVexProduct.Server))
                 return;
+            if (machine.EvveVex.Server == null)
+                EstateServerGroup.Install(machine, product.Version, product.ProductType);
+            else
+                machine.EvveVex.Server.ProductBuild = product.Version;
             if (NoRestart)
                 machine.RebootPending = true;
             else

@@ -65,8 +65,9 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     }
 
     /// <summary>
-    /// Whether the virtual disk <see cref="DiskId"/> (serial number or SCSI unique id) is seen
-    /// by ComputerName and online.
+    /// Whether the virtual disk <see cref="DiskId"/> is online: in the server group of the
+    /// EvveVex server of ComputerName, a server holding it runs; otherwise, a disk of ComputerName
+    /// of that serial number or SCSI unique id is seen and online.
     /// </summary>
     public class VirtualDiskOnlinePrerequisite : RemoteAction<RemoteActionResult>
     {
@@ -74,6 +75,16 @@ namespace EvveVex.SmartDeployment.Actions.Validation
 
         public override RemoteActionResult Execute()
         {
+            if (Estate.Current.Find(ComputerName)?.EvveVex.Server != null)
+            {
+                var group = ExecutiveRules.Connect(ComputerName, Credential).Group;
+                lock (group.Sync)
+                {
+                    var virtualDisk = group.VirtualDisks.FirstOrDefault(d => d.Id.Equals(DiskId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+                    if (virtualDisk != null)
+                        return new RemoteActionResult { State = StateOf(ExecutiveRules.IsOnline(group, virtualDisk)) };
+                }
+            }
             var disk = Connect().FindDisk(DiskId);
             return new RemoteActionResult { State = StateOf(disk != null && disk.IsOnline) };
         }
