@@ -12,17 +12,6 @@ using EvveVex.SmartDeployment.Common.Entity;
 namespace EvveVex.SmartDeployment.Actions.Installation
 {
     /// <summary>
-    /// A deployment that cannot go on, with the reason.
-    /// </summary>
-    public class DeploymentException : Exception
-    {
-        public DeploymentException(string message)
-            : base(message)
-        {
-        }
-    }
-
-    /// <summary>
     /// Creates the local user <see cref="UserName"/> on ComputerName as a member of
     /// Administrators; a user already there gets the password, names and membership.
     /// </summary>
