@@ -228,6 +228,12 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
             return machine != null && SameHost(machine.FullyQualifiedName, name);
         }
 
+        /// <summary>The server of the group that <paramref name="name"/> names (see IsNamed), or null.</summary>
+        public static EstateServer FindServer(EstateServerGroup group, string name) => group.Servers.FirstOrDefault(s => IsNamed(s, name));
+
+        /// <summary>The host of the group with the id <paramref name="id"/> (any case), or null.</summary>
+        public static EstateClient FindClient(EstateServerGroup group, string id) => group.Clients.FirstOrDefault(c => c.Id.Equals(id ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+
         /// <summary>The servers of the group a name means: all when it is empty, else those it names.</summary>
         public static IList<EstateServer> Match(EstateServerGroup group, string serverName)
         {

@@ -174,7 +174,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var session = ExecutiveRules.Connect(ComputerName, Credential);
             lock (session.Group.Sync)
             {
-                var server = session.Group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
+                var server = ExecutiveRules.FindServer(session.Group, ServerId);
                 if (server == null || server.Pools.Count == 0)
                     return new RemoteActionResult { State = ResultState.Failed };
                 var name = "Template " + ExecutiveRules.HostName(server).Split('.')[0];

@@ -166,7 +166,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var session = ExecutiveRules.Connect(ComputerName, Credential);
             lock (session.Group.Sync)
             {
-                var server = session.Group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
+                var server = ExecutiveRules.FindServer(session.Group, ServerId);
                 if (server?.Machine?.IsReachable != true)
                     return new RemoteActionResult { State = ResultState.Failed };
                 ExecutiveRules.ReadPorts(server);
@@ -189,7 +189,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var session = ExecutiveRules.Connect(ComputerName, Credential);
             lock (session.Group.Sync)
             {
-                var server = session.Group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
+                var server = ExecutiveRules.FindServer(session.Group, ServerId);
                 if (server == null)
                     return new RemoteActionResult { State = ResultState.Failed };
                 var own = ExecutiveRules.ReadPorts(server).Where(p => p.Role.HasFlag(PortRole.Mirror)).ToList();
@@ -303,8 +303,8 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var session = ExecutiveRules.Connect(ComputerName, Credential);
             lock (session.Group.Sync)
             {
-                var server = session.Group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
-                var client = session.Group.Clients.FirstOrDefault(c => c.Id.Equals(ClientId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+                var server = ExecutiveRules.FindServer(session.Group, ServerId);
+                var client = ExecutiveRules.FindClient(session.Group, ClientId);
                 if (server == null || client == null)
                     return new RemoteActionResult { State = ResultState.Failed };
                 client.PreferredServerIds.Add(server.Id);
@@ -328,8 +328,8 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             var session = ExecutiveRules.Connect(ComputerName, Credential);
             lock (session.Group.Sync)
             {
-                var server = session.Group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
-                var client = session.Group.Clients.FirstOrDefault(c => c.Id.Equals(ClientId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+                var server = ExecutiveRules.FindServer(session.Group, ServerId);
+                var client = ExecutiveRules.FindClient(session.Group, ClientId);
                 if (server == null || client == null)
                     return new RemoteActionResult { State = ResultState.Failed };
                 server.HypervisorHostId = client.Id;

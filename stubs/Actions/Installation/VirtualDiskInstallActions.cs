@@ -85,7 +85,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             lock (group.Sync)
             {
                 var disk = group.VirtualDisks.FirstOrDefault(d => d.Id.Equals(DiskId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
-                var server = group.Servers.FirstOrDefault(s => ExecutiveRules.IsNamed(s, ServerId));
+                var server = ExecutiveRules.FindServer(group, ServerId);
                 if (disk == null || server == null)
                     return new RemoteActionResult { State = ResultState.Failed };
                 if (disk.ServerIds.Contains(server.Id))
@@ -123,7 +123,7 @@ namespace EvveVex.SmartDeployment.Actions.Installation
             lock (group.Sync)
             {
                 var disk = group.VirtualDisks.FirstOrDefault(d => d.Id.Equals(DiskId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
-                var client = group.Clients.FirstOrDefault(c => c.Id.Equals(HostId ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+                var client = ExecutiveRules.FindClient(group, HostId);
                 if (disk == null || client == null)
                     return new DiskAssignInstallResult { State = ResultState.Failed };
                 disk.ServedTo.Add(client.Id);
