@@ -540,5 +540,14 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS {
                 return ResourceManager.GetString("NetworkSettingsTag", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to PoolSettingsTag.
+        /// </summary>
+        internal static string PoolSettingsTag {
+            get {
+                return ResourceManager.GetString("PoolSettingsTag", resourceCulture);
+            }
+        }
     }
 }
