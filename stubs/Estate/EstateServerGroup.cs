@@ -65,6 +65,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The speed mirrors recover at, in MB/s; 0 for the default.</summary>
         public int RecoverySpeed { get; set; }
 
+        /// <summary>Whether the group maps the mirror paths between its servers itself (system-managed mirror mapping).</summary>
+        public bool MirrorTrunkMappingEnabled { get; set; }
+
         /// <summary>
         /// Installs an EvveVex server of <paramref name="build"/> and <paramref name="productType"/>
         /// on the machine, in a server group of its own (aliased after the machine), with its

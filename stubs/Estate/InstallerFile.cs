@@ -71,8 +71,8 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         /// <summary>
         /// The folder a product goes to: Program Files on the system drive, then the publisher's
-        /// folder and the product name without the publisher's prefix ("EvveVex SANsymphony" by
-        /// EvveVex: C:\Program Files\EvveVex\SANsymphony).
+        /// folder and the product name without the publisher's prefix ("EvveVex Storage Server" by
+        /// EvveVex: C:\Program Files\EvveVex\Storage Server).
         /// </summary>
         public string InstallLocation(string systemDrive)
         {

@@ -48,6 +48,11 @@ namespace EvveVex.Executive
     /// </summary>
     public class ScsiPortData
     {
+        public string Id { get; set; }
+
+        /// <summary>The name the group shows for the port.</summary>
+        public string Alias { get; set; }
+
         /// <summary>The port's SCSI name: an iSCSI name (IQN) or a WWPN.</summary>
         public string PortName { get; set; }
 
@@ -73,6 +78,18 @@ namespace EvveVex.Executive
     public class ServeriScsiPortData : ServerScsiPortData
     {
         public iScsiPortConfigInfo PortConfigInfo { get; set; }
+
+        /// <summary>What the server's machine knows the port by.</summary>
+        public ServerPortIdInfo IdInfo { get; set; }
+    }
+
+    /// <summary>
+    /// What a server's machine knows a port by.
+    /// </summary>
+    public class ServerPortIdInfo
+    {
+        /// <summary>The connection name of the network adapter behind the port ("Ethernet 2").</summary>
+        public string ConnectionName { get; set; }
     }
 
     /// <summary>

@@ -4,10 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using EvveVex.Executive;
-using EvveVex.Executive.iSCSI;
 using EvveVex.Executive.Scsi;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Stubs.Estate;
@@ -66,25 +64,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
                 var serverPorts = new List<ServerScsiPortData>();
                 foreach (var server in group.Servers)
                 {
-                    foreach (var port in ExecutiveRules.ReadPorts(server))
-                    {
-                        ServerScsiPortData data = port.Type == ScsiPortType.iSCSI
-                            ? new ServeriScsiPortData
-                            {
-                                PortConfigInfo = new iScsiPortConfigInfo
-                                {
-                                    PortalsConfig = (ExecutiveRules.AdapterOf(server, port)?.Addresses.ToList() ?? new List<IPAddress>())
-                                        .Select(a => new iScsiPortalConfigInfo { Address = a.ToString() }).ToArray()
-                                }
-                            }
-                            : new ServerFcPortData();
-                        data.PortName = port.PortName;
-                        data.HostId = server.Id;
-                        data.PortType = port.Type;
-                        data.PhysicalName = port.PhysicalName;
-                        data.ServerPortProperties = new ServerPortProperties { Role = port.Role };
-                        serverPorts.Add(data);
-                    }
+                    serverPorts.AddRange(ExecutiveRules.ReadPorts(server).Select(port => ExecutiveApiReports.Port(server, port)));
                 }
                 var hostPorts = group.Clients.SelectMany(c => c.Ports.Select(p => new ScsiPortData { PortName = p, HostId = c.Id, PortType = TypeOf(p) })).ToList();
                 hostPorts.AddRange(ExecutiveRules.SeenInitiators(group)
