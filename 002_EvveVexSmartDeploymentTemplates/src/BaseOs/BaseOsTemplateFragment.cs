@@ -78,7 +78,7 @@ namespace EvveVex.SmartDeployment.Templates.BaseOs
 			// --- Witness configuration ---
 			StorageTemplate.CreateVDisk("SSVConfig^Witness", Configuration.WitnessConfiguration);
 			StorageTemplate.AddVDiskToStorage("Cluster^Witness", Configuration.WitnessConfiguration);
-			StorageTemplate.Initialize("SSVConfig^Witness^InitializeAfterFormat", Configuration.WitnessConfiguration, noFormat: false);
+			StorageTemplate.Initialize("SSVConfig^Witness^InitializeAfterFormat", Configuration.WitnessConfiguration);
 			StorageTemplate.Online("Cluster^Witness^Online");
 			Installation_Cluster_SetWitness();
 		}
@@ -1577,7 +1577,7 @@ namespace EvveVex.SmartDeployment.Templates.BaseOs
 
 				ClusterTestResult prerequisiteResult = clusterTestPrerequisite.Execute();
 
-				string link = Report.CopyLocal(prerequisiteResult.ReportFile.FullName, validate: false);
+				string link = Report.CopyLocal(prerequisiteResult.ReportFile.FullName);
 				// The report link is shown only when the local copy gave one.
 				if(link != null)
 				{

@@ -1,6 +1,5 @@
 using System;
 
-using EvveVex.SmartDeployment.Actions.Base;
 using EvveVex.SmartDeployment.Common;
 
 namespace EvveVex.SmartDeployment.Templates.Console

@@ -8,7 +8,6 @@ using System.ServiceProcess;
 using EvveVex.Executive;
 using EvveVex.Executive.iSCSI;
 using EvveVex.Executive.Scsi;
-using EvveVex.Executive.WindowsService;
 using EvveVex.Integrations.Common.Management;
 using EvveVex.Integrations.Common.Management.root.CIMV2;
 using EvveVex.Integrations.Common.Management.root.WMI;

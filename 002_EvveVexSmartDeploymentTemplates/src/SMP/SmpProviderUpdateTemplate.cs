@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using EvveVex.Executive.ClientProxies;
 using EvveVex.SmartDeployment.Actions.Installation;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Common.Entity;
