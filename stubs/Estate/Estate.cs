@@ -17,7 +17,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
     /// address, the machine's own name or addresses) finds the estate machine added under any such
     /// name.
     /// </summary>
-    public class Estate
+    public partial class Estate
     {
         /// <summary>HRESULT of "The RPC server is unavailable".</summary>
         public const int RpcServerUnavailable = unchecked((int)0x800706BA);

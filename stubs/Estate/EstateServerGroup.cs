@@ -14,7 +14,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
     /// The EvveVex part of one machine: the EvveVex server installed on it (null when none), the
     /// certificates of its stores and the VASA provider installed on it (null when none).
     /// </summary>
-    public class EstateEvveVex
+    public partial class EstateEvveVex
     {
         public EstateServer Server { get; set; }
 
@@ -283,7 +283,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
     /// that synchronize with it (machine names) and the storage arrays (EvveVex server hosts)
     /// registered with it.
     /// </summary>
-    public class EstateVasaProvider
+    public partial class EstateVasaProvider
     {
         public ushort Port { get; set; }
 
