@@ -6,7 +6,6 @@ using System.Net;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Actions.Vim;
-using EvveVex.SmartDeployment.Actions.Windows.Service;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Common.Executive;
 using EvveVex.SmartDeployment.Common.Vim;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EvveVex.SmartDeployment.Actions.Install;
 using EvveVex.SmartDeployment.Actions.Update;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Engine.Common;

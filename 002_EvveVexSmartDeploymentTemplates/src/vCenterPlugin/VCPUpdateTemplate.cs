@@ -1,6 +1,3 @@
-using EvveVex.Executive.BasicTypes;
-using EvveVex.Executive.BasicTypes.Configuration;
-using EvveVex.SmartDeployment.Actions.Commands;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Common;

@@ -513,7 +513,7 @@ namespace EvveVex.SmartDeployment.Templates.Update.Execution
                         catch (Exception ex)
                         {
                             Log.Write(ex.ToString());
-                            parent.Details.Text = ex is TimeoutException
+                            parent.Details.Text = ex is System.ServiceProcess.TimeoutException
                                 ? UpdateResources.UpdateServiceStatusStartPending
                                 : UpdateResources.UpdateServiceStartFailed;
                             return OperationActionResult.Failure;
