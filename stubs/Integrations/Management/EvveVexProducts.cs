@@ -39,7 +39,7 @@ namespace EvveVex.Integrations.Common.Management
                     : SANsymphony.ProductTypes.Contains(software.ProductType ?? string.Empty, StringComparer.OrdinalIgnoreCase) ? new SANsymphony()
                     : new Executive();
             }
-            else if (installed.UpgradeCode == StorageManagementProvider.UpgradeCode)
+            else if (installed.UpgradeCode == SmpRules.UpgradeCode)
             {
                 product = new StorageManagementProvider();
             }
@@ -94,7 +94,5 @@ namespace EvveVex.Integrations.Common.Management
     /// </summary>
     public class StorageManagementProvider : EvveVexProduct
     {
-        /// <summary>The upgrade code of the provider's package (the templates check packages against the same one).</summary>
-        internal static readonly Guid UpgradeCode = new Guid("88C86F51-40A4-4645-ABBF-BC17C288CE49");
     }
 }
