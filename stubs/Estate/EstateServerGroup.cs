@@ -119,7 +119,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The product type key (Standard, VSAN, ParallelSql...).</summary>
         public string ProductType { get; set; }
 
-        public string InstallPath { get; set; } = @"C:\Program Files\EvveVex\SANsymphony";
+        public string InstallPath { get; set; } = @"C:\Program Files\EvveVex\Storage Server";
 
         /// <summary>Whether virtualization runs (the server serves and mirrors disks).</summary>
         public bool IsRunning { get; set; } = true;

@@ -153,7 +153,7 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     /// </summary>
     public class SANsymphonyHotfixesPrerequisite : RemoteAction<ProductHotfixesPrerequisiteResult>
     {
-        public override ProductHotfixesPrerequisiteResult Execute() => ProductHotfixesPrerequisiteResult.Of(Connect(), "SANsymphony");
+        public override ProductHotfixesPrerequisiteResult Execute() => ProductHotfixesPrerequisiteResult.Of(Connect(), "EvveVexServer");
     }
 
     /// <summary>
