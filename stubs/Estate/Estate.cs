@@ -108,7 +108,8 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         }
 
         /// <summary>
-        /// The machine of that name, or the estate's local machine for a local name; null if none.
+        /// The machine of that name, the estate's local machine for a local name, or the machine
+        /// whose adapter has that static address; null if none.
         /// </summary>
         public EstateMachine Find(string name)
         {
@@ -117,7 +118,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                 if (!string.IsNullOrEmpty(name) && _machines.TryGetValue(name, out var machine))
                     return machine;
                 if (!IsLocalName(name))
-                    return null;
+                    return FindByAddress(name);
                 return _machines.Values.FirstOrDefault(m => IsLocalName(m.Name));
             }
         }

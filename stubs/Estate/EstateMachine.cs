@@ -142,6 +142,9 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The Hyper-V virtual machines of the machine.</summary>
         public List<EstateVirtualMachine> VirtualMachines { get; } = new List<EstateVirtualMachine>();
 
+        /// <summary>The Hyper-V switches, host adapters and virtual hard disk files of the machine.</summary>
+        public EstateHyperv Hyperv { get; } = new EstateHyperv();
+
         /// <summary>Names of the processes running (without .exe).</summary>
         public List<string> Processes { get; } = new List<string>();
 

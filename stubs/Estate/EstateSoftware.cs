@@ -121,5 +121,23 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         /// <summary>Whether it is a role of the host's cluster.</summary>
         public bool IsClustered { get; set; }
+
+        /// <summary>Its memory in megabytes.</summary>
+        public long MemoryMb { get; set; }
+
+        /// <summary>Its number of virtual processors.</summary>
+        public int ProcessorCount { get; set; } = 1;
+
+        /// <summary>Whether it runs.</summary>
+        public EstateVirtualMachineState State { get; set; }
+
+        /// <summary>Its SCSI controllers with their disk and DVD drives.</summary>
+        public List<EstateVmScsiController> ScsiControllers { get; } = new List<EstateVmScsiController>();
+
+        /// <summary>Its network adapters (synthetic ethernet ports).</summary>
+        public List<EstateVmEthernetPort> EthernetPorts { get; } = new List<EstateVmEthernetPort>();
+
+        /// <summary>The estate machine its guest became when it installed from an answer file; null before.</summary>
+        public string GuestName { get; set; }
     }
 }
