@@ -51,7 +51,7 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                     return null;
                 using (var reader = new CDReader(stream, true))
                 {
-                    var path = reader.GetFiles("\\").FirstOrDefault(f => Path.GetFileName(f).Split(';')[0].Equals(FileName, StringComparison.OrdinalIgnoreCase));
+                    var path = reader.GetFiles("\\").FirstOrDefault(f => f.Substring(f.LastIndexOf('\\') + 1).Split(';')[0].Equals(FileName, StringComparison.OrdinalIgnoreCase));
                     if (path == null)
                         return null;
                     using (var file = reader.OpenFile(path, FileMode.Open))
