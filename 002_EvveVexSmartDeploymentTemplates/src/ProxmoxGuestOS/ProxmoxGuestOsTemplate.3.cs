@@ -1,3 +1,4 @@
+using EvveVex.SmartDeployment.Actions.GuestOs;
 using EvveVex.SmartDeployment.Actions.ProxmoxGuestOs;
 using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Common;

@@ -12,6 +12,7 @@ using EvveVex.SmartDeployment.Extensions.Controllers;
 using EvveVex.SmartDeployment.Extensions.Selection;
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.Config;
+using EvveVex.SmartDeployment.Actions.GuestOs;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Telemetry.Common.Clients;
 using EvveVex.SmartDeployment.Telemetry.Common;
