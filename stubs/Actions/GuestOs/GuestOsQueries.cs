@@ -93,15 +93,17 @@ namespace EvveVex.SmartDeployment.Actions.GuestOs
         {
             var cluster = ConnectCluster();
             var nodes = cluster.NodeMachines();
+            EstateClusterNetwork[] clusterNetworks;
             lock (cluster.Sync)
             {
-                var networks = cluster.Networks.Select(network => new ClusterNetworkData
-                {
-                    Name = network.Name,
-                    NetworkConnections = nodes.SelectMany(node => Connections(node, network)).ToArray()
-                }).ToArray();
-                return new QueryClusterNetworksResult { State = ResultState.Success, ClusterNetworks = networks };
+                clusterNetworks = cluster.Networks.ToArray();
             }
+            var networks = clusterNetworks.Select(network => new ClusterNetworkData
+            {
+                Name = network.Name,
+                NetworkConnections = nodes.SelectMany(node => Connections(node, network)).ToArray()
+            }).ToArray();
+            return new QueryClusterNetworksResult { State = ResultState.Success, ClusterNetworks = networks };
         }
 
         private static ClusterNetworkConnection[] Connections(EstateMachine node, EstateClusterNetwork network)
