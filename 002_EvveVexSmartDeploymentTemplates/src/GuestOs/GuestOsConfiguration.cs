@@ -22,6 +22,7 @@ using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using NetworkCredential = System.Net.NetworkCredential;
+using IPAddress = System.Net.IPAddress;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs
 {

@@ -13,6 +13,7 @@ using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
 using Action = EvveVex.SmartDeployment.Engine.Model.Action;
+using IPAddress = System.Net.IPAddress;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs
 {

@@ -314,7 +314,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs {
                     Host = s.HypervisorId,
                     PhysicalAdapters = PhysicalAdapters
                         .Where(pa => string.Equals(pa.HypervisorId,s.HypervisorId,StringComparison.OrdinalIgnoreCase) && string.Equals(pa.VirtualSwitchId,s.Id,StringComparison.OrdinalIgnoreCase))
-                        .Select(pa => new PhysicalAdapter() {
+                        .Select(pa => new XmlTemplate.PhysicalAdapter() {
                           Name=pa.SystemName,
                         }).ToArray(),
                     UseExisting = s.Operation != ConfigurationOperation.Add

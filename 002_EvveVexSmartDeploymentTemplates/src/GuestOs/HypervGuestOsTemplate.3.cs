@@ -1,5 +1,4 @@
 using EvveVex.SmartDeployment.Actions.Installation;
-using EvveVex.SmartDeployment.Actions.VirtualMachine;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;

@@ -26,6 +26,7 @@ using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
 using Action = EvveVex.SmartDeployment.Engine.Model.Action;
+using IPAddress = System.Net.IPAddress;
 using Operation = EvveVex.SmartDeployment.Engine.Model.Operation;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs

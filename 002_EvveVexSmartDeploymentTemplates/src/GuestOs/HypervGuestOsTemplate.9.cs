@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using EvveVex.Integrations.Common;
 using EvveVex.Integrations.Common.Management;
 using EvveVex.Integrations.Common.Management.root.virtualization.v2;
-using EvveVex.SmartDeployment.Actions.Actions.Descriptors;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;

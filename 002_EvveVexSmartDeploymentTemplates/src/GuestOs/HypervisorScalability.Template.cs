@@ -6,16 +6,13 @@ using System.Net.NetworkInformation;
 using System.Xml.Serialization;
 using EvveVex.Integrations.Common.Management;
 using EvveVex.Integrations.Common.Net;
-using EvveVex.SmartDeployment.Actions.Discovery;
 using EvveVex.SmartDeployment.Actions.Installation;
-using EvveVex.SmartDeployment.Actions.Utility;
 using EvveVex.SmartDeployment.Actions.Validation;
 using EvveVex.SmartDeployment.Common.Executive;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
-using ExecIo = EvveVex.Executive.IO.RuntimeClient;
-using ExecModel = EvveVex.Executive.Model.RuntimeClient;
+using IPAddress = System.Net.IPAddress;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs
 {
@@ -294,13 +291,13 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
                     var volumeNetCount = networkCount - 1;
 
                     while (volAdapterCnt > 0) {
-                        var names = vswitches.Select(s => s.Name).ToList();
-                        names.AddRange(virtualSwitches
+                        var switchNames = vswitches.Select(s => s.Name).ToList();
+                        switchNames.AddRange(virtualSwitches
                             .Where(s => s.HypervisorId.Equals(host.Id))
                             .Select(s => s.Name)
                         );
 
-                        var virtualSwitchName = Helpers.NetworkName.GetNextName(names.ToArray(), GuestOsResources.VirtualSwitchBaseName);
+                        var virtualSwitchName = Helpers.NetworkName.GetNextName(switchNames.ToArray(), GuestOsResources.VirtualSwitchBaseName);
                         var virtualSwitch = new VirtualSwitchConfiguration {
                             HypervisorId = host.Id,
                             Id = String.Format("{0}", Guid.NewGuid()),

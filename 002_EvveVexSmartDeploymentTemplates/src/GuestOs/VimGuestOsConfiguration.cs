@@ -11,5 +11,13 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
         /// </summary>
         private readonly Version _minSchemaVersion = new Version(3, 0, 4);
         public override Version MinXmlSchemaVersion => _minSchemaVersion;
+
+        /// <summary>
+        /// Saves the configuration to an XML configuration file, from a new template object each time.
+        /// </summary>
+        public override void SaveToXmlTemplate(string fileName)
+        {
+            SaveToXmlTemplate(fileName, new VimXmlConfigurationTemplate());
+        }
     }
 }
