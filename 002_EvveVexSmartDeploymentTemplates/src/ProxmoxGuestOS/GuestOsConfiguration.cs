@@ -24,6 +24,7 @@ using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS.XmlTemplate;
+using IPAddress = System.Net.IPAddress;
 
 namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 {

@@ -14,7 +14,6 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
     using EvveVex.SmartDeployment.Actions.ProxmoxGuestOs;
     using Integrations.Common.Core;
     using Integrations.Common.Net;
-    using Actions.Common;
 
     public abstract partial class ProxmoxGuestOsTemplate<T> : GuestOsTemplate<T, ProxmoxXmlConfigurationTemplate> where T : ProxmoxGuestOsConfiguration<T>, new()
     {

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using EvveVex.Executive.ClientProxies.Wcf;
-using EvveVex.Executive.Common;
 using EvveVex.Integrations.Common;
 using EvveVex.Integrations.Common.Net;
 using EvveVex.SmartDeployment.Actions;
