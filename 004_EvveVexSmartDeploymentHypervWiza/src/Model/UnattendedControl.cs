@@ -1,8 +1,6 @@
 using System.Windows;
-using EvveVex.SmartDeployment.Clients.Common.Utils;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.HypervWizard.ViewModel.Common;
-using EvveVex.SmartDeployment.Telemetry.Common.Clients;
 using EvveVex.SmartDeployment.Engine.Model;
 
 namespace EvveVex.SmartDeployment.HypervWizard.Model
