@@ -501,7 +501,8 @@ namespace EvveVex.SmartDeployment.Engine.Workflow
                 try
                 {
                     Log.Write($"AbortActionThreads: Aborting thread {t.ManagedThreadId}");
-                    t.Abort();
+                    // .NET refuses Thread.Abort; an interrupt ends the action's wait, and the action fails.
+                    t.Interrupt();
                 }
                 catch(Exception ex)
                 {
