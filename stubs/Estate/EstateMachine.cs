@@ -54,8 +54,11 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         /// <summary>The DNS domain; empty for a machine in a workgroup.</summary>
         public string Domain { get; set; } = string.Empty;
 
-        /// <summary>The host name without the domain.</summary>
-        public string HostName => Name.Split('.')[0];
+        /// <summary>
+        /// The host name without the domain; a machine named by its address keeps the whole
+        /// address, which has no label to cut.
+        /// </summary>
+        public string HostName => IPAddress.TryParse(Name, out _) ? Name : Name.Split('.')[0];
 
         /// <summary>The host name with the domain, or the host name alone in a workgroup.</summary>
         public string FullyQualifiedName => string.IsNullOrEmpty(Domain) ? HostName : HostName + "." + Domain;
