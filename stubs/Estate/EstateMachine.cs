@@ -159,7 +159,8 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
 
         /// <summary>
         /// Whether the machine lets <paramref name="credential"/> in: a null credential is the
-        /// caller's own account, let in locally or where the machine trusts the caller.
+        /// caller's own account, let in locally or where the machine trusts the caller; a local
+        /// user of the machine's Administrators group is let in with its password too.
         /// </summary>
         public bool Accepts(NetworkCredential credential, bool local)
         {
@@ -167,7 +168,12 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
                 return true;
             if (credential == null || string.IsNullOrEmpty(credential.UserName))
                 return local || TrustsCurrentUser;
-            return SameAccount(credential, Credential) && credential.Password == Credential.Password;
+            if (SameAccount(credential, Credential) && credential.Password == Credential.Password)
+                return true;
+            SplitUser(credential, out var domain, out var userName);
+            return (string.IsNullOrEmpty(domain) || domain == "." || domain.Equals(HostName, StringComparison.OrdinalIgnoreCase))
+                && LocalUsers.TryGetValue(userName, out var user) && user.Password == credential.Password
+                && user.Groups.Contains("Administrators", StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

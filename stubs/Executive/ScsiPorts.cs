@@ -7,7 +7,9 @@ namespace EvveVex.Executive.Scsi
     /// <summary>
     /// What a port of a server is used for; roles combine. A front-end port is the target hosts
     /// log in to (Target); a mirror port mirrors to the other servers, which the guest deployments
-    /// set as Initiator or SynchronousMirror and read back as Mirror.
+    /// set as Initiator or SynchronousMirror and read back as Mirror. A port without a data role
+    /// is a management port: the guest deployments set their management ports to no role and
+    /// their discovery reads such a port back as Management.
     /// </summary>
     [System.Flags]
     public enum PortRole
@@ -22,7 +24,7 @@ namespace EvveVex.Executive.Scsi
         Mirror = 4,
         SynchronousMirror = Mirror,
         Initiator = Mirror,
-        Management = 8
+        Management = None
     }
 
     /// <summary>

@@ -14,6 +14,7 @@ using EvveVex.SmartDeployment.Engine.Workflow.States;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.GuestOs;
+using HypervXmlConfigurationTemplate = EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate.HypervXmlConfigurationTemplate;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.GuestOs
@@ -47,7 +48,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
 
         protected override OperationActionResult BuildNetworkConfigurationMethod(OperationAction parent, ActionResultArguments e)
         {
-            return HypervEstate.WithoutProbes(Configuration, () => base.BuildNetworkConfigurationMethod(parent, e));
+            return HypervEstate.WithoutProbes(Configuration, () => base.BuildNetworkConfigurationMethod(parent, e), (IGuestOsConfiguration<HypervXmlConfigurationTemplate>)Configuration.DiscoveredConfiguration);
         }
     }
 
@@ -146,7 +147,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
         /// addresses: a virtual machine's port its custom port's, a host's port the next address
         /// of its network that no custom port holds.
         /// </summary>
-        public static OperationActionResult WithoutProbes(IGuestOsConfiguration<EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate.HypervXmlConfigurationTemplate> configuration, Func<OperationActionResult> plan)
+        public static OperationActionResult WithoutProbes(IGuestOsConfiguration<HypervXmlConfigurationTemplate> configuration, Func<OperationActionResult> plan, IGuestOsConfiguration<HypervXmlConfigurationTemplate> existing = null)
         {
             var statics = configuration.Networks.Where(n => !n.UseDhcp).ToArray();
             foreach (var network in statics)
@@ -164,7 +165,8 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             var custom = configuration.CustomPorts ?? new CustomPortConfiguration[0];
             foreach (var network in statics)
             {
-                var taken = custom.Where(c => c.NetworkName == network.Name).Select(c => c.IpAddress).ToList();
+                var taken = custom.Where(c => c.NetworkName == network.Name).Select(c => c.IpAddress)
+                    .Concat((existing?.VirtualPorts ?? new VirtualPortConfiguration[0]).Where(p => p.NetworkName == network.Name).Select(p => p.IpAddress)).ToList();
                 var next = 10;
                 foreach (var port in configuration.VirtualPorts.Where(p => p.NetworkName == network.Name))
                 {
@@ -216,13 +218,11 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
 
         public EngineBase Engine { get; private set; }
 
-        public string StatePath => Path.Combine(_folder, "state" + FileNameController.Extension);
-
         /// <summary>Starts the engine on the depot's template of that type.</summary>
         public T Open<T>() where T : TemplateBase
         {
             var depot = new GuestOsTestDepot();
-            var engine = new TestEngine(depot, StatePath);
+            var engine = new TestEngine(depot, Path.Combine(_folder, Guid.NewGuid().ToString("N") + FileNameController.Extension));
             engine.FromState(EngineState.GetNew(depot.Templates.First(t => t.Type == typeof(T))));
             engine.Mount();
             Engine = engine;

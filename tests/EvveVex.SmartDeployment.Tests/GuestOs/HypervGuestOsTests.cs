@@ -69,6 +69,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
 
             Assert.True(_estate.RunStep("LoadXmlConfiguration"), _estate.Failures());
             Assert.True(_estate.RunStep("BuildWorkflow"), _estate.Failures());
+            AssertEveryOperationIsBound(template);
             Assert.True(_estate.RunStep("Deploy"), _estate.Failures());
             Assert.True(_estate.RunStep("ConfigureHvsan"), _estate.Failures());
 
@@ -102,21 +103,116 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             Assert.Equal(2, disk.ServedTo.Count);
         }
 
+        [NeedsFragmentsFact]
+        public void AddsANodeToADeployment()
+        {
+            _estate.AddHost("localhost");
+            var newNode = _estate.AddHost("127.0.0.1");
+            var cluster = Estate.Current.AddCluster("hvcluster", string.Empty, "localhost");
+            var deployment = _estate.Open<LoopbackHypervDeploymentTemplate>().Configuration;
+            Prepare(deployment);
+            Assert.True(_estate.RunStep("QueryData"), _estate.Failures());
+            UseCustomAddresses(deployment);
+            foreach (var step in new[] { "LoadXmlConfiguration", "BuildWorkflow", "Deploy", "ConfigureHvsan" })
+                Assert.True(_estate.RunStep(step), _estate.Failures());
+            var firstGuest = Estate.Current.Find(Estate.Current.Find("localhost").VirtualMachines.Single().GuestName);
+            var group = firstGuest.EvveVex.Server.Group;
+            var sessionsBefore = Estate.Current.Find("localhost").IscsiSessions.Count;
+
+            // The second host joins the cluster; the scalability template adds its server.
+            cluster.Nodes.Add(newNode.Name);
+            newNode.Cluster = cluster;
+            var template = _estate.Open<LoopbackHypervScalabilityTemplate>();
+            var configuration = template.Configuration;
+            Prepare(configuration);
+            configuration.InitialConnection = new StorableConnectionData { Host = "127.50.0.101", Credential = new NetworkCredential(@".\DcsAdmin", "Dcs-Pa55") };
+            configuration.HostCredential = HypervEstate.HostCredential;
+            Assert.True(_estate.RunStep("Discover"), _estate.Failures());
+            Assert.True(_estate.RunStep("QueryData"), _estate.Failures());
+            Assert.Equal(new[] { "127.0.0.1" }, configuration.Hypervisors.Select(h => h.Id));
+            UseCustomAddresses(configuration, 102);
+            foreach (var step in new[] { "LoadXmlConfiguration", "BuildWorkflow", "Deploy", "ConfigureHvsan" })
+                Assert.True(_estate.RunStep(step), _estate.Failures());
+            AssertEveryOperationIsBound(template);
+
+            var vm = Assert.Single(newNode.VirtualMachines);
+            var guest = Estate.Current.Find(vm.GuestName);
+            Assert.Same(group, guest.EvveVex.Server.Group);
+            Assert.Equal(2, group.Servers.Count);
+            Assert.Equal(2, group.Clients.Count);
+            Assert.NotEmpty(guest.EvveVex.Server.Pools);
+            Assert.NotEmpty(newNode.IscsiSessions);
+            // The existing node logs in to the new server's targets too.
+            Assert.True(Estate.Current.Find("localhost").IscsiSessions.Count > sessionsBefore);
+        }
+
+        /// <summary>
+        /// Every operation of the template has a method bound to it (a key that the code binds and
+        /// the meta lacks would have thrown while the template loaded).
+        /// </summary>
+        private static void AssertEveryOperationIsBound(TemplateBase template)
+        {
+            var unbound = template.Actions.AllNodes.Where(a => a.Data is OperationAction op && op.Method == null).Select(a => a.NameKey).ToList();
+            Assert.True(unbound.Count == 0, "Unbound actions: " + string.Join(", ", unbound));
+        }
+
+        [NeedsFragmentsFact]
+        public void TheGuestOsTemplatesLoadTheirMetasAndBindEveryAction()
+        {
+            foreach (var metadata in new GuestOsTestDepot().Templates)
+            {
+                var template = metadata.CreateTemplate();
+                Assert.NotEmpty(template.Steps.AllNodes.Where(s => !s.IsRoot));
+                AssertEveryOperationIsBound(template);
+            }
+        }
+
+        [NeedsFragmentsFact]
+        public void AVirtualMachineTooBigForItsHostsIsCaughtBeforeAnythingIsMade()
+        {
+            _estate.AddHost("localhost");
+            _estate.AddHost("127.0.0.1");
+            Estate.Current.AddCluster("hvcluster", string.Empty, "localhost", "127.0.0.1");
+            var template = _estate.Open<LoopbackHypervDeploymentTemplate>();
+            Prepare(template.Configuration);
+            Assert.True(_estate.RunStep("QueryData"), _estate.Failures());
+            UseCustomAddresses(template.Configuration);
+            Assert.True(_estate.RunStep("LoadXmlConfiguration"), _estate.Failures());
+
+            // 40 processors are more than twice the 16 of a host.
+            template.Configuration.CpuCount = 40;
+            Assert.False(_estate.RunStep("BuildWorkflow"));
+            Assert.Equal("BuildWorkflow", _estate.Engine.StepDriver.SelectedStep.NameKey);
+            var check = (OperationAction)template.Actions["BuildWorkflow^ValidateHostCpuCount"].Data;
+            Assert.True(check.IsBad);
+            Assert.Contains("localhost", check.Details.Text);
+            Assert.Null(template.Configuration.Tasks);
+            Assert.Empty(template.Actions["Deploy^Hypervisors"].Children);
+            Assert.All(Estate.Current.Machines, m => Assert.Empty(m.VirtualMachines));
+
+            // Fixed, the plan is built.
+            template.Configuration.CpuCount = 4;
+            Assert.True(_estate.RunStep("BuildWorkflow"), _estate.Failures());
+            Assert.Equal(2, template.Actions["Deploy^Hypervisors"].Children.Count);
+            AssertEveryOperationIsBound(template);
+        }
+
         /// <summary>
         /// Puts every network on static loopback addresses: the management network of the
         /// virtual machines on 127.50.0.x, the others in the ranges of the default configuration,
         /// each port of a virtual machine on a custom address.
         /// </summary>
-        private static void UseCustomAddresses<T>(HypervGuestOsConfiguration<T> configuration) where T : HypervGuestOsConfiguration<T>, new()
+        private static void UseCustomAddresses<T>(HypervGuestOsConfiguration<T> configuration, int firstHost = 101) where T : HypervGuestOsConfiguration<T>, new()
         {
             var management = configuration.Networks.Single(n => n.NetworkType == NetworkType.Management);
             management.UseDhcp = false;
             management.Network = IPAddress.Parse("127.50.0.0");
             management.Cidr = 24;
+            management.DefaultGateway = IPAddress.Parse("127.50.0.1");
             configuration.CustomPorts = configuration.Networks.SelectMany(n => configuration.Hypervisors.Select((h, i) =>
             {
                 var address = n.Network.GetAddressBytes();
-                address[3] = (byte)(101 + i);
+                address[3] = (byte)(firstHost + i);
                 return new CustomPortConfiguration { HypervisorId = h.Id, NetworkName = n.Name, GroupIndex = 0, IpAddress = new IPAddress(address) };
             })).ToArray();
         }
