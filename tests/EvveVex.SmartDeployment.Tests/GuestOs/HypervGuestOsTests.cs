@@ -6,7 +6,9 @@ using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Config;
+using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Templates.GuestOs;
+using EvveVex.SmartDeployment.Templates.Test;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -165,6 +167,24 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
                 Assert.NotEmpty(template.Steps.AllNodes.Where(s => !s.IsRoot));
                 AssertEveryOperationIsBound(template);
             }
+
+            // The library's test templates load the same metas and bind what they bind.
+            foreach (var type in new[] { typeof(HypervGuestOsDeploymentTestTemplate), typeof(HypervGuestOsScalabilityTestTemplate), typeof(VimGuestOsTestTemplate) })
+            {
+                var template = new TemplateMetadata { Type = type }.CreateTemplate();
+                Assert.NotEmpty(template.Steps.AllNodes.Where(s => !s.IsRoot));
+            }
+        }
+
+        [NeedsFragmentsFact]
+        public void TheVimGuestOsTemplateRunsItsStepsThroughTheEngine()
+        {
+            var template = _estate.Open<VimGuestOsTemplate>();
+            Assert.Equal(new[] { "Welcome", "Finish" }, template.Steps.AllNodes.Where(s => !s.IsRoot).Select(s => s.NameKey));
+            Assert.Empty(template.Actions.AllNodes.Where(a => !a.IsRoot));
+            Assert.Equal("Welcome", _estate.Engine.StepDriver.SelectedStep.NameKey);
+            _estate.Engine.StepDriver.Next();
+            Assert.Equal("Finish", _estate.Engine.StepDriver.SelectedStep.NameKey);
         }
 
         [NeedsFragmentsFact]
