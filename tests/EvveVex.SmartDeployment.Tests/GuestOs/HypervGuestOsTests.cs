@@ -2,15 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using EvveVex.SmartDeployment.Common;
 using EvveVex.SmartDeployment.Engine.Model;
+using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Config;
-using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.Test;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace EvveVex.SmartDeployment.Tests.GuestOs
 {
@@ -18,12 +16,6 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
     public class HypervGuestOsTests : IDisposable
     {
         private readonly HypervEstate _estate = new HypervEstate();
-        private readonly ITestOutputHelper _output;
-
-        public HypervGuestOsTests(ITestOutputHelper output)
-        {
-            _output = output;
-        }
 
         public void Dispose() => _estate.Dispose();
 
