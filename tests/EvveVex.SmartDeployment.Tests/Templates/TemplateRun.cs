@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EvveVex.SmartDeployment.Engine.Model;
+using EvveVex.SmartDeployment.Engine.Model.Depot;
+using EvveVex.SmartDeployment.Engine.Workflow;
+using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
+using EvveVex.SmartDeployment.Engine.Workflow.States;
+using EvveVex.SmartDeployment.Templates;
+using Xunit;
+
+namespace EvveVex.SmartDeployment.Tests.Templates
+{
+    /// <summary>
+    /// A fact that loads template metas: every template's meta goes through the fragment processor,
+    /// which reads all the fragments it knows (issue 14's among them), so the fact is skipped until
+    /// the resources hold them.
+    /// </summary>
+    public sealed class MetaFactAttribute : FactAttribute
+    {
+        private static readonly string[] ProcessorFragments =
+        {
+            "ClusterVD_fragment", "ClusterStorage_fragment", "Share_fragment", "CSV", "VM_fragment", "ScaleoutShare_fragment",
+            "UpdateValidation_fragment", "UpdateExecution_fragment", "HostIntegration_fragment", "VdiVolume_fragment",
+            "SmpProviderNode_fragment", "SmpStorageArray_fragment"
+        };
+
+        public MetaFactAttribute()
+        {
+            var missing = ProcessorFragments.Where(name => Resources.ResourceManager.GetString(name) == null).ToArray();
+            if (missing.Length > 0)
+                Skip = "The fragment processor needs the metas " + string.Join(", ", missing) + ".";
+        }
+    }
+
+    /// <summary>
+    /// A template run through WinEngine, from a depot that the test declares (as a caller of the
+    /// library would for a template that no depot of the project lists).
+    /// </summary>
+    public sealed class TemplateRun : IDisposable
+    {
+        /// <summary>The test collection of the template runs: they share the estate, so they run one at a time.</summary>
+        public const string Collection = "Template runs on the estate";
+
+        private sealed class RunEngine : WinEngine
+        {
+            public RunEngine(TemplateDepot depot, string filePath) : base(depot)
+            {
+                FilePath = filePath;
+            }
+        }
+
+        private sealed class RunDepot : TemplateDepot
+        {
+            public RunDepot(Type type)
+            {
+                Templates = new[] { new TemplateMetadata { Type = type, Title = type.Name } };
+            }
+
+            public override TemplateMetadata[] Templates { get; }
+
+            public override TemplateMetadata SelectionTemplate => null;
+        }
+
+        private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + FileNameController.Extension);
+
+        public TemplateRun(Type templateType)
+        {
+            var depot = new RunDepot(templateType);
+            Engine = new RunEngine(depot, _path);
+            Engine.FromState(EngineState.GetNew(depot.Templates[0]));
+            Engine.Mount();
+        }
+
+        public EngineBase Engine { get; }
+
+        public MetaTemplate Template => (MetaTemplate)Engine.Template;
+
+        public string SelectedStep => Engine.StepDriver.SelectedStep.NameKey;
+
+        public void Dispose()
+        {
+            File.Delete(_path);
+        }
+
+        /// <summary>
+        /// Goes forward to the step <paramref name="stepKey"/>, running the steps on the way that
+        /// trigger actions (each must succeed), then runs that step and gives its block's result.
+        /// </summary>
+        public ActionBlockRunResult RunTo(string stepKey)
+        {
+            while (SelectedStep != stepKey)
+            {
+                if (Engine.StepActionDriver.IsActionTime)
+                    Assert.Equal(ActionBlockRunResult.Success, RunSelectedStep());
+                else
+                    Engine.StepDriver.Next();
+            }
+            return RunSelectedStep();
+        }
+
+        /// <summary>
+        /// Runs the selected step and waits until its block has completed.
+        /// </summary>
+        public ActionBlockRunResult RunSelectedStep()
+        {
+            var result = ActionBlockRunResult.Failed;
+            using (var done = new ManualResetEventSlim())
+            {
+                StepActionDriver.StepsBlockCompletedDelegate completed = (steps, r, e) => { result = r; done.Set(); };
+                Engine.StepActionDriver.OnStepsBlockCompleted += completed;
+                try
+                {
+                    Assert.True(Engine.StepActionDriver.IsActionTime);
+                    Engine.StepActionDriver.RunActionsAsync();
+                    Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The step did not complete in time.");
+                }
+                finally
+                {
+                    Engine.StepActionDriver.OnStepsBlockCompleted -= completed;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>The operation action of that key.</summary>
+        public OperationAction Action(string key) => (OperationAction)Template.Actions[key].Data;
+
+        /// <summary>
+        /// The keys of the operation actions the template has no method for, and of those no step
+        /// runs: a meta action that nothing binds. (A bound key missing from the meta fails the
+        /// binding itself.)
+        /// </summary>
+        public static string[] UnboundOrUnmapped(MetaTemplate template)
+        {
+            return template.Actions.AllNodes
+                .Where(a => a.Data is OperationAction)
+                .Where(a => ((OperationAction)a.Data).Method == null || !template.StepActionMap.GetSteps(a).Any())
+                .Select(a => a.NameKey)
+                .ToArray();
+        }
+    }
+}
