@@ -1,3 +1,3 @@
-# Stand-in TIN provisioning script: on the second storage server, serves the Linux client's virtual disks to it on Hyper-V.
+# Stand-in TIN provisioning script (Hyper-V): serves the appliance's virtual disk to the Linux client.
 param([string]$Client = "evvevex_linuxclient")
-Write-Output "Serving the virtual disks to $Client"
+Write-Output "Serve to $Client"
