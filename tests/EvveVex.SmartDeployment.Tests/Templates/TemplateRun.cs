@@ -93,7 +93,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             while (SelectedStep != stepKey)
             {
                 if (Engine.StepActionDriver.IsActionTime)
-                    Assert.Equal(ActionBlockRunResult.Success, RunSelectedStep());
+                    Assert.True(RunSelectedStep() == ActionBlockRunResult.Success, $"The step {SelectedStep} failed: {Failures()}");
                 else
                     Engine.StepDriver.Next();
             }
@@ -122,6 +122,21 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 }
             }
             return result;
+        }
+
+        /// <summary>The failed actions with their details, one a line.</summary>
+        public string Failures()
+        {
+            return string.Join("\n", Template.Actions.AllNodes
+                .Where(a => a.Data is OperationAction operation && operation.IsBad)
+                .Select(a => $"{a.NameKey}: {((OperationAction)a.Data).Details?.Text}"));
+        }
+
+        /// <summary>Goes to the step and runs it as RunTo does; it must succeed.</summary>
+        public void Complete(string stepKey)
+        {
+            var result = RunTo(stepKey);
+            Assert.True(result == ActionBlockRunResult.Success, $"The step {stepKey} failed: {Failures()}");
         }
 
         /// <summary>The operation action of that key.</summary>

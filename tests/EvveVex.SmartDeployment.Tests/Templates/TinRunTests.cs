@@ -62,13 +62,13 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             {
                 var configuration = ((TinHypervDeploymentTestTemplate)run.Template).Configuration;
                 Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
-                Assert.Equal(ActionBlockRunResult.Success, run.RunTo("Host"));
+                run.Complete("Host");
                 Assert.Equal("Selection", run.SelectedStep);
                 Assert.Equal(new[] { "Trial switch" }, configuration.InventoryItems.Select(i => i.Name));
 
                 configuration.SelectedInventoryItem = configuration.InventoryItems[0];
                 Assert.Empty(configuration.Validate());
-                Assert.Equal(ActionBlockRunResult.Success, run.RunTo("Deployment"));
+                run.Complete("Deployment");
             }
 
             Assert.Equal(Appliances, machine.VirtualMachines.Select(v => v.Name));
@@ -95,12 +95,12 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 var configuration = ((TinEsxDeploymentTestTemplate)run.Template).Configuration;
                 Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
                 configuration.EsxConnection = new StorableConnectionData { Host = "127.0.0.41", Credential = credential };
-                Assert.Equal(ActionBlockRunResult.Success, run.RunTo("Host"));
+                run.Complete("Host");
                 var datastore = Assert.Single(configuration.InventoryItems);
                 Assert.Equal("trial-store", datastore.Name);
 
                 configuration.SelectedInventoryItem = datastore;
-                Assert.Equal(ActionBlockRunResult.Success, run.RunTo("Deployment"));
+                run.Complete("Deployment");
             }
 
             Assert.Equal(Appliances, esx.VirtualMachines.Select(v => v.Name));
