@@ -322,8 +322,9 @@ namespace EvveVex.SmartDeployment.Actions.ProxmoxGuestOs
     /// separated by commas) of the cluster of ComputerName, logging in as
     /// <see cref="NodeUsername"/>: its target portals (<see cref="TargetPorts"/>, each with Name
     /// and IpAddress), the EvveVex servers <see cref="VMips"/> reached as
-    /// <see cref="VMUserName"/>, and whether pools are made for it. Failed when a node is not in
-    /// the cluster or lacks the plug-in, or a server does not let the account in.
+    /// <see cref="VMUserName"/>, and whether pools are made for it; the nodes become hosts of the
+    /// servers' group. Failed when a node is not in the cluster or lacks the plug-in, or a server
+    /// does not let the account in.
     /// </summary>
     public class AddSSYStorageClass : RemoteAction<RemoteActionResult>
     {
@@ -367,6 +368,17 @@ namespace EvveVex.SmartDeployment.Actions.ProxmoxGuestOs
                     storage.Settings["username"] = VMUserName;
                     storage.Settings["autocreatepool"] = isAutoCreatePool ? "1" : "0";
                     storages.Add(storage);
+                }
+            }
+            // The plug-in logs in to the servers and registers each node as a host of their
+            // server group, with the node's iSCSI name.
+            if (servers.Length > 0)
+            {
+                var session = ExecutiveRules.Connect(servers[0], account);
+                lock (session.Group.Sync)
+                {
+                    foreach (var node in nodes.Where(n => !session.Group.Clients.Any(c => ExecutiveRules.SameHost(c.Name, n.Name))))
+                        session.Group.Clients.Add(new EstateClient { Name = node.Name, Ports = { node.GetIscsiInitiatorName() } });
                 }
             }
             return new RemoteActionResult { State = ResultState.Success };

@@ -1,0 +1,229 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Collections.Generic;
+using EvveVex.Integrations.Common.Core;
+using EvveVex.SmartDeployment.Actions.Installation;
+using EvveVex.SmartDeployment.Engine.Model;
+using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
+using EvveVex.SmartDeployment.Stubs.Estate;
+using EvveVex.SmartDeployment.Templates.Config;
+using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS;
+using Xunit;
+
+namespace EvveVex.SmartDeployment.Tests.Templates
+{
+    /// <summary>
+    /// The Proxmox guest OS deployment on a Proxmox node of the estate. The node is this machine's
+    /// "localhost", the one name the template's own name lookup of each node finds without asking
+    /// a name server. No XML configuration file is given: the deployment schema that the template
+    /// names is not a schema, and without a file the file steps are skipped.
+    /// </summary>
+    [Collection(TemplateRun.Collection)]
+    public class ProxmoxRunTests : IDisposable
+    {
+        private static readonly NetworkCredential Root = new NetworkCredential("root", "Pve-Passw0rd");
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "pve-" + Guid.NewGuid().ToString("N"));
+
+        private readonly EstateMachine _node;
+
+        public ProxmoxRunTests()
+        {
+            Estate.Reset();
+            // The installation image holds Windows with the EvveVex server.
+            Estate.Current.GuestImageSetup = guest => EstateServerGroup.Install(guest, new Version(15, 0, 1600, 0), "Standard");
+            Directory.CreateDirectory(_folder);
+            _node = Estate.Current.AddMachine("localhost", Root);
+            _node.MemoryBytes = 64L << 30;
+            _node.CpuCount = 16;
+            _node.Disks.Add(new EstateDisk { Number = 0, Size = 500L << 30, IsBoot = true, SerialNumber = "PVE-BOOT" });
+            _node.Disks.Add(new EstateDisk { Number = 1, Size = 400L << 30, SerialNumber = "PVE-DATA-1" });
+            var proxmox = EstateProxmoxNode.Of(_node);
+            // The node's own address is on its first port; the template makes a bridge of each
+            // free port (it would try to make the node's existing bridges again as well).
+            proxmox.Interfaces.Add(new EstateProxmoxInterface
+            {
+                Name = "eth0", Type = "eth", Active = true, Address = IPAddress.Parse("127.0.10.2"), PrefixLength = 24, Gateway = IPAddress.Parse("127.0.10.1")
+            });
+            foreach (var port in new[] { "eth1", "eth2", "eth3" })
+                proxmox.Interfaces.Add(new EstateProxmoxInterface { Name = port, Type = "eth", Active = true });
+            proxmox.Packages["open-iscsi"] = "2.1.8";
+            proxmox.Packages["multipath-tools"] = "0.9.4";
+            proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local", Path = "/var/lib/vz", Total = 200L << 30, Content = { "iso", "vztmpl", "backup" } });
+            proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local-lvm", Type = "lvmthin", Total = 300L << 30, Content = { "images", "rootdir" } });
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+            Estate.Reset();
+        }
+
+        /// <summary>
+        /// The deployment template with the addresses of the ports as the test gives them: every
+        /// loopback address answers a ping here, so the template's probe for free addresses would
+        /// find none.
+        /// </summary>
+        public class LoopbackProxmoxDeploymentTemplate : ProxmoxGuestOsDeploymentTemplate
+        {
+            protected override OperationActionResult BuildNetworkConfigurationMethod(OperationAction parent, ActionResultArguments e)
+            {
+                var ports = new List<VirtualPortConfiguration>();
+                foreach (var network in Configuration.Networks)
+                {
+                    foreach (var hypervisor in Configuration.Hypervisors)
+                    {
+                        var binding = Configuration.NetworkBindings.Single(b => hypervisor.Id.Equals(b.HypervisorId) && network.Name.Equals(b.NetworkName));
+                        var custom = Configuration.CustomPorts.Single(p => hypervisor.Id.Equals(p.HypervisorId) && network.Name.Equals(p.NetworkName));
+                        custom.VirtualPortId = Guid.NewGuid().ToString();
+                        ports.Add(new VirtualMachinePortConfiguration
+                        {
+                            HypervisorId = hypervisor.Id, Id = custom.VirtualPortId, NetworkName = network.Name, NetworkBridgeId = binding.NetworkBridgeId,
+                            Name = network.Name, IpAddress = custom.IpAddress, VlanId = custom.VlanId
+                        });
+                        if (network.NetworkType == NetworkType.Target)
+                        {
+                            ports.Add(new HostPortConfiguration
+                            {
+                                HypervisorId = hypervisor.Id, Id = custom.VirtualPortId, NetworkName = network.Name, NetworkBridgeId = binding.NetworkBridgeId,
+                                Name = network.Name, IpAddress = custom.InitiatorIP, VlanId = custom.VlanId
+                            });
+                        }
+                    }
+                }
+                Configuration.VirtualPorts = ports.ToArray();
+                return OperationActionResult.Success;
+            }
+
+            /// <summary>
+            /// The template restarts the new server after reading its clock through
+            /// System.Management, which runs on Windows only; elsewhere the server is restarted
+            /// without that.
+            /// </summary>
+            protected override void SetDcsxReboot(string actionKey)
+            {
+                if (OperatingSystem.IsWindows())
+                {
+                    base.SetDcsxReboot(actionKey);
+                    return;
+                }
+                SetMethod(actionKey, (parent, e) =>
+                {
+                    var server = GetActionHostTask(parent).VirtualMachineConnection;
+                    return FromResultState(new RebootInstallAction { ComputerName = server.Host, Credential = server.Credential, SkipIfBootUpAfter = DateTime.MaxValue }.Execute().State);
+                });
+            }
+        }
+
+        private TemplateRun Run(Type template)
+        {
+            var run = new TemplateRun(template);
+            var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
+            configuration.ClusterConnection = new StorableConnectionData { Host = "localhost", Credential = Root };
+            configuration.Prefix = "SDS";
+            return run;
+        }
+
+        /// <summary>
+        /// What the wizard's pages set after the cluster step: the server's size, passwords, the
+        /// installation image and plug-in package, and a custom address for each port (network
+        /// 127.0.1x.0/24 for the x-th network).
+        /// </summary>
+        private void Configure(ProxmoxGuestOsDeploymentConfiguration configuration)
+        {
+            var image = Path.Combine(_folder, "WindowsServer2022.iso");
+            File.WriteAllBytes(image, new byte[64 << 10]);
+            var package = Path.Combine(_folder, "evvevex-pve-plugin_1.2.0_all.deb");
+            File.WriteAllBytes(package, new byte[8 << 10]);
+            configuration.CpuCount = 4;
+            configuration.RamSizeMb = 8192;
+            configuration.DiskMaxSizeBytes = 80UL << 30;
+            configuration.TimeZoneId = "UTC";
+            configuration.AdministratorName = "Administrator";
+            configuration.AdministratorPassword = "Admin-Passw0rd".ToSecureString();
+            configuration.DcsAdminPassword = "DcsAdmin-Passw0rd".ToSecureString();
+            configuration.SysprepIsoPath = image;
+            configuration.PluginInstallerPath = package;
+            configuration.LogFolder = _folder;
+            configuration.TimeoutInMinutes = 1;
+            var host = configuration.Hypervisors.Single().Id;
+            var customPorts = new List<CustomPortConfiguration>();
+            for (var i = 0; i < configuration.Networks.Length; i++)
+            {
+                var network = configuration.Networks[i];
+                network.Network = IPAddress.Parse($"127.0.{10 + i}.0");
+                network.Cidr = 24;
+                if (network.NetworkType == NetworkType.Management)
+                {
+                    network.DefaultGateway = IPAddress.Parse($"127.0.{10 + i}.1");
+                    network.DnsServers = new[] { network.DefaultGateway };
+                }
+                customPorts.Add(new CustomPortConfiguration
+                {
+                    HypervisorId = host, NetworkName = network.Name, UseExpertMode = true,
+                    IpAddress = IPAddress.Parse($"127.0.{10 + i}.20"),
+                    InitiatorIP = network.NetworkType == NetworkType.Target ? IPAddress.Parse($"127.0.{10 + i}.30") : null
+                });
+            }
+            configuration.CustomPorts = customPorts.ToArray();
+        }
+
+        [MetaFact]
+        public void AnEvveVexServerIsDeployedOnTheNode()
+        {
+            using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
+            {
+                var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
+                Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
+                run.Complete("Cluster");
+                Assert.Equal("localhost", configuration.Hypervisors.Single().Id);
+                Assert.Equal(new[] { "eth1", "eth2", "eth3" }, configuration.PhysicalAdapters.Where(a => !a.IsPreconfigured).Select(a => a.Name));
+                Configure(configuration);
+                run.Complete("Settings");
+                // The plan holds the node's part (its bridges and ports) and the server's part.
+                Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
+                Assert.Equal(3, run.Template.Actions.AllNodes.Count(a => a.NameKey.EndsWith("^CreateNetworkBridge")));
+                run.Complete("Deployment");
+            }
+
+            var proxmox = EstateProxmoxNode.Of(_node);
+            Assert.Equal(new[] { "nb1", "nb2", "nb3" }, proxmox.Interfaces.Where(i => i.Type == "bridge").Select(i => i.Name));
+            Assert.Contains(proxmox.Storages, s => s.Name == "evvevex" && s.Settings["servers"] == "127.0.10.20");
+            Assert.NotEmpty(proxmox.Plugins);
+            Assert.Equal("SDS-localhost", _node.VirtualMachines.Single().Name);
+
+            var guest = Estate.Current.Find("SDS-localhost");
+            Assert.Equal(new IPAddress[] { IPAddress.Parse("127.0.10.20") }, guest.NetworkAdapters.SelectMany(a => a.Addresses).Where(a => a.ToString().StartsWith("127.0.10.")));
+            Assert.True(guest.LocalUsers.ContainsKey("DcsAdmin"));
+            Assert.Equal(1, guest.RebootCount);
+            var server = guest.EvveVex.Server;
+            var host = Assert.Single(server.Group.Clients);
+            Assert.Equal("localhost", host.Name);
+            Assert.Contains(server.Id, host.PreferredServerIds);
+        }
+
+        /// <summary>
+        /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
+        /// planned or made on the node.
+        /// </summary>
+        [MetaFact]
+        public void AMissingDcsAdminPasswordIsCaughtBeforeTheDeployment()
+        {
+            using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
+            {
+                var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
+                run.Complete("Cluster");
+                Configure(configuration);
+                configuration.DcsAdminPassword = null;
+
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunTo("Settings"));
+                Assert.Equal("Settings", run.SelectedStep);
+                Assert.Equal(SmartDeployment.Templates.Resources.EmptyPasswordMessage, run.Action("BuildWorkflow^ValidateConfiguration").Details.Text);
+                Assert.Empty(run.Template.Actions["Deploy^Hypervisors"].Children);
+            }
+            Assert.Empty(_node.VirtualMachines);
+        }
+    }
+}
