@@ -105,8 +105,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         [Fact]
         public void AnOsVersionThatCannotBeReadTurnsOffTheServerTemplates()
         {
-            if (OperatingSystem.IsWindows())
-                return; // there the depot reads the real version of Windows.
+            Estate.Reset(); // no machine of this name: WMI cannot be reached
             _depot.ResetAvailability();
 
             Assert.False(Of(typeof(InstallTemplate)).Enabled);
