@@ -33,7 +33,7 @@ namespace EvveVex.SmartDeployment.Templates.SMP
 
         private void AcceptEula(string actionKey, ISmpProviderNodeConfiguration configuration)
         {
-            SetMethod(actionKey + "^Eula", parent =>
+            SetMethod((actionKey + "^Eula").Trim('^'), parent =>
             {
                 // The run stops here unless the licence was accepted.
                 if (!configuration.EulaAccepted)
