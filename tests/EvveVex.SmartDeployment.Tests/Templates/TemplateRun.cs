@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using EvveVex.SmartDeployment.Engine.Model;
+using EvveVex.SmartDeployment.Engine.Model.Depot;
+using EvveVex.SmartDeployment.Engine.Workflow;
+using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
+using EvveVex.SmartDeployment.Engine.Workflow.States;
+
+namespace EvveVex.SmartDeployment.Tests.Templates
+{
+    /// <summary>
+    /// A template of a depot run through WinEngine as the program runs it, its state stored to a
+    /// file of its own: each step is selected in turn and the steps that start actions run them.
+    /// </summary>
+    public sealed class TemplateRun : IDisposable
+    {
+        private class RunEngine : WinEngine
+        {
+            public RunEngine(TemplateDepot depot, string filePath) : base(depot)
+            {
+                FilePath = filePath;
+            }
+        }
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "evvevex-run-" + Guid.NewGuid().ToString("N"));
+
+        public TemplateRun(TemplateDepot depot, Type templateType)
+        {
+            Directory.CreateDirectory(_folder);
+            FilePath = Path.Combine(_folder, "template" + FileNameController.Extension);
+            Engine = new RunEngine(depot, FilePath);
+            Engine.FromState(EngineState.GetNew(depot.Templates.Single(metadata => metadata.Type == templateType)));
+            Engine.Mount();
+        }
+
+        public EngineBase Engine { get; }
+
+        public string FilePath { get; }
+
+        /// <summary>A folder of this run for the files a test makes.</summary>
+        public string Folder => _folder;
+
+        public TemplateBase Template => Engine.Template;
+
+        /// <summary>
+        /// Runs the selected step's actions and waits for their end; true when they succeeded.
+        /// </summary>
+        public bool RunSelectedStep()
+        {
+            var result = ActionBlockRunResult.None;
+            using (var done = new ManualResetEventSlim())
+            {
+                StepActionDriver.StepsBlockCompletedDelegate completed = (steps, blockResult, e) => { result = blockResult; done.Set(); };
+                Engine.StepActionDriver.OnStepsBlockCompleted += completed;
+                Engine.StepActionDriver.RunActionsAsync();
+                if (!done.Wait(TimeSpan.FromMinutes(1)))
+                    throw new TimeoutException("The step " + Engine.StepDriver.SelectedStep.NameKey + " did not end.");
+                Engine.StepActionDriver.OnStepsBlockCompleted -= completed;
+            }
+            return result == ActionBlockRunResult.Success;
+        }
+
+        /// <summary>
+        /// Goes through the steps from the selected one: a step that starts actions runs them (and
+        /// moves on when they succeed), another is left with Next. Stops at the last step, or at a
+        /// step whose actions failed (false), or after the step named <paramref name="until"/> ran.
+        /// </summary>
+        public bool RunToEnd(string until = null)
+        {
+            for (var guard = 0; guard < 200; guard++)
+            {
+                var step = Engine.StepDriver.SelectedStep;
+                if (step == null)
+                    return true;
+                if (Engine.StepActionDriver.IsActionTime)
+                {
+                    if (!RunSelectedStep())
+                        return false;
+                    if (step.NameKey == until)
+                        return true;
+                }
+                else if (Engine.StepActionDriver.IsNextEnabled)
+                    Engine.StepDriver.Next();
+                else
+                    return true;
+            }
+            throw new InvalidOperationException("The run did not end.");
+        }
+
+        /// <summary>The operations that ended badly, with their details.</summary>
+        public string Failures()
+        {
+            return string.Join("; ", Template.Actions.Where(node => node.Data is OperationAction operation && operation.IsBad)
+                .Select(node => node.NameKey + ": " + ((OperationAction)node.Data).Details.Text));
+        }
+
+        /// <summary>The result of the operation of that key.</summary>
+        public OperationActionResult Result(string key) => ((OperationAction)Template.Actions[key].Data).Result;
+
+        public void Dispose()
+        {
+            Engine.Unmount(true);
+            Directory.Delete(_folder, true);
+        }
+
+        /// <summary>
+        /// Writes a Windows Installer package that holds only its Property table, as the library
+        /// reads packages: the string pool, the string data and the table's two string columns.
+        /// </summary>
+        public string WriteMsi(string fileName, IDictionary<string, string> properties)
+        {
+            var path = Path.Combine(_folder, fileName);
+            var strings = new List<string>();
+            int Reference(string text)
+            {
+                strings.Add(text);
+                return strings.Count;
+            }
+            var rows = properties.Select(pair => (Name: Reference(pair.Key), Value: Reference(pair.Value))).ToList();
+            var pool = new MemoryStream();
+            var data = new MemoryStream();
+            pool.Write(BitConverter.GetBytes(0u));
+            foreach (var text in strings)
+            {
+                var bytes = Encoding.Latin1.GetBytes(text);
+                pool.Write(BitConverter.GetBytes((ushort)bytes.Length));
+                pool.Write(BitConverter.GetBytes((ushort)1));
+                data.Write(bytes);
+            }
+            var table = new MemoryStream();
+            foreach (var row in rows)
+                table.Write(BitConverter.GetBytes((ushort)row.Name));
+            foreach (var row in rows)
+                table.Write(BitConverter.GetBytes((ushort)row.Value));
+            using (var root = OpenMcdf.RootStorage.Create(path))
+            {
+                foreach (var (name, content) in new[] { ("_StringPool", pool), ("_StringData", data), ("Property", table) })
+                {
+                    using (var stream = root.CreateStream(StreamName(name)))
+                        stream.Write(content.ToArray());
+                }
+            }
+            return path;
+        }
+
+        private static string StreamName(string table)
+        {
+            int Index(char c) => c >= '0' && c <= '9' ? c - '0' : c >= 'A' && c <= 'Z' ? c - 'A' + 10 : c >= 'a' && c <= 'z' ? c - 'a' + 36 : c == '.' ? 62 : 63;
+            var name = new StringBuilder().Append((char)0x4840);
+            for (var i = 0; i < table.Length; i++)
+            {
+                if (i + 1 < table.Length)
+                    name.Append((char)(0x3800 + Index(table[i]) + (Index(table[++i]) << 6)));
+                else
+                    name.Append((char)(0x4800 + Index(table[i])));
+            }
+            return name.ToString();
+        }
+    }
+}
