@@ -84,7 +84,8 @@ namespace EvveVex.SmartDeployment.Engine.Model
 
     /// <summary>
     /// An action that does something: the method bound to it by the template. A check bound with
-    /// the method runs first, and a bad check result is the action's result without the method.
+    /// the method confirms its work: it runs after a method that succeeded, and a bad check result
+    /// is the action's result.
     /// An action whose method asked for a reboot is complete once the machine is back: its next
     /// run calls the after-reboot method, if one is bound, instead of the method.
     /// </summary>
@@ -167,14 +168,15 @@ namespace EvveVex.SmartDeployment.Engine.Model
                     return AfterRebootMethod?.Invoke(this) ?? OperationActionResult.Success;
                 }
 
-                if (Check != null)
+                var result = Method?.Invoke(this, e) ?? OperationActionResult.Skipped;
+                if (Check != null && IsSuccessfulResult(result))
                 {
                     var checkResult = Check(this);
                     if (IsBadResult(checkResult))
                         return checkResult;
                 }
 
-                return Method?.Invoke(this, e) ?? OperationActionResult.Skipped;
+                return result;
             }
             catch (Exception ex)
             {

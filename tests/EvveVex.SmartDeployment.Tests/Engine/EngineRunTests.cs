@@ -114,7 +114,7 @@ namespace EvveVex.SmartDeployment.Tests.Engine
         }
 
         [Fact]
-        public void ChecksDecideWhetherTheMethodRuns()
+        public void ChecksConfirmTheWorkOfTheMethod()
         {
             var engine = NewEngine();
             var template = (EngineTestTemplate)engine.Template;
@@ -122,16 +122,17 @@ namespace EvveVex.SmartDeployment.Tests.Engine
             var runs = 0;
             template.SetMethodWithCheck("Setup^Copy", parent => { runs++; return OperationActionResult.Success; }, parent => OperationActionResult.PrerequisiteFailure);
 
-            // An installation group stops at the first action that fails.
+            // The check runs after the method; a bad check fails the action, and an installation
+            // group stops at the first action that fails.
             var group = ActionGroup.FindGroups(engine.ActionDriver, actions).Single();
             Assert.Equal(ActionGroupRunResult.Failed, group.Run(new ActionResultArguments()));
-            Assert.Equal(0, runs);
+            Assert.Equal(1, runs);
             Assert.Equal(OperationActionStatus.NotStarted, ((OperationAction)actions[1].Data).Status);
 
             template.SetMethodWithCheck("Setup^Copy", parent => { runs++; return OperationActionResult.Success; }, parent => OperationActionResult.Skip);
             var copy = (OperationAction)actions[0].Data;
             Assert.Equal(OperationActionResult.Success, copy.Do(new ActionResultArguments()));
-            Assert.Equal(1, runs);
+            Assert.Equal(2, runs);
 
             var e = new ActionResultArguments();
             Assert.Equal(ActionGroupRunResult.RebootRequested, group.Run(e));

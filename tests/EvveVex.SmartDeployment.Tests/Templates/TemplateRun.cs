@@ -37,6 +37,21 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Engine.Mount();
         }
 
+        /// <summary>
+        /// The template that <paramref name="before"/> stored, loaded from its file as the program
+        /// loads it after a reboot (the run then owns the file's folder).
+        /// </summary>
+        public TemplateRun(TemplateDepot depot, TemplateRun before)
+        {
+            _folder = before._folder;
+            FilePath = before.FilePath;
+            before._keep = true;
+            Engine = new RunEngine(depot, FilePath);
+            Engine.LoadAfterRebootSuspended(FilePath);
+        }
+
+        private bool _keep;
+
         public EngineBase Engine { get; }
 
         public string FilePath { get; }
@@ -47,46 +62,58 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         public TemplateBase Template => Engine.Template;
 
         /// <summary>
-        /// Runs the selected step's actions and waits for their end; true when they succeeded.
+        /// Runs the selected step's actions and waits for their end, or for their request of a
+        /// reboot of this machine.
         /// </summary>
-        public bool RunSelectedStep()
+        public ActionBlockRunResult RunSelectedStep()
         {
             var result = ActionBlockRunResult.None;
             using (var done = new ManualResetEventSlim())
             {
                 StepActionDriver.StepsBlockCompletedDelegate completed = (steps, blockResult, e) => { result = blockResult; done.Set(); };
+                ActionDriver.ActionBlockCompletedDelegate rebooting = (blockResult, e) =>
+                {
+                    if (blockResult == ActionBlockRunResult.RebootRequested)
+                    {
+                        result = blockResult;
+                        done.Set();
+                    }
+                };
                 Engine.StepActionDriver.OnStepsBlockCompleted += completed;
+                Engine.ActionDriver.OnActionBlockCompleted += rebooting;
                 Engine.StepActionDriver.RunActionsAsync();
-                if (!done.Wait(TimeSpan.FromMinutes(1)))
-                    throw new TimeoutException("The step " + Engine.StepDriver.SelectedStep.NameKey + " did not end.");
+                var ended = done.Wait(TimeSpan.FromMinutes(1));
                 Engine.StepActionDriver.OnStepsBlockCompleted -= completed;
+                Engine.ActionDriver.OnActionBlockCompleted -= rebooting;
+                if (!ended)
+                    throw new TimeoutException("The step " + Engine.StepDriver.SelectedStep.NameKey + " did not end.");
             }
-            return result == ActionBlockRunResult.Success;
+            return result;
         }
 
         /// <summary>
         /// Goes through the steps from the selected one: a step that starts actions runs them (and
-        /// moves on when they succeed), another is left with Next. Stops at the last step, or at a
-        /// step whose actions failed (false), or after the step named <paramref name="until"/> ran.
+        /// moves on when they succeed), another is left with Next. Stops at the last step (Success),
+        /// at a step whose actions failed (Failed) or asked for a reboot of this machine
+        /// (RebootRequested), or after the step named <paramref name="until"/> ran.
         /// </summary>
-        public bool RunToEnd(string until = null)
+        public ActionBlockRunResult RunToEnd(string until = null)
         {
             for (var guard = 0; guard < 200; guard++)
             {
                 var step = Engine.StepDriver.SelectedStep;
                 if (step == null)
-                    return true;
+                    return ActionBlockRunResult.Success;
                 if (Engine.StepActionDriver.IsActionTime)
                 {
-                    if (!RunSelectedStep())
-                        return false;
-                    if (step.NameKey == until)
-                        return true;
+                    var result = RunSelectedStep();
+                    if (result != ActionBlockRunResult.Success || step.NameKey == until)
+                        return result;
                 }
                 else if (Engine.StepActionDriver.IsNextEnabled)
                     Engine.StepDriver.Next();
                 else
-                    return true;
+                    return ActionBlockRunResult.Success;
             }
             throw new InvalidOperationException("The run did not end.");
         }
@@ -104,7 +131,8 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         public void Dispose()
         {
             Engine.Unmount(true);
-            Directory.Delete(_folder, true);
+            if (!_keep)
+                Directory.Delete(_folder, true);
         }
 
         /// <summary>
