@@ -50,6 +50,17 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Engine.LoadAfterRebootSuspended(FilePath);
         }
 
+        /// <summary>
+        /// The template an engine has loaded, run where the engine stores it.
+        /// </summary>
+        public TemplateRun(EngineBase engine)
+        {
+            _folder = null;
+            Engine = engine;
+            FilePath = engine.FilePath;
+            _keep = true;
+        }
+
         private bool _keep;
 
         public EngineBase Engine { get; }
@@ -130,6 +141,8 @@ namespace EvveVex.SmartDeployment.Tests.Templates
 
         public void Dispose()
         {
+            if (_folder == null)
+                return;
             Engine.Unmount(true);
             if (!_keep)
                 Directory.Delete(_folder, true);
@@ -141,7 +154,14 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// </summary>
         public string WriteMsi(string fileName, IDictionary<string, string> properties)
         {
-            var path = Path.Combine(_folder, fileName);
+            return WriteMsiTo(Path.Combine(_folder, fileName), properties);
+        }
+
+        /// <summary>
+        /// Writes the package of <see cref="WriteMsi"/> to a path of the caller's choice.
+        /// </summary>
+        public static string WriteMsiTo(string path, IDictionary<string, string> properties)
+        {
             var strings = new List<string>();
             int Reference(string text)
             {
