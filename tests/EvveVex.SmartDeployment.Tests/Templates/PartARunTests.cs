@@ -7,7 +7,10 @@ using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Console;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Depot;
+using EvveVex.SmartDeployment.Templates.SSV.HAPair;
+using EvveVex.SmartDeployment.Templates.SSV.HAPairAdd;
 using EvveVex.SmartDeployment.Templates.SSV.Install;
+using HAPairConfiguration = EvveVex.SmartDeployment.Templates.SSV.HAPair.Configuration;
 using InstallConfiguration = EvveVex.SmartDeployment.Templates.SSV.Install.Configuration;
 using Xunit;
 
@@ -46,6 +49,64 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             disk.Partitions.Add(new EstatePartition { Number = 1, DriveLetter = 'C', Size = 200L << 30, FreeSpace = 100L << 30, FileSystem = "NTFS" });
             machine.Disks.Add(disk);
             return machine;
+        }
+
+        /// <summary>
+        /// A server for the EvveVex server: three network adapters on DHCP and two raw disks.
+        /// </summary>
+        private static EstateMachine StorageServer(Estate estate, string name)
+        {
+            var machine = Machine(estate, name);
+            for (var i = 1; i <= 3; i++)
+            {
+                machine.NetworkAdapters.Add(new EstateNetworkAdapter
+                {
+                    Name = "Ethernet " + i,
+                    Description = "EvveVex test adapter #" + i,
+                    DeviceId = name + "-nic" + i,
+                    MacAddress = $"00-15-5D-00-{machine.GetHashCode() % 90 + 10:D2}-{i:D2}",
+                    DhcpEnabled = true
+                });
+            }
+            for (var i = 1; i <= 2; i++)
+                machine.Disks.Add(new EstateDisk { Number = i, Size = 500L << 30, PartitionStyle = EstatePartitionStyle.Raw, FriendlyName = "Data " + i, UniqueId = name + "-disk" + i, SerialNumber = name + "-" + i });
+            return machine;
+        }
+
+        private const string DcsAdminPassword = "DcsAdmin-Password1";
+
+        /// <summary>
+        /// A storage server already running the EvveVex server (15.0.900.0) in a group of its own,
+        /// with the DcsAdmin account of the group.
+        /// </summary>
+        private static EstateMachine GroupMember(Estate estate, string name)
+        {
+            var machine = StorageServer(estate, name);
+            EstateServerGroup.Install(machine, new System.Version(15, 0, 900, 0), "Standard");
+            var dcsAdmin = new EstateUser("DcsAdmin", DcsAdminPassword);
+            dcsAdmin.Groups.Add("Administrators");
+            machine.LocalUsers["DcsAdmin"] = dcsAdmin;
+            return machine;
+        }
+
+        /// <summary>
+        /// Runs the template to its end. Each time it asks for a restart of this machine, the
+        /// engine's file is stored, the machine restarts and the template is loaded again from the
+        /// file, as the program does after the restart. Gives the run that ended and its result.
+        /// </summary>
+        private static (TemplateRun Run, ActionBlockRunResult Result) RunThroughRestarts(TemplateRun run, EstateMachine local, int restarts)
+        {
+            var result = run.RunToEnd();
+            for (var i = 0; i < restarts && result == ActionBlockRunResult.RebootRequested; i++)
+            {
+                run.Engine.Store();
+                local.Reboot();
+                var resumed = new TemplateRun(Depot, run);
+                run.Dispose();
+                run = resumed;
+                result = run.RunToEnd();
+            }
+            return (run, result);
         }
 
         private static EstateMachine Workstation(Estate estate, string name)
@@ -156,6 +217,59 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 Assert.Equal("Installer", run.Engine.StepDriver.SelectedStep.NameKey);
                 Assert.Equal(OperationActionResult.Failed, run.Result("ServerOne^Setup^InstallerCompatibility^InstallerVersion"));
                 Assert.Null(machine.EvveVex.Server);
+            }
+        }
+
+        /// <summary>
+        /// The pair's second server named as the first is caught before anything is installed. (A
+        /// whole run of the pair is not made here: the template resolves the two names through the
+        /// system's DNS to tell them apart, which only this machine's own name does on loopback.)
+        /// </summary>
+        [Fact]
+        public void HAPairValidationFindsTheSameServerTwice()
+        {
+            var estate = Estate.Reset();
+            var machine = StorageServer(estate, "localhost");
+            using (var run = new TemplateRun(Depot, typeof(HAPairTemplate)))
+            {
+                var configuration = (HAPairConfiguration)run.Template.Configuration;
+                configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+                configuration.Server2 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+                configuration.EulaAccepted = true;
+
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunToEnd());
+                Assert.Equal("ServerTwo", run.Engine.StepDriver.SelectedStep.NameKey);
+                Assert.Equal(OperationActionResult.Success, run.Result("ServerOne^Connectivity"));
+                Assert.Equal(OperationActionResult.Failed, run.Result("ServerTwo^Connectivity"));
+                Assert.Null(machine.EvveVex.Server);
+            }
+        }
+
+        /// <summary>
+        /// A new server gets the EvveVex server and joins the group of an existing one.
+        /// </summary>
+        [Fact]
+        public void HAPairAddJoinsTheServerGroup()
+        {
+            var estate = Estate.Reset();
+            var member = GroupMember(estate, "pair-a");
+            var added = StorageServer(estate, "localhost");
+            var run = new TemplateRun(Depot, typeof(HAPairAddTemplate));
+            var configuration = (HAPairAddConfiguration)run.Template.Configuration;
+            configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.Server2 = new StorableConnectionData { Host = "pair-a", Credential = Admin };
+            configuration.ProductType = "Standard";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.SSVPath[0] = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.900.0", ServerUpgradeCode));
+
+            var (ended, result) = RunThroughRestarts(run, added, 2);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                Assert.Same(member.EvveVex.Server.Group, added.EvveVex.Server.Group);
+                Assert.NotEmpty(added.EvveVex.Server.Pools);
             }
         }
     }
