@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using EvveVex.Executive.Scsi;
+using EvveVex.Integrations.Common.Core;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
@@ -10,7 +12,13 @@ using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.SSV.HAPair;
 using EvveVex.SmartDeployment.Templates.SSV.HAPairAdd;
 using EvveVex.SmartDeployment.Templates.SSV.Install;
+using EvveVex.SmartDeployment.Templates.SSV.ServerSide;
+using EvveVex.SmartDeployment.Templates.SSV.ServerSideAdd;
+using EvveVex.SmartDeployment.Templates.SSV.VDiskAdd;
 using HAPairConfiguration = EvveVex.SmartDeployment.Templates.SSV.HAPair.Configuration;
+using ServerSideConfiguration = EvveVex.SmartDeployment.Templates.SSV.ServerSide.Configuration;
+using ServerSideAddConfiguration = EvveVex.SmartDeployment.Templates.SSV.ServerSideAdd.Configuration;
+using VDiskAddConfiguration = EvveVex.SmartDeployment.Templates.SSV.VDiskAdd.Configuration;
 using InstallConfiguration = EvveVex.SmartDeployment.Templates.SSV.Install.Configuration;
 using Xunit;
 
@@ -43,7 +51,9 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         private static EstateMachine Machine(Estate estate, string name)
         {
             var machine = estate.AddMachine(name, Admin);
-            machine.Domain = "evvevex.test";
+            // This machine keeps the name it is reached by; the others are in a test domain.
+            if (!Estate.IsLocalName(name))
+                machine.Domain = "evvevex.test";
             machine.TrustsCurrentUser = true;
             var disk = new EstateDisk { Number = 0, Size = 200L << 30, IsBoot = true, PartitionStyle = EstatePartitionStyle.Gpt, FriendlyName = "System" };
             disk.Partitions.Add(new EstatePartition { Number = 1, DriveLetter = 'C', Size = 200L << 30, FreeSpace = 100L << 30, FileSystem = "NTFS" });
@@ -107,6 +117,17 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 result = run.RunToEnd();
             }
             return (run, result);
+        }
+
+        /// <summary>
+        /// The virtual SAN step writes the server's logging settings through the administrative
+        /// share of its machine; this machine here is not Windows, so the path is a plain file name
+        /// in the working folder, which the test removes.
+        /// </summary>
+        private static void RemoveLoggingSettings(EstateMachine machine)
+        {
+            var settings = System.IO.Path.Combine(machine.EvveVex.Server.InstallPath, "EvveVex.Executive.CoreLogging.dll.config");
+            System.IO.File.Delete(new System.Uri(settings).ToAdminShare(machine.Name).LocalPath);
         }
 
         private static EstateMachine Workstation(Estate estate, string name)
@@ -271,6 +292,105 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 Assert.Same(member.EvveVex.Server.Group, added.EvveVex.Server.Group);
                 Assert.NotEmpty(added.EvveVex.Server.Pools);
             }
+        }
+
+        /// <summary>
+        /// This machine becomes a virtual SAN node: the EvveVex server with its cache, a pool, and
+        /// a mirrored virtual disk served to itself, formatted.
+        /// </summary>
+        [Fact]
+        public void ServerSideMakesAVirtualSanNodeWithAVirtualDisk()
+        {
+            var estate = Estate.Reset();
+            var node = StorageServer(estate, "localhost");
+            var run = new TemplateRun(Depot, typeof(ServerSideTemplate));
+            var configuration = (ServerSideConfiguration)run.Template.Configuration;
+            configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.ProductType = "VSAN";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.CacheSize[0] = "4";
+            configuration.SSVPath[0] = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.900.0", ServerUpgradeCode));
+            configuration.VD.StorageDiskName = "VirtualDisk1";
+            configuration.VD.StorageDiskSize = "100";
+
+            var (ended, result) = RunThroughRestarts(run, node, 3);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                var server = node.EvveVex.Server;
+                Assert.Equal(4L << 30, server.CacheSize);
+                Assert.NotEmpty(server.Pools);
+                Assert.Contains(server.Group.VirtualDisks, disk => disk.Name == "VirtualDisk1");
+                RemoveLoggingSettings(node);
+            }
+        }
+
+        /// <summary>
+        /// This machine becomes a virtual SAN node of an existing group, with a virtual disk.
+        /// </summary>
+        [Fact]
+        public void ServerSideAddAddsAVirtualSanNodeToTheGroup()
+        {
+            var estate = Estate.Reset();
+            var member = GroupMember(estate, "vsan-a");
+            var node = StorageServer(estate, "localhost");
+            var run = new TemplateRun(Depot, typeof(ServerSideAddTemplate));
+            var configuration = (ServerSideAddConfiguration)run.Template.Configuration;
+            configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.Server2 = new StorableConnectionData { Host = "vsan-a", Credential = Admin };
+            configuration.ProductType = "Standard";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.CacheSize[0] = "2";
+            configuration.SSVPath[0] = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.900.0", ServerUpgradeCode));
+            configuration.VD.StorageDiskName = "VirtualDisk2";
+            configuration.VD.StorageDiskSize = "50";
+
+            var (ended, result) = RunThroughRestarts(run, node, 3);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                Assert.Same(member.EvveVex.Server.Group, node.EvveVex.Server.Group);
+                Assert.Contains(node.EvveVex.Server.Group.VirtualDisks, disk => disk.Name == "VirtualDisk2");
+                RemoveLoggingSettings(node);
+            }
+        }
+
+        /// <summary>
+        /// A virtual disk added on a virtual SAN node; a second one of the same name is caught.
+        /// </summary>
+        [Fact]
+        public void VDiskAddCreatesAVirtualDiskAndRefusesItsNameTwice()
+        {
+            var estate = Estate.Reset();
+            var node = StorageServer(estate, "localhost");
+            EstateServerGroup.Install(node, new System.Version(15, 0, 900, 0), "VSAN");
+            node.EvveVex.Server.Pools.Add(new EstatePool { Name = "Disk pool 1", Capacity = 1L << 40 });
+            // The node's first adapter serves hosts (the front-end role a virtual SAN node gives it).
+            ExecutiveRules.ReadPorts(node.EvveVex.Server).First(port => port.Type == ScsiPortType.iSCSI).Role = PortRole.Frontend;
+            foreach (var name in new[] { "VirtualDisk3", "VirtualDisk3" })
+            {
+                using (var run = new TemplateRun(Depot, typeof(VDiskAddTemplate)))
+                {
+                    var configuration = (VDiskAddConfiguration)run.Template.Configuration;
+                    configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+                    configuration.VD.StorageDiskName = name;
+                    configuration.VD.StorageDiskSize = "20";
+                    var result = run.RunToEnd();
+                    if (node.EvveVex.Server.Group.VirtualDisks.Count(disk => disk.Name == name) == 1 && result == ActionBlockRunResult.Failed)
+                    {
+                        Assert.Equal(OperationActionResult.Failed, run.Result("Validate"));
+                        Assert.Equal("Server", run.Engine.StepDriver.SelectedStep.NameKey);
+                        continue;
+                    }
+                    Assert.True(ActionBlockRunResult.Success == result, run.Failures());
+                    Assert.Contains(node.EvveVex.Server.Group.VirtualDisks, disk => disk.Name == name && disk.ServedTo.Count > 0);
+                }
+            }
+            Assert.Single(node.EvveVex.Server.Group.VirtualDisks);
         }
     }
 }
