@@ -9,6 +9,7 @@ using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Console;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Depot;
+using EvveVex.SmartDeployment.Templates.SMP;
 using EvveVex.SmartDeployment.Templates.SSV.HAPair;
 using EvveVex.SmartDeployment.Templates.SSV.HAPairAdd;
 using EvveVex.SmartDeployment.Templates.SSV.Install;
@@ -391,6 +392,92 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 }
             }
             Assert.Single(node.EvveVex.Server.Group.VirtualDisks);
+        }
+
+        private const string SmpUpgradeCode = "{88C86F51-40A4-4645-ABBF-BC17C288CE49}";
+
+        /// <summary>
+        /// Installs the storage management provider on the host with the SmpProvider template,
+        /// registering the server group as its storage array unless it is null.
+        /// </summary>
+        private static void InstallProvider(string host, string serverGroup, string version)
+        {
+            using (var run = new TemplateRun(Depot, typeof(SmpProviderTemplate)))
+            {
+                var configuration = (SmpProviderConfiguration)run.Template.Configuration;
+                configuration.NodeConnection = new StorableConnectionData { Host = host, Credential = Admin };
+                configuration.StorageArrayConnection = new StorableConnectionData { Host = serverGroup, Credential = Admin };
+                configuration.Skip = serverGroup == null;
+                configuration.EulaAccepted = true;
+                configuration.InstallerPath = run.WriteMsi("EvveVexStorageManagementProvider.msi", Package("EvveVex Storage Management Provider", version, SmpUpgradeCode));
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+        }
+
+        [Fact]
+        public void SmpProviderInstallsTheProviderAndAddsTheServerGroup()
+        {
+            var estate = Estate.Reset();
+            var group = GroupMember(estate, "group-1");
+            var host = Machine(estate, "smp-1");
+            InstallProvider("smp-1", "group-1", "2.0.100.0");
+            Assert.Contains(host.Products, product => product.UpgradeCode == SmpRules.UpgradeCode && product.Version == new System.Version(2, 0, 100, 0));
+            Assert.Contains(host.EvveVex.Smp.StorageArrays, array => array.GroupId == group.EvveVex.Server.Group.Id);
+        }
+
+        /// <summary>
+        /// The provider installed without a storage array, the SmpStorageArray template adds the
+        /// server group; the provider's licence left unaccepted stops an install.
+        /// </summary>
+        [Fact]
+        public void SmpStorageArrayAddsTheServerGroupToAnInstalledProvider()
+        {
+            var estate = Estate.Reset();
+            var group = GroupMember(estate, "group-2");
+            var host = Machine(estate, "smp-2");
+            InstallProvider("smp-2", null, "2.0.100.0");
+            Assert.Empty(host.EvveVex.Smp.StorageArrays);
+
+            using (var run = new TemplateRun(Depot, typeof(SmpStorageArrayTemplate)))
+            {
+                var configuration = (SmpStorageArrayConfiguration)run.Template.Configuration;
+                configuration.NodeConnection = new StorableConnectionData { Host = "smp-2", Credential = Admin };
+                configuration.StorageArrayConnection = new StorableConnectionData { Host = "group-2", Credential = Admin };
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+            }
+            Assert.Contains(host.EvveVex.Smp.StorageArrays, array => array.GroupId == group.EvveVex.Server.Group.Id);
+
+            var other = Machine(estate, "smp-3");
+            using (var run = new TemplateRun(Depot, typeof(SmpProviderTemplate)))
+            {
+                var configuration = (SmpProviderConfiguration)run.Template.Configuration;
+                configuration.NodeConnection = new StorableConnectionData { Host = "smp-3", Credential = Admin };
+                configuration.Skip = true;
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunToEnd());
+                Assert.Equal(OperationActionResult.Failed, run.Result("Eula"));
+            }
+            Assert.DoesNotContain(other.Products, product => product.UpgradeCode == SmpRules.UpgradeCode);
+        }
+
+        [Fact]
+        public void SmpProviderUpdateUpdatesEachProvider()
+        {
+            var estate = Estate.Reset();
+            var hosts = new[] { Machine(estate, "smp-4"), Machine(estate, "smp-5") };
+            InstallProvider("smp-4", null, "2.0.100.0");
+            InstallProvider("smp-5", null, "2.0.100.0");
+            using (var run = new TemplateRun(Depot, typeof(SmpProviderUpdateTemplate)))
+            {
+                var configuration = (SmpProviderUpdateConfiguration)run.Template.Configuration;
+                configuration.Providers = hosts.Select(host => new StorableSmpProviderData { Host = host.Name, Credential = Admin }).ToList();
+                configuration.InstallerPath = run.WriteMsi("EvveVexStorageManagementProvider.msi", Package("EvveVex Storage Management Provider", "2.1.0.0", SmpUpgradeCode));
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+                Assert.Equal(2, run.Template.Actions["Installation^Providers"].Children.Count);
+            }
+            foreach (var host in hosts)
+                Assert.Contains(host.Products, product => product.UpgradeCode == SmpRules.UpgradeCode && product.Version == new System.Version(2, 1, 0, 0));
         }
     }
 }
