@@ -9,14 +9,16 @@ using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Engine.Workflow.States;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 
-namespace EvveVex.SmartDeployment.Tests.Templates
+namespace EvveVex.SmartDeployment.Tests.PartA
 {
     /// <summary>
     /// A template of a depot run through WinEngine as the program runs it, its state stored to a
     /// file of its own: each step is selected in turn and the steps that start actions run them.
     /// </summary>
-    public sealed class TemplateRun : IDisposable
+    public sealed class DepotRun : IDisposable
     {
         private class RunEngine : WinEngine
         {
@@ -28,7 +30,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "evvevex-run-" + Guid.NewGuid().ToString("N"));
 
-        public TemplateRun(TemplateDepot depot, Type templateType)
+        public DepotRun(TemplateDepot depot, Type templateType)
         {
             Directory.CreateDirectory(_folder);
             FilePath = Path.Combine(_folder, "template" + FileNameController.Extension);
@@ -41,7 +43,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// The template that <paramref name="before"/> stored, loaded from its file as the program
         /// loads it after a reboot (the run then owns the file's folder).
         /// </summary>
-        public TemplateRun(TemplateDepot depot, TemplateRun before)
+        public DepotRun(TemplateDepot depot, DepotRun before)
         {
             _folder = before._folder;
             FilePath = before.FilePath;
@@ -53,7 +55,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// <summary>
         /// The template an engine has loaded, run where the engine stores it.
         /// </summary>
-        public TemplateRun(EngineBase engine)
+        public DepotRun(EngineBase engine)
         {
             _folder = null;
             Engine = engine;
@@ -191,6 +193,30 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                     using (var stream = root.CreateStream(StreamName(name)))
                         stream.Write(content.ToArray());
                 }
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Writes a setup program: a small program built for real whose version resource names the
+        /// product and its version, which the template and the setup's reader both read.
+        /// </summary>
+        public string WriteSetup(string fileName, string product, string version)
+        {
+            var source = "[assembly: System.Reflection.AssemblyProduct(\"" + product.Replace("\"", "\\\"") + "\")]\n"
+                + "[assembly: System.Reflection.AssemblyCompany(\"EvveVex\")]\n"
+                + "[assembly: System.Reflection.AssemblyFileVersion(\"" + version + "\")]\n"
+                + "[assembly: System.Reflection.AssemblyInformationalVersion(\"" + version + "\")]\n"
+                + "class Setup { static void Main() { } }\n";
+            var compilation = CSharpCompilation.Create(Path.GetFileNameWithoutExtension(fileName), new[] { CSharpSyntaxTree.ParseText(source) },
+                new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) },
+                new CSharpCompilationOptions(OutputKind.ConsoleApplication));
+            var path = Path.Combine(_folder, fileName);
+            using (var file = File.Create(path))
+            using (var resources = compilation.CreateDefaultWin32Resources(true, true, null, null))
+            {
+                if (!compilation.Emit(file, win32Resources: resources).Success)
+                    throw new InvalidOperationException("The setup " + fileName + " was not built.");
             }
             return path;
         }

@@ -18,7 +18,7 @@ using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Templates.VasaProvider;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.Templates
+namespace EvveVex.SmartDeployment.Tests.PartA
 {
     /// <summary>
     /// The metas of the selection, Simple, SSV, console, host integration, SMP, VASA provider and

@@ -13,7 +13,7 @@ using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.Selection;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.Templates
+namespace EvveVex.SmartDeployment.Tests.PartA
 {
     /// <summary>
     /// The engine's job with the program's depot: WinEngine started as the program starts it
@@ -77,7 +77,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var disk = new EstateDisk { Number = 0, Size = 100L << 30, IsBoot = true };
             disk.Partitions.Add(new EstatePartition { Number = 1, DriveLetter = 'C', Size = 100L << 30, FreeSpace = 50L << 30 });
             host.Disks.Add(disk);
-            var installer = TemplateRun.WriteMsiTo(Path.Combine(_folder, "EvveVexStorageServer.msi"), new Dictionary<string, string>
+            var installer = DepotRun.WriteMsiTo(Path.Combine(_folder, "EvveVexStorageServer.msi"), new Dictionary<string, string>
             {
                 ["ProductName"] = "EvveVex Storage Server",
                 ["ProductVersion"] = "15.0.900.0",
@@ -122,7 +122,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var console = (ConsoleTemplate)engine.Template;
             console.Configuration.InstallerPath = installer;
             console.Configuration.ConsoleHosts = new List<StorableConsoleHostData> { new StorableConsoleHostData { Host = "console-job", Credential = Admin } };
-            var run = new TemplateRun(engine);
+            var run = new DepotRun(engine);
             Assert.Equal(ActionBlockRunResult.Success, run.RunToEnd("Host"));
             Assert.Equal("Installer", engine.StepDriver.SelectedStep.NameKey);
             Assert.True(File.Exists(FileNameController.GetDefaultPath()));

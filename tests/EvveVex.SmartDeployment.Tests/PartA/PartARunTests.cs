@@ -10,6 +10,7 @@ using EvveVex.SmartDeployment.Templates.Console;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.SMP;
+using EvveVex.SmartDeployment.Templates.VasaProvider;
 using EvveVex.SmartDeployment.Templates.SSV.HAPair;
 using EvveVex.SmartDeployment.Templates.SSV.HAPairAdd;
 using EvveVex.SmartDeployment.Templates.SSV.Install;
@@ -23,7 +24,7 @@ using VDiskAddConfiguration = EvveVex.SmartDeployment.Templates.SSV.VDiskAdd.Con
 using InstallConfiguration = EvveVex.SmartDeployment.Templates.SSV.Install.Configuration;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.Templates
+namespace EvveVex.SmartDeployment.Tests.PartA
 {
     /// <summary>
     /// Short runs of the templates of MainTemplateDepot whose metas are in part A, each on an
@@ -49,12 +50,12 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// A Windows server of the estate in a domain that trusts the caller, with a system disk of
         /// 100 GB free; never in DNS.
         /// </summary>
-        private static EstateMachine Machine(Estate estate, string name)
+        private static EstateMachine Machine(Estate estate, string name, string domain = "evvevex.test")
         {
             var machine = estate.AddMachine(name, Admin);
             // This machine keeps the name it is reached by; the others are in a test domain.
-            if (!Estate.IsLocalName(name))
-                machine.Domain = "evvevex.test";
+            if (!Estate.IsLocalName(name) && domain != null)
+                machine.Domain = domain;
             machine.TrustsCurrentUser = true;
             var disk = new EstateDisk { Number = 0, Size = 200L << 30, IsBoot = true, PartitionStyle = EstatePartitionStyle.Gpt, FriendlyName = "System" };
             disk.Partitions.Add(new EstatePartition { Number = 1, DriveLetter = 'C', Size = 200L << 30, FreeSpace = 100L << 30, FileSystem = "NTFS" });
@@ -105,14 +106,14 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// engine's file is stored, the machine restarts and the template is loaded again from the
         /// file, as the program does after the restart. Gives the run that ended and its result.
         /// </summary>
-        private static (TemplateRun Run, ActionBlockRunResult Result) RunThroughRestarts(TemplateRun run, EstateMachine local, int restarts)
+        private static (DepotRun Run, ActionBlockRunResult Result) RunThroughRestarts(DepotRun run, EstateMachine local, int restarts)
         {
             var result = run.RunToEnd();
             for (var i = 0; i < restarts && result == ActionBlockRunResult.RebootRequested; i++)
             {
                 run.Engine.Store();
                 local.Reboot();
-                var resumed = new TemplateRun(Depot, run);
+                var resumed = new DepotRun(Depot, run);
                 run.Dispose();
                 run = resumed;
                 result = run.RunToEnd();
@@ -145,7 +146,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var estate = Estate.Reset();
             Workstation(estate, "console-1");
             Workstation(estate, "console-2");
-            using (var run = new TemplateRun(Depot, typeof(ConsoleTemplate)))
+            using (var run = new DepotRun(Depot, typeof(ConsoleTemplate)))
             {
                 var configuration = (ConsoleConfiguration)run.Template.Configuration;
                 configuration.ProductType = "Standard";
@@ -170,7 +171,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         {
             var estate = Estate.Reset();
             Workstation(estate, "console-3");
-            using (var run = new TemplateRun(Depot, typeof(ConsoleTemplate)))
+            using (var run = new DepotRun(Depot, typeof(ConsoleTemplate)))
             {
                 var configuration = (ConsoleConfiguration)run.Template.Configuration;
                 configuration.ProductType = "Standard";
@@ -197,7 +198,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         {
             var estate = Estate.Reset();
             var machine = Machine(estate, "ssv-1");
-            using (var run = new TemplateRun(Depot, typeof(InstallTemplate)))
+            using (var run = new DepotRun(Depot, typeof(InstallTemplate)))
             {
                 var configuration = (InstallConfiguration)run.Template.Configuration;
                 configuration.Server1 = new StorableConnectionData { Host = "ssv-1", Credential = Admin };
@@ -209,7 +210,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 Assert.Equal("Restart", run.Engine.StepDriver.SelectedStep.NameKey);
                 run.Engine.Store();
 
-                using (var resumed = new TemplateRun(Depot, run))
+                using (var resumed = new DepotRun(Depot, run))
                 {
                     Assert.Equal("Restart", resumed.Engine.StepDriver.SelectedStep.NameKey);
                     Assert.Equal("ssv-1", ((InstallConfiguration)resumed.Template.Configuration).Server1.Host);
@@ -230,7 +231,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var estate = Estate.Reset();
             var machine = Machine(estate, "ssv-2");
             machine.MemoryBytes = 4L << 30;
-            using (var run = new TemplateRun(Depot, typeof(InstallTemplate)))
+            using (var run = new DepotRun(Depot, typeof(InstallTemplate)))
             {
                 var configuration = (InstallConfiguration)run.Template.Configuration;
                 configuration.Server1 = new StorableConnectionData { Host = "ssv-2", Credential = Admin };
@@ -252,7 +253,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         {
             var estate = Estate.Reset();
             var machine = StorageServer(estate, "localhost");
-            using (var run = new TemplateRun(Depot, typeof(HAPairTemplate)))
+            using (var run = new DepotRun(Depot, typeof(HAPairTemplate)))
             {
                 var configuration = (HAPairConfiguration)run.Template.Configuration;
                 configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
@@ -276,7 +277,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var estate = Estate.Reset();
             var member = GroupMember(estate, "pair-a");
             var added = StorageServer(estate, "localhost");
-            var run = new TemplateRun(Depot, typeof(HAPairAddTemplate));
+            var run = new DepotRun(Depot, typeof(HAPairAddTemplate));
             var configuration = (HAPairAddConfiguration)run.Template.Configuration;
             configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
             configuration.Server2 = new StorableConnectionData { Host = "pair-a", Credential = Admin };
@@ -304,7 +305,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         {
             var estate = Estate.Reset();
             var node = StorageServer(estate, "localhost");
-            var run = new TemplateRun(Depot, typeof(ServerSideTemplate));
+            var run = new DepotRun(Depot, typeof(ServerSideTemplate));
             var configuration = (ServerSideConfiguration)run.Template.Configuration;
             configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
             configuration.ProductType = "VSAN";
@@ -337,7 +338,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var estate = Estate.Reset();
             var member = GroupMember(estate, "vsan-a");
             var node = StorageServer(estate, "localhost");
-            var run = new TemplateRun(Depot, typeof(ServerSideAddTemplate));
+            var run = new DepotRun(Depot, typeof(ServerSideAddTemplate));
             var configuration = (ServerSideAddConfiguration)run.Template.Configuration;
             configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
             configuration.Server2 = new StorableConnectionData { Host = "vsan-a", Credential = Admin };
@@ -374,7 +375,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             ExecutiveRules.ReadPorts(node.EvveVex.Server).First(port => port.Type == ScsiPortType.iSCSI).Role = PortRole.Frontend;
             foreach (var name in new[] { "VirtualDisk3", "VirtualDisk3" })
             {
-                using (var run = new TemplateRun(Depot, typeof(VDiskAddTemplate)))
+                using (var run = new DepotRun(Depot, typeof(VDiskAddTemplate)))
                 {
                     var configuration = (VDiskAddConfiguration)run.Template.Configuration;
                     configuration.Server1 = new StorableConnectionData { Host = "localhost", Credential = Admin };
@@ -402,7 +403,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// </summary>
         private static void InstallProvider(string host, string serverGroup, string version)
         {
-            using (var run = new TemplateRun(Depot, typeof(SmpProviderTemplate)))
+            using (var run = new DepotRun(Depot, typeof(SmpProviderTemplate)))
             {
                 var configuration = (SmpProviderConfiguration)run.Template.Configuration;
                 configuration.NodeConnection = new StorableConnectionData { Host = host, Credential = Admin };
@@ -439,7 +440,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             InstallProvider("smp-2", null, "2.0.100.0");
             Assert.Empty(host.EvveVex.Smp.StorageArrays);
 
-            using (var run = new TemplateRun(Depot, typeof(SmpStorageArrayTemplate)))
+            using (var run = new DepotRun(Depot, typeof(SmpStorageArrayTemplate)))
             {
                 var configuration = (SmpStorageArrayConfiguration)run.Template.Configuration;
                 configuration.NodeConnection = new StorableConnectionData { Host = "smp-2", Credential = Admin };
@@ -449,7 +450,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Assert.Contains(host.EvveVex.Smp.StorageArrays, array => array.GroupId == group.EvveVex.Server.Group.Id);
 
             var other = Machine(estate, "smp-3");
-            using (var run = new TemplateRun(Depot, typeof(SmpProviderTemplate)))
+            using (var run = new DepotRun(Depot, typeof(SmpProviderTemplate)))
             {
                 var configuration = (SmpProviderConfiguration)run.Template.Configuration;
                 configuration.NodeConnection = new StorableConnectionData { Host = "smp-3", Credential = Admin };
@@ -467,7 +468,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var hosts = new[] { Machine(estate, "smp-4"), Machine(estate, "smp-5") };
             InstallProvider("smp-4", null, "2.0.100.0");
             InstallProvider("smp-5", null, "2.0.100.0");
-            using (var run = new TemplateRun(Depot, typeof(SmpProviderUpdateTemplate)))
+            using (var run = new DepotRun(Depot, typeof(SmpProviderUpdateTemplate)))
             {
                 var configuration = (SmpProviderUpdateConfiguration)run.Template.Configuration;
                 configuration.Providers = hosts.Select(host => new StorableSmpProviderData { Host = host.Name, Credential = Admin }).ToList();
@@ -478,6 +479,49 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             }
             foreach (var host in hosts)
                 Assert.Contains(host.Products, product => product.UpgradeCode == SmpRules.UpgradeCode && product.Version == new System.Version(2, 1, 0, 0));
+        }
+
+        private static readonly NetworkCredential VCenterAdmin = new NetworkCredential("administrator@vsphere.local", "VCenter-Password1");
+
+        /// <summary>The name of the VASA provider product that its setup must carry.</summary>
+        private static string VasaProductName => new System.Resources.ResourceManager(
+            "EvveVex.SmartDeployment.Templates.VasaProvider.VasaProviderResources", typeof(VasaProviderTemplate).Assembly).GetString("VasaProviderProductName");
+
+        private static VasaProviderConfiguration VasaSettings(DepotRun run, string node, string version)
+        {
+            var configuration = (VasaProviderConfiguration)run.Template.Configuration;
+            configuration.NodeConnection = new StorableConnectionData { Host = node, Credential = Admin };
+            configuration.VimConnection = new StorableConnectionData { Host = "vcenter-1", Credential = VCenterAdmin };
+            configuration.EulaAccepted = true;
+            configuration.DcsVasaPassword = "DcsVasa-Password1";
+            configuration.InstallerPath = run.WriteSetup("VasaProviderSetup.exe", VasaProductName, version);
+            return configuration;
+        }
+
+        /// <summary>
+        /// The VASA provider installed on the server of a group and registered in vCenter; its
+        /// licence left unaccepted is caught first.
+        /// </summary>
+        [Fact]
+        public void VasaProviderInstallsAndRegistersTheProvider()
+        {
+            var estate = Estate.Reset();
+            var server = Machine(estate, "vasa-1", null);
+            EstateServerGroup.Install(server, new System.Version(15, 0, 900, 0), "Standard").Group.MirrorTrunkMappingEnabled = true;
+            estate.AddVCenter("vcenter-1", VCenterAdmin);
+            using (var run = new DepotRun(Depot, typeof(VasaProviderTemplate)))
+            {
+                var configuration = VasaSettings(run, "vasa-1", "2.1.0.0");
+                configuration.EulaAccepted = false;
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunToEnd());
+                Assert.Equal("Eula", run.Engine.StepDriver.SelectedStep.NameKey);
+
+                configuration.EulaAccepted = true;
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+            Assert.Equal(new System.Version(2, 1, 0, 0), server.EvveVex.VasaProvider.Version);
+            Assert.Contains(estate.VCenters.Single().VasaProviders, provider => provider.Host.StartsWith("vasa-1"));
         }
     }
 }
