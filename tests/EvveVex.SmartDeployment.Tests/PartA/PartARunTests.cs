@@ -523,5 +523,82 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             Assert.Equal(new System.Version(2, 1, 0, 0), server.EvveVex.VasaProvider.Version);
             Assert.Contains(estate.VCenters.Single().VasaProviders, provider => provider.Host.StartsWith("vasa-1"));
         }
+
+        /// <summary>
+        /// A group of one server with the VASA provider installed and registered (by the
+        /// VasaProvider template), then a second server joined to the group.
+        /// </summary>
+        private static (EstateMachine First, EstateMachine Second) VasaGroup(Estate estate, string first, string second)
+        {
+            var one = Machine(estate, first, null);
+            var group = EstateServerGroup.Install(one, new System.Version(15, 0, 900, 0), "Standard").Group;
+            group.MirrorTrunkMappingEnabled = true;
+            estate.AddVCenter("vcenter-1", VCenterAdmin);
+            using (var run = new DepotRun(Depot, typeof(VasaProviderTemplate)))
+            {
+                VasaSettings(run, first, "2.1.0.0");
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+            }
+            var two = Machine(estate, second, null);
+            var server = new EstateServer(second, group) { ProductBuild = new System.Version(15, 0, 900, 0), ProductType = "Standard" };
+            group.Servers.Add(server);
+            two.EvveVex.Server = server;
+            two.Services[EstateServer.ServiceName] = new EstateService(EstateServer.ServiceName, System.ServiceProcess.ServiceStartMode.Automatic, System.ServiceProcess.ServiceControllerStatus.Running);
+            return (one, two);
+        }
+
+        /// <summary>
+        /// The VASA provider added on the group's new server, its settings copied from the active
+        /// provider and the new provider registered in vCenter.
+        /// </summary>
+        [Fact]
+        public void VasaProviderNodeAddsTheProviderOnANewServer()
+        {
+            var estate = Estate.Reset();
+            var (_, second) = VasaGroup(estate, "vasa-2", "vasa-3");
+            using (var run = new DepotRun(Depot, typeof(VasaProviderNodeTemplate)))
+            {
+                var configuration = (VasaProviderNodeConfiguration)run.Template.Configuration;
+                configuration.NodeConnection = new StorableConnectionData { Host = "vasa-3", Credential = Admin };
+                configuration.VimConnection = new StorableConnectionData { Host = "vcenter-1", Credential = VCenterAdmin };
+                configuration.EulaAccepted = true;
+                configuration.DcsVasaPassword = "DcsVasa-Password1";
+                configuration.InstallerPath = run.WriteSetup("VasaProviderSetup.exe", VasaProductName, "2.1.0.0");
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+            Assert.Equal(new System.Version(2, 1, 0, 0), second.EvveVex.VasaProvider.Version);
+            Assert.Contains(estate.VCenters.Single().VasaProviders, provider => provider.Host.StartsWith("vasa-3"));
+        }
+
+        /// <summary>
+        /// The VASA providers of the group updated to a newer setup and registered again.
+        /// </summary>
+        [Fact]
+        public void VasaProviderUpdateUpdatesTheProviders()
+        {
+            var estate = Estate.Reset();
+            var one = Machine(estate, "vasa-4", null);
+            EstateServerGroup.Install(one, new System.Version(15, 0, 900, 0), "Standard").Group.MirrorTrunkMappingEnabled = true;
+            estate.AddVCenter("vcenter-1", VCenterAdmin);
+            using (var run = new DepotRun(Depot, typeof(VasaProviderTemplate)))
+            {
+                VasaSettings(run, "vasa-4", "2.1.0.0");
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+            }
+            using (var run = new DepotRun(Depot, typeof(VasaProviderUpdateTemplate)))
+            {
+                var configuration = (VasaProviderUpdateConfiguration)run.Template.Configuration;
+                configuration.NodeConnection = new StorableConnectionData { Host = "vasa-4", Credential = Admin };
+                configuration.VimConnection = new StorableConnectionData { Host = "vcenter-1", Credential = VCenterAdmin };
+                configuration.EulaAccepted = true;
+                configuration.DcsVasaPassword = "DcsVasa-Password1";
+                configuration.InstallerPath = run.WriteSetup("VasaProviderSetup.exe", VasaProductName, "2.2.0.0");
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+            Assert.Equal(new System.Version(2, 2, 0, 0), one.EvveVex.VasaProvider.Version);
+            Assert.Single(estate.VCenters.Single().VasaProviders);
+        }
     }
 }
