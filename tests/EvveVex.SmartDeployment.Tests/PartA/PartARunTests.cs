@@ -10,6 +10,7 @@ using EvveVex.SmartDeployment.Templates.Console;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.SMP;
+using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Templates.VasaProvider;
 using EvveVex.SmartDeployment.Templates.SSV.HAPair;
 using EvveVex.SmartDeployment.Templates.SSV.HAPairAdd;
@@ -60,6 +61,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             var disk = new EstateDisk { Number = 0, Size = 200L << 30, IsBoot = true, PartitionStyle = EstatePartitionStyle.Gpt, FriendlyName = "System" };
             disk.Partitions.Add(new EstatePartition { Number = 1, DriveLetter = 'C', Size = 200L << 30, FreeSpace = 100L << 30, FileSystem = "NTFS" });
             machine.Disks.Add(disk);
+            machine.Services["TrustedInstaller"] = new EstateService("TrustedInstaller", System.ServiceProcess.ServiceStartMode.Manual, System.ServiceProcess.ServiceControllerStatus.Stopped);
             return machine;
         }
 
@@ -94,7 +96,21 @@ namespace EvveVex.SmartDeployment.Tests.PartA
         private static EstateMachine GroupMember(Estate estate, string name)
         {
             var machine = StorageServer(estate, name);
-            EstateServerGroup.Install(machine, new System.Version(15, 0, 900, 0), "Standard");
+            var server = EstateServerGroup.Install(machine, new System.Version(15, 0, 900, 0), "Standard");
+            // What the installer leaves: the product and its settings files in its folder.
+            var product = new EstateEvveVexProduct
+            {
+                Name = "EvveVex Storage Server",
+                Version = server.ProductBuild,
+                UpgradeCode = new System.Guid(ServerUpgradeCode),
+                InstallLocation = server.InstallPath,
+                Publisher = "EvveVex",
+                Kind = EvveVexProductKind.Executive,
+                ProductType = "Standard"
+            };
+            product.Parts.UnionWith(new[] { EstateEvveVexProduct.Server, EstateEvveVexProduct.Console, EstateEvveVexProduct.Cmdlets });
+            machine.Products.Add(product);
+            machine.WriteFile(server.InstallPath + @"\EvveVex.Executive.CorePmf.dll.config", System.Text.Encoding.UTF8.GetBytes("<configuration />"));
             var dcsAdmin = new EstateUser("DcsAdmin", DcsAdminPassword);
             dcsAdmin.Groups.Add("Administrators");
             machine.LocalUsers["DcsAdmin"] = dcsAdmin;
@@ -599,6 +615,36 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             }
             Assert.Equal(new System.Version(2, 2, 0, 0), one.EvveVex.VasaProvider.Version);
             Assert.Single(estate.VCenters.Single().VasaProviders);
+        }
+
+        /// <summary>
+        /// The server group of this machine updated to a newer build: validated, backed up, the
+        /// server updated and restarted (the template loaded again from its file), and a support
+        /// bundle collected.
+        /// </summary>
+        [Fact]
+        public void UpdateUpdatesTheServerGroup()
+        {
+            var estate = Estate.Reset();
+            var machine = GroupMember(estate, "localhost");
+            var run = new DepotRun(Depot, typeof(UpdateTemplate));
+            var configuration = (UpdateConfiguration)run.Template.Configuration;
+            configuration.InitialServer = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.ProductType = "Standard";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.WaitHostsDelay = 0;
+            configuration.WaitVirtualDisksDelay = 0;
+            configuration.InstallerPath = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.1000.0", ServerUpgradeCode));
+
+            var (ended, result) = RunThroughRestarts(run, machine, 2);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                Assert.Equal(new System.Version(15, 0, 1000, 0), machine.EvveVex.Server.ProductBuild);
+                Assert.True(machine.EvveVex.Server.IsRunning);
+            }
         }
     }
 }
