@@ -3,12 +3,14 @@ using System.Linq;
 using System.Net;
 using EvveVex.Executive.Scsi;
 using EvveVex.Integrations.Common.Core;
+using EvveVex.Integrations.Common.Pattern;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Console;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Depot;
+using EvveVex.SmartDeployment.Templates.HostIntegration;
 using EvveVex.SmartDeployment.Templates.SMP;
 using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Templates.VasaProvider;
@@ -644,6 +646,63 @@ namespace EvveVex.SmartDeployment.Tests.PartA
                 Assert.True(ended.Template.Completed);
                 Assert.Equal(new System.Version(15, 0, 1000, 0), machine.EvveVex.Server.ProductBuild);
                 Assert.True(machine.EvveVex.Server.IsRunning);
+            }
+        }
+
+        private static HostIntegrationConfiguration HostIntegrationSettings(DepotRun run, NetworkCredential hostCredential)
+        {
+            var configuration = (HostIntegrationConfiguration)run.Template.Configuration;
+            configuration.EulaAccepted = true;
+            configuration.InstallerPath = run.WriteMsi("EvveVexHostIntegrationKit.msi", Package("EvveVex Host Integration Kit", "15.0.900.0", "{6A1F3C52-0D4B-4E4F-8E2A-5B7C9D0E1F23}"));
+            configuration.Hosts.Add(new StorableHostIntegrationData { Host = "host-1", Credential = hostCredential, InstallMpio = true });
+            configuration.ServerGroups.Add(new StorableRegistrationData { Host = "group-h", Credential = Admin });
+            return configuration;
+        }
+
+        /// <summary>
+        /// The host integration kit's checks of a host and a server group pass, and the plan puts
+        /// one step a host (its install, its registration with the server group, its restart) into
+        /// the template, every action of them bound. (The install itself copies the setup through
+        /// the host's administrative share with the system's file calls, which this machine cannot
+        /// reach, so the run stops at the plan.)
+        /// </summary>
+        [Fact]
+        public void HostIntegrationChecksAndPlansTheHostsInstall()
+        {
+            var estate = Estate.Reset();
+            var member = GroupMember(estate, "group-h");
+            ExecutiveRules.ReadPorts(member.EvveVex.Server).First(port => port.Type == ScsiPortType.iSCSI).Role = PortRole.Frontend;
+            Machine(estate, "host-1");
+            using (var run = new DepotRun(Depot, typeof(HostIntegrationTemplate)))
+            {
+                HostIntegrationSettings(run, Admin);
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd("Installer"), run.Failures());
+
+                var hostStep = run.Template.Steps["Installation"].Children.Single();
+                Assert.Equal("host-1", hostStep.Data.TagData()[0]);
+                Assert.Equal(hostStep, run.Engine.StepDriver.SelectedStep);
+                var hostActions = run.Template.StepActionMap.GetActions(hostStep).Select(action => action.Name).ToList();
+                Assert.Equal(new[] { "Certificate", "Distribute", "Run", "Cleanup", "Hotfixes" }, hostActions);
+                var registration = run.Template.StepActionMap.GetActions(hostStep.Children[0].Children.Single()).Select(action => action.Name);
+                Assert.Equal(new[] { "Discovery", "iSCSIInitiator", "iSCSIConnect", "Rediscovery", "Client" }, registration);
+                Assert.Equal("Reboot", run.Template.StepActionMap.GetActions(hostStep.Children[1]).Single().Name);
+                Assert.Empty(TemplateMetaCheck.Unbound(run.Template));
+            }
+        }
+
+        [Fact]
+        public void HostIntegrationValidationFindsAWrongPassword()
+        {
+            var estate = Estate.Reset();
+            GroupMember(estate, "group-h");
+            Machine(estate, "host-1");
+            using (var run = new DepotRun(Depot, typeof(HostIntegrationTemplate)))
+            {
+                HostIntegrationSettings(run, new NetworkCredential("administrator", "wrong"));
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunToEnd());
+                Assert.Equal("Validation", run.Engine.StepDriver.SelectedStep.NameKey);
+                Assert.Equal(OperationActionResult.Failed, run.Result("Validation^Host^Connection"));
+                Assert.Empty(run.Template.Steps["Installation"].Children);
             }
         }
     }
