@@ -108,8 +108,8 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
         }
 
         /// <summary>
-        /// The machine of that name, the estate's local machine for a local name, or the machine
-        /// whose adapter has that static address; null if none.
+        /// The machine of that name or full name (host name and domain), the estate's local machine
+        /// for a local name, or the machine whose adapter has that static address; null if none.
         /// </summary>
         public EstateMachine Find(string name)
         {
@@ -117,6 +117,11 @@ namespace EvveVex.SmartDeployment.Stubs.Estate
             {
                 if (!string.IsNullOrEmpty(name) && _machines.TryGetValue(name, out var machine))
                     return machine;
+                // A machine of a domain is reached by its full name too, as the EvveVex server
+                // group and the cluster name it.
+                var byFullName = string.IsNullOrEmpty(name) ? null : _machines.Values.FirstOrDefault(m => !string.IsNullOrEmpty(m.Domain) && m.FullyQualifiedName.Equals(name, StringComparison.OrdinalIgnoreCase));
+                if (byFullName != null)
+                    return byFullName;
                 if (!IsLocalName(name))
                     return FindByAddress(name);
                 return _machines.Values.FirstOrDefault(m => IsLocalName(m.Name));

@@ -76,11 +76,11 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.TwoShares
             // Share steps are keyed as siblings of the given step: "<parent key>^Share", or just
             // "^Share" when the parent is the root.
             NTree<Action> node = Parent.Actions[step].Parent;
-            var prefix = node.IsRoot ? string.Empty : node.NameKey;
+            var prefix = node.IsRoot ? string.Empty : node.NameKey + "^";
 
             if (config.ScaleoutShareSelected)
             {
-                var scaleoutShareName = prefix + $"^{scaleOutShareStepName}";
+                var scaleoutShareName = prefix + scaleOutShareStepName;
                 var scaleoutShareParent = Parent.Actions.TryFindByNameKey(scaleoutShareName);
                 // Methods are bound only when the sibling step exists, that is after
                 // UpdateTemplateMethod has inserted it for the current selection.
@@ -91,7 +91,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.TwoShares
 
             if (config.ShareSelected)
             {
-                var shareStepKey = prefix + $"^{shareStepName}";
+                var shareStepKey = prefix + shareStepName;
                 var shareParent = Parent.Actions.TryFindByNameKey(shareStepKey);
                 if (shareParent != null) {
                     _shareTemplate.CreateFileServerAndShare(shareStepKey, config.ShareConfiguration);
@@ -121,7 +121,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.TwoShares
 
                 foreach (var s in steps)
                 {
-                    var ss = $"{(parent.Parent.IsRoot ? "" : parent.Parent.NameKey)}^{s}";
+                    var ss = $"{(parent.Parent.IsRoot ? "" : parent.Parent.NameKey + "^")}{s}";
 
                     var ssstep = Parent.Actions.TryFindByNameKey(ss);
                     if (ssstep != null)
