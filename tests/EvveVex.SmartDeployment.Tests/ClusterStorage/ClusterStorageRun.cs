@@ -50,6 +50,16 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         public TemplateBase Template => Engine.Template;
 
         /// <summary>
+        /// The checks the run ignores when they fail, as the user may.
+        /// </summary>
+        public System.Collections.Generic.List<string> Ignorable { get; } = new System.Collections.Generic.List<string>();
+
+        /// <summary>
+        /// How many times this machine restarted during the run.
+        /// </summary>
+        public int Reboots { get; private set; }
+
+        /// <summary>
         /// Empties the estate and fills it with the two servers, their server group with a pool on
         /// each, and the cluster of both; returns this machine.
         /// </summary>
@@ -87,6 +97,60 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             return local;
         }
 
+        /// <summary>
+        /// Writes an EvveVex server installer (a Windows Installer package with just its Property
+        /// table) of that version to a new temporary file and returns its path.
+        /// </summary>
+        public static string WriteServerInstaller(Version version)
+        {
+            var properties = new[]
+            {
+                new[] { "ProductName", "EvveVex Storage Server" },
+                new[] { "Manufacturer", "EvveVex" },
+                new[] { "ProductVersion", version.ToString() },
+                new[] { "UpgradeCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" },
+                new[] { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }
+            };
+            var strings = properties.SelectMany(p => p).Distinct().ToList();
+            var pool = new MemoryStream();
+            var data = new MemoryStream();
+            var writer = new BinaryWriter(pool);
+            writer.Write(1252u);
+            foreach (var text in strings)
+            {
+                var bytes = System.Text.Encoding.Latin1.GetBytes(text);
+                writer.Write((ushort)bytes.Length);
+                writer.Write((ushort)1);
+                data.Write(bytes, 0, bytes.Length);
+            }
+            var table = new MemoryStream();
+            var tableWriter = new BinaryWriter(table);
+            foreach (var column in new[] { 0, 1 })
+                foreach (var property in properties)
+                    tableWriter.Write((ushort)(strings.IndexOf(property[column]) + 1));
+
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi");
+            using (var root = OpenMcdf.RootStorage.Create(path))
+            {
+                foreach (var (name, content) in new[] { ("_StringPool", pool), ("_StringData", data), ("Property", table) })
+                    using (var stream = root.CreateStream(TableStreamName(name)))
+                        stream.Write(content.ToArray(), 0, (int)content.Length);
+            }
+            return path;
+        }
+
+        // The name Windows Installer gives a table's stream: 0x4840, then the name two characters
+        // to one.
+        private static string TableStreamName(string table)
+        {
+            int Index(char c) => c >= '0' && c <= '9' ? c - '0' : c >= 'A' && c <= 'Z' ? c - 'A' + 10
+                : c >= 'a' && c <= 'z' ? c - 'a' + 36 : c == '.' ? 62 : 63;
+            var name = new System.Text.StringBuilder().Append((char)0x4840);
+            for (var i = 0; i < table.Length; i++)
+                name.Append(i + 1 < table.Length ? (char)(0x3800 + Index(table[i]) + (Index(table[++i]) << 6)) : (char)(0x4800 + Index(table[i])));
+            return name.ToString();
+        }
+
         public static ClusterStorageRun Start(TemplateDepot depot, Type templateType) => new ClusterStorageRun(depot, templateType);
 
         /// <summary>
@@ -101,7 +165,16 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 if (Engine.StepActionDriver.IsActionTime)
                 {
                     var step = Engine.StepDriver.SelectedStep.NameKey;
-                    Assert.True(RunSelectedStep() == ActionBlockRunResult.Success, $"The step {step} failed: {Failures()}");
+                    var result = RunSelectedStep();
+                    // The user goes on past the failed checks that may be ignored.
+                    if (result != ActionBlockRunResult.Success && Ignorable.Count > 0)
+                    {
+                        foreach (var key in Ignorable)
+                            if (Action(key).IsBad)
+                                Assert.True(Engine.ActionDriver.IgnoreAction(Template.Actions[key]).Result);
+                        result = RunSelectedStep();
+                    }
+                    Assert.True(result == ActionBlockRunResult.Success, $"The step {step} failed: {Failures()}");
                 }
                 else
                     Engine.StepDriver.Next();
@@ -117,13 +190,24 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             using (var done = new ManualResetEventSlim())
             {
                 StepActionDriver.StepsBlockCompletedDelegate completed = (steps, r, e) => { result = r; done.Set(); };
+                ActionDriver.ActionBlockCompletedDelegate rebooting = (r, e) => { if (r == ActionBlockRunResult.RebootRequested) { result = r; done.Set(); } };
                 Engine.StepActionDriver.OnStepsBlockCompleted += completed;
+                Engine.ActionDriver.OnActionBlockCompleted += rebooting;
                 Assert.True(Engine.StepActionDriver.IsActionTime);
                 Engine.StepActionDriver.RunActionsAsync();
                 Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The step did not end.");
                 Engine.StepActionDriver.OnStepsBlockCompleted -= completed;
+                Engine.ActionDriver.OnActionBlockCompleted -= rebooting;
             }
-            return result;
+            if (result != ActionBlockRunResult.RebootRequested)
+                return result;
+
+            // This machine restarts: the engine stores its state, and the program started after
+            // the restart loads it and runs the step again.
+            Reboots++;
+            Estate.Current.Find(string.Empty).Reboot();
+            StoreAndLoad();
+            return RunSelectedStep();
         }
 
         /// <summary>
