@@ -211,9 +211,9 @@ namespace EvveVex.SmartDeployment.Actions.Validation
     }
 
     /// <summary>
-    /// Whether a virtual machine <see cref="Name"/> can be created under <see cref="DataRoot"/>:
-    /// Hyper-V is installed, no machine has that name yet, and the data root is a folder of this
-    /// machine or a share of its cluster.
+    /// Whether a virtual machine <see cref="Name"/> can be created under <see cref="DataRoot"/>, or
+    /// is there: Hyper-V is installed, no machine has that name yet or the one of that name keeps
+    /// its data there, and the data root is a folder of this machine or a share of its cluster.
     /// </summary>
     public class VirtualMachinePrerequisite : RemoteAction<RemoteActionResult>
     {
@@ -228,7 +228,8 @@ namespace EvveVex.SmartDeployment.Actions.Validation
             lock (machine.Sync)
             {
                 passed = machine.Features.Contains("Hyper-V")
-                    && !machine.VirtualMachines.Any(v => v.Name.Equals(Name, StringComparison.OrdinalIgnoreCase))
+                    && !machine.VirtualMachines.Any(v => v.Name.Equals(Name, StringComparison.OrdinalIgnoreCase)
+                        && !string.Equals(v.DataRoot, DataRoot, StringComparison.OrdinalIgnoreCase))
                     && ClusterRules.PathExists(machine, DataRoot);
             }
             return new RemoteActionResult { State = StateOf(passed) };

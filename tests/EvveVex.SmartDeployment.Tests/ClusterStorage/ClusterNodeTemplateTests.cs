@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using EvveVex.Executive.Scsi;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.Share;
@@ -56,6 +57,8 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             var server = EstateServerGroup.Install(existing, Build, "Standard");
             server.Group.Users.Add(new EstateServerUser("DcsAdmin", Password));
             server.Pools.Add(new EstatePool { Name = "Disk pool 1", Capacity = 1L << 40 });
+            // The existing server serves over its first port and mirrors over the others.
+            var roles = ExecutiveRules.ReadPorts(server).Select((port, index) => port.Role = index == 0 ? PortRole.Frontend : PortRole.Mirror).ToList();
             var cluster = estate.AddCluster("cluster1", ClusterStorageRun.Domain, existing.Name);
             cluster.Groups.Add(new EstateClusterGroup { Name = "Cluster Group", Type = ClusterGroupType.Cluster, OwnerNode = existing.Name });
             cluster.Groups.Add(new EstateClusterGroup { Name = "Available Storage", Type = ClusterGroupType.AvailableStorage, OwnerNode = existing.Name });
@@ -83,7 +86,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                     run.RunTo("Done");
                     Assert.True(run.Engine.TemplateCompleted, run.Failures());
                     Assert.Empty(run.Unbound());
-                    Assert.Equal("cluster1", configuration.ClusterName);
+                    Assert.Equal("cluster1", ((BaseOsConfiguration)run.Template.Configuration).ClusterName);
                     Assert.True(run.Reboots > 0);
                 }
             }

@@ -11,6 +11,7 @@ using EvveVex.SmartDeployment.Templates.Cluster.VM;
 using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.Test;
 using Xunit;
+using BaseOsConfiguration = EvveVex.SmartDeployment.Templates.BaseOs.Configuration;
 
 namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 {
@@ -86,7 +87,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             Assert.Contains(template.Actions, a => a.Data is OperationAction operation && operation.Method != null || type == typeof(VmTestTemplate));
 
             var results = ((IWithValidation)template.Configuration).Validate().ToList();
-            if (template.Configuration is Templates.BaseOs.Configuration)
+            if (template.Configuration is BaseOsConfiguration)
             {
                 // Nothing names the servers' partner, password or ports yet.
                 Assert.Contains(results, r => r.Name == "Password");
