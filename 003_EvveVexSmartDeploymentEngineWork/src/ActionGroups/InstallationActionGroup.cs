@@ -8,15 +8,15 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.ActionGroups
     public class InstallationActionGroup: ActionGroup
     {
         /// <summary>
-        /// Besides managed steps, any step that has not succeeded is retried; Distinct drops steps
-        /// matched by both conditions.
+        /// Besides managed steps, any step that has not succeeded is retried; they run in the
+        /// group's order.
         /// </summary>
         public override List<NTree<Action>> GetIncompletedActions()
         {
-            return base.GetIncompletedActions()
+            var incompleted = base.GetIncompletedActions()
                        .Concat(Actions.Where(a => a.Data is OperationAction && !((OperationAction)a.Data).IsSuccessful))
-                       .Distinct()
                        .ToList();
+            return Actions.Where(incompleted.Contains).ToList();
         }
 
         /// <summary>

@@ -205,7 +205,8 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             // This machine restarts: the engine stores its state, and the program started after
             // the restart loads it and runs the step again.
             Reboots++;
-            Estate.Current.Find(string.Empty).Reboot();
+            foreach (var machine in Estate.Current.Machines.Where(m => Estate.IsLocalName(m.Name)))
+                machine.Reboot();
             StoreAndLoad();
             return RunSelectedStep();
         }
