@@ -67,8 +67,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 
         private static void RunNode(Type templateType, Action<EstateMachine> check)
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing)
-                return;
             var local = NewEstate();
             var installer = ClusterStorageRun.WriteServerInstaller(Build);
             try

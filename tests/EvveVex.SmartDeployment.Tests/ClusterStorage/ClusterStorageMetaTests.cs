@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using EvveVex.SmartDeployment.Engine.Common.Validation;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.Share;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.VDI;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.VM;
@@ -20,16 +19,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
     /// </summary>
     public class ClusterStorageMetaTests
     {
-        /// <summary>
-        /// The metas the fragment processor reads besides these templates' own; until they are in,
-        /// no template that applies fragments can load.
-        /// </summary>
-        internal static bool OtherFragmentsMissing => new[]
-        {
-            Resources.UpdateValidation_fragment, Resources.UpdateExecution_fragment, Resources.HostIntegration_fragment,
-            Resources.SmpProviderNode_fragment, Resources.SmpStorageArray_fragment
-        }.Any(string.IsNullOrEmpty);
-
         public static TheoryData<Type> MainTemplates => new TheoryData<Type>
         {
             typeof(BaseOsShareTemplate), typeof(BaseOsShareNodeTemplate), typeof(BaseOsVMTemplate), typeof(BaseOsVmNodeTemplate),
@@ -50,8 +39,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [MemberData(nameof(MainTemplates))]
         public void EveryActionOfTheMetaIsBoundAndEveryBoundKeyIsInIt(Type type)
         {
-            if (OtherFragmentsMissing)
-                return;
             var template = new MainTemplateDepot().Templates.Single(t => t.Type == type).CreateTemplate();
 
             var unbound = template.Actions
@@ -76,8 +63,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [MemberData(nameof(TestTemplates))]
         public void TestTemplatesLoadBindAndValidateTheirPresets(Type type)
         {
-            if (OtherFragmentsMissing)
-                return;
             var metadata = new TestTemplateDepot().Templates.Single(t => t.Type == type);
             var template = metadata.CreateTemplate();
             template.Default();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Engine.Model;

@@ -1,8 +1,6 @@
-using System;
 using System.Linq;
 using EvveVex.SmartDeployment.Actions;
 using EvveVex.SmartDeployment.Engine.Common.Helpers;
-using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using TwoSharesConfiguration = EvveVex.SmartDeployment.Templates.Cluster.TwoShares.Configuration;
@@ -27,7 +25,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void TwoSharesMakesAnSmbAndAnNfsShareOnTheCluster()
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing || !Machine.CanPing(ScaleoutFileServer))
+            if (!Machine.CanPing(ScaleoutFileServer))
                 return;
             var local = ClusterStorageRun.NewCluster();
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(TwoSharesTemplate)))
@@ -63,7 +61,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void VmMakesAHighlyAvailableVirtualMachineOnAScaleOutShare()
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing || !Machine.CanPing(ScaleoutFileServer))
+            if (!Machine.CanPing(ScaleoutFileServer))
                 return;
             var local = ClusterStorageRun.NewCluster(hyperv: true);
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(VmTemplate)))
@@ -90,8 +88,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void VmValidationCatchesADiskNameThatIsTaken()
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing)
-                return;
             var local = ClusterStorageRun.NewCluster(hyperv: true);
             local.EvveVex.Server.Group.VirtualDisks.Add(new EstateVirtualDisk { Name = "vm1", Size = 40L << 30 });
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(VmTemplate)))
@@ -116,8 +112,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void TwoSharesValidationCatchesOneNameForBothDisks()
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing)
-                return;
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(TwoSharesTemplate)))
             {
                 var configuration = (TwoSharesConfiguration)run.Template.Configuration;

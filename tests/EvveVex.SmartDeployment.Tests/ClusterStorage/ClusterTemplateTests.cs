@@ -83,7 +83,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 
         private static void RunCluster(Type templateType, Action<BaseOsConfiguration> configure, Action<EstateMachine[]> check)
         {
-            if (ClusterStorageMetaTests.OtherFragmentsMissing || !NamesStayLocal || !Machine.CanPing(ScaleoutFileServer))
+            if (!NamesStayLocal || !Machine.CanPing(ScaleoutFileServer))
                 return;
             var machines = NewEstate();
             var installer = ClusterStorageRun.WriteServerInstaller(Build);
