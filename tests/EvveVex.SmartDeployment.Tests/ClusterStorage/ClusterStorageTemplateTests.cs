@@ -43,6 +43,11 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 run.RunTo("FileServer");
                 Assert.NotNull(run.Template.Actions.TryFindByNameKey("ScaleoutShare^Share^Ping"));
                 Assert.NotNull(run.Template.Actions.TryFindByNameKey("Share^FileServer^Create"));
+                // The steps put in for the chosen shares are stored with the template and bound
+                // again when it is loaded.
+                run.StoreAndLoad();
+                Assert.Equal("FileServer", run.Engine.StepDriver.SelectedStep.NameKey);
+                Assert.Empty(run.Unbound());
                 run.RunTo("Done");
                 Assert.True(run.Engine.TemplateCompleted);
                 Assert.Empty(run.Unbound());
