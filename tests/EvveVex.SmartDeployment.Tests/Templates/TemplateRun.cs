@@ -40,8 +40,8 @@ namespace EvveVex.SmartDeployment.Tests.Templates
     /// </summary>
     public sealed class TemplateRun : IDisposable
     {
-        /// <summary>The test collection of the template runs: they share the estate, so they run one at a time.</summary>
-        public const string Collection = "Template runs on the estate";
+        /// <summary>The test collection of the template runs: they share the estate with every other test of it, so they run one at a time.</summary>
+        public const string Collection = EvveVex.SmartDeployment.Tests.ClusterStorage.EstateCollection.Name;
 
         private sealed class RunEngine : WinEngine
         {
