@@ -32,7 +32,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 
         private static readonly Version Build = new Version(15, 0, 900, 0);
 
-        private static bool NamesStayLocal =>
+        internal static bool NamesStayLocal =>
             !OperatingSystem.IsWindows() && File.Exists("/etc/hosts")
             && File.ReadAllLines("/etc/hosts").Select(line => line.Split('#')[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
                 .Any(fields => fields.Length > 1 && fields[0].StartsWith("127.") && fields.Skip(1).Contains(Environment.MachineName, StringComparer.OrdinalIgnoreCase));

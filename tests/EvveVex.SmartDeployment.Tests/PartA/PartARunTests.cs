@@ -262,9 +262,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
         }
 
         /// <summary>
-        /// The pair's second server named as the first is caught before anything is installed. (A
-        /// whole run of the pair is not made here: the template resolves the two names through the
-        /// system's DNS to tell them apart, which only this machine's own name does on loopback.)
+        /// The pair's second server named as the first is caught before anything is installed.
         /// </summary>
         [Fact]
         public void HAPairValidationFindsTheSameServerTwice()
@@ -283,6 +281,41 @@ namespace EvveVex.SmartDeployment.Tests.PartA
                 Assert.Equal(OperationActionResult.Success, run.Result("ServerOne^Connectivity"));
                 Assert.Equal(OperationActionResult.Failed, run.Result("ServerTwo^Connectivity"));
                 Assert.Null(machine.EvveVex.Server);
+            }
+        }
+
+        /// <summary>
+        /// Two bare servers become a pair: the EvveVex server on each, through their restarts, and
+        /// one server group with a pool. The two are this machine under its own name and as
+        /// localhost, which the template's look-up of both names tells apart without DNS only when
+        /// the hosts file holds this machine's name.
+        /// </summary>
+        [Fact]
+        public void HAPairMakesAPairOfTwoServers()
+        {
+            if (!ClusterStorage.ClusterTemplateTests.NamesStayLocal)
+                return;
+            var estate = Estate.Reset();
+            var first = StorageServer(estate, System.Environment.MachineName);
+            var second = StorageServer(estate, "localhost");
+            var run = new DepotRun(Depot, typeof(HAPairTemplate));
+            var configuration = (HAPairConfiguration)run.Template.Configuration;
+            configuration.Server1 = new StorableConnectionData { Host = first.Name, Credential = Admin };
+            configuration.Server2 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.ProductType = "Standard";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.SSVPath[0] = configuration.SSVPath[1] = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.900.0", ServerUpgradeCode));
+
+            var (ended, result) = RunThroughRestarts(run, first, 4);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                Assert.Same(first.EvveVex.Server.Group, second.EvveVex.Server.Group);
+                Assert.Equal(2, first.EvveVex.Server.Group.Servers.Count);
+                Assert.NotEmpty(first.EvveVex.Server.Pools);
+                Assert.NotEmpty(second.EvveVex.Server.Pools);
             }
         }
 

@@ -77,7 +77,9 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.CSV
             _csvTemplate = new TemplateFragment(this);
         }
 
-        public override string[] Meta => ApplyFragments(Resources.CSV);
+        // Resources.CSV is the {CSV} fragment that other metas insert; this template's own meta
+        // puts it under an unnamed action, so the keys start with "^" as CreateCSV("") binds them.
+        public override string[] Meta => ApplyFragments(Resources.ResourceManager.GetString("CSVTemplate"));
 
         public override void SetMethods()
         {

@@ -35,9 +35,10 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.Share
                 return OperationActionResult.Success;
             });
 
-            // Binds the create steps at once; with an empty step the existence check in
-            // CreateFileServerAndShare is skipped.
-            _shareTemplate.CreateFileServerAndShare(string.Empty, Configuration);
+            // Binds the create steps once UpdateTemplate has put in the file server's steps (with an
+            // empty step the existence check in CreateFileServerAndShare is skipped).
+            if (Actions.TryFindByNameKey("^FileServer^Online") != null)
+                _shareTemplate.CreateFileServerAndShare(string.Empty, Configuration);
         }
 
     }
