@@ -723,6 +723,37 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             }
         }
 
+        /// <summary>
+        /// A host that has the kit of the setup's build with its multipath part already is left
+        /// as it is (nothing copied, installed or restarted) and is registered with the server
+        /// group: its iSCSI initiator is connected to the group's front-end port and the host is a
+        /// client of the group, to the run's end. (Its rediscovery of the group's ports waits for
+        /// two rescans of 15 seconds, as the template asks.)
+        /// </summary>
+        [Fact]
+        public void HostIntegrationRegistersAHostThatHasTheKit()
+        {
+            var estate = Estate.Reset();
+            var member = GroupMember(estate, "group-h");
+            var frontEnd = ExecutiveRules.ReadPorts(member.EvveVex.Server).First(port => port.Type == ScsiPortType.iSCSI);
+            frontEnd.Role = PortRole.Frontend;
+            ExecutiveRules.AdapterOf(member.EvveVex.Server, frontEnd).Addresses.Add(IPAddress.Parse("127.0.0.31"));
+            var host = Machine(estate, "host-1");
+            host.Services["MSiSCSI"] = new EstateService("MSiSCSI", System.ServiceProcess.ServiceStartMode.Manual, System.ServiceProcess.ServiceControllerStatus.Stopped);
+            var kit = new EstateEvveVexProduct { Name = "EvveVex Host Integration Kit", Version = new System.Version(15, 0, 900, 0), Publisher = "EvveVex", Kind = EvveVexProductKind.IntegrationKit };
+            kit.Parts.Add(EstateEvveVexProduct.Mpio);
+            host.Products.Add(kit);
+            using (var run = new DepotRun(Depot, typeof(HostIntegrationTemplate)))
+            {
+                HostIntegrationSettings(run, Admin).Registration = true;
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+            Assert.Same(kit, Assert.Single(host.Products));
+            Assert.Contains(member.EvveVex.Server.Group.Clients, client => client.Ports.Contains(host.GetIscsiInitiatorName(), System.StringComparer.OrdinalIgnoreCase));
+            Assert.Contains(host.IscsiSessions, session => session.TargetPortal == "127.0.0.31" && session.TargetName == frontEnd.PortName);
+        }
+
         [Fact]
         public void HostIntegrationValidationFindsAWrongPassword()
         {
