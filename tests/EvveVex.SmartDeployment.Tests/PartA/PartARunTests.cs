@@ -262,9 +262,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
         }
 
         /// <summary>
-        /// The pair's second server named as the first is caught before anything is installed. (A
-        /// whole run of the pair is not made here: the template resolves the two names through the
-        /// system's DNS to tell them apart, which only this machine's own name does on loopback.)
+        /// The pair's second server named as the first is caught before anything is installed.
         /// </summary>
         [Fact]
         public void HAPairValidationFindsTheSameServerTwice()
@@ -283,6 +281,41 @@ namespace EvveVex.SmartDeployment.Tests.PartA
                 Assert.Equal(OperationActionResult.Success, run.Result("ServerOne^Connectivity"));
                 Assert.Equal(OperationActionResult.Failed, run.Result("ServerTwo^Connectivity"));
                 Assert.Null(machine.EvveVex.Server);
+            }
+        }
+
+        /// <summary>
+        /// Two bare servers become a pair: the EvveVex server on each, through their restarts, and
+        /// one server group with a pool. The two are this machine under its own name and as
+        /// localhost, which the template's look-up of both names tells apart without DNS only when
+        /// the hosts file holds this machine's name.
+        /// </summary>
+        [Fact]
+        public void HAPairMakesAPairOfTwoServers()
+        {
+            if (!ClusterStorage.ClusterTemplateTests.NamesStayLocal)
+                return;
+            var estate = Estate.Reset();
+            var first = StorageServer(estate, System.Environment.MachineName);
+            var second = StorageServer(estate, "localhost");
+            var run = new DepotRun(Depot, typeof(HAPairTemplate));
+            var configuration = (HAPairConfiguration)run.Template.Configuration;
+            configuration.Server1 = new StorableConnectionData { Host = first.Name, Credential = Admin };
+            configuration.Server2 = new StorableConnectionData { Host = "localhost", Credential = Admin };
+            configuration.ProductType = "Standard";
+            configuration.EulaAccepted = true;
+            configuration.DcsAdminPassword = DcsAdminPassword;
+            configuration.SSVPath[0] = configuration.SSVPath[1] = run.WriteMsi("EvveVexStorageServer.msi", Package("EvveVex Storage Server", "15.0.900.0", ServerUpgradeCode));
+
+            var (ended, result) = RunThroughRestarts(run, first, 4);
+            using (ended)
+            {
+                Assert.True(ActionBlockRunResult.Success == result, ended.Failures());
+                Assert.True(ended.Template.Completed);
+                Assert.Same(first.EvveVex.Server.Group, second.EvveVex.Server.Group);
+                Assert.Equal(2, first.EvveVex.Server.Group.Servers.Count);
+                Assert.NotEmpty(first.EvveVex.Server.Pools);
+                Assert.NotEmpty(second.EvveVex.Server.Pools);
             }
         }
 
@@ -688,6 +721,37 @@ namespace EvveVex.SmartDeployment.Tests.PartA
                 Assert.Equal("Reboot", run.Template.StepActionMap.GetActions(hostStep.Children[1]).Single().Name);
                 Assert.Empty(TemplateMetaCheck.Unbound(run.Template));
             }
+        }
+
+        /// <summary>
+        /// A host that has the kit of the setup's build with its multipath part already is left
+        /// as it is (nothing copied, installed or restarted) and is registered with the server
+        /// group: its iSCSI initiator is connected to the group's front-end port and the host is a
+        /// client of the group, to the run's end. (Its rediscovery of the group's ports waits for
+        /// two rescans of 15 seconds, as the template asks.)
+        /// </summary>
+        [Fact]
+        public void HostIntegrationRegistersAHostThatHasTheKit()
+        {
+            var estate = Estate.Reset();
+            var member = GroupMember(estate, "group-h");
+            var frontEnd = ExecutiveRules.ReadPorts(member.EvveVex.Server).First(port => port.Type == ScsiPortType.iSCSI);
+            frontEnd.Role = PortRole.Frontend;
+            ExecutiveRules.AdapterOf(member.EvveVex.Server, frontEnd).Addresses.Add(IPAddress.Parse("127.0.0.31"));
+            var host = Machine(estate, "host-1");
+            host.Services["MSiSCSI"] = new EstateService("MSiSCSI", System.ServiceProcess.ServiceStartMode.Manual, System.ServiceProcess.ServiceControllerStatus.Stopped);
+            var kit = new EstateEvveVexProduct { Name = "EvveVex Host Integration Kit", Version = new System.Version(15, 0, 900, 0), Publisher = "EvveVex", Kind = EvveVexProductKind.IntegrationKit };
+            kit.Parts.Add(EstateEvveVexProduct.Mpio);
+            host.Products.Add(kit);
+            using (var run = new DepotRun(Depot, typeof(HostIntegrationTemplate)))
+            {
+                HostIntegrationSettings(run, Admin).Registration = true;
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.True(run.Template.Completed);
+            }
+            Assert.Same(kit, Assert.Single(host.Products));
+            Assert.Contains(member.EvveVex.Server.Group.Clients, client => client.Ports.Contains(host.GetIscsiInitiatorName(), System.StringComparer.OrdinalIgnoreCase));
+            Assert.Contains(host.IscsiSessions, session => session.TargetPortal == "127.0.0.31" && session.TargetName == frontEnd.PortName);
         }
 
         [Fact]
