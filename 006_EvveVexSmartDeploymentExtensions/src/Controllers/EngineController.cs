@@ -87,15 +87,21 @@ namespace EvveVex.SmartDeployment.Extensions.Controllers
 
         /// <summary>
         /// The step that runs actions under the key (the action, or a container of it) and comes
-        /// last of the keys given; the walk to it runs the steps before it.
+        /// last of the keys given; the walk to it runs the steps before it. Deferred actions run
+        /// with the next step that triggers deferred execution, so that step is the one.
         /// </summary>
         public NTree<Step> FindStep(params string[] actionKeys)
         {
             var template = Engine.Template;
-            return template.Steps.AllNodes
+            var found = template.Steps.AllNodes
                 .Where(step => step.Data.TriggersAction || step.Data.TriggersDeferredExecution)
                 .LastOrDefault(step => template.StepActionMap.GetActions(step).Any(action => actionKeys.Any(key => IsUnder(action, key))))
                 ?? throw new StepNotFoundException($"The template {template} has no step that runs {string.Join(", ", actionKeys)}.");
+            var operations = template.StepActionMap.GetActions(found).Where(action => actionKeys.Any(key => IsUnder(action, key)))
+                .SelectMany(action => action.AllNodes).Select(action => action.Data).OfType<OperationAction>().ToList();
+            if (operations.Count == 0 || !operations.All(operation => operation.IsDeferred))
+                return found;
+            return template.Steps.AllNodes.SkipWhile(step => step != found).FirstOrDefault(step => step.Data.TriggersDeferredExecution) ?? found;
         }
 
         /// <summary>

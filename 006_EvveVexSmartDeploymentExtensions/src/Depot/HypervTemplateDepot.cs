@@ -9,7 +9,7 @@ namespace EvveVex.SmartDeployment.Extensions.Depot
     /// The templates of the Hyper-V wizard's scenarios (deploy a cluster, add nodes, update) and
     /// the selection template that opens one of them.
     /// </summary>
-    public sealed class HypervTemplateDepot : TemplateDepot
+    public class HypervTemplateDepot : TemplateDepot
     {
         private readonly TemplateMetadata[] _templates =
         {

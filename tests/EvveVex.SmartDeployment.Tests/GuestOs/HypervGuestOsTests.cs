@@ -21,7 +21,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
 
         private static System.Security.SecureString Secure(string text) => new NetworkCredential(string.Empty, text).SecurePassword;
 
-        private void Prepare<T>(HypervGuestOsConfiguration<T> configuration) where T : HypervGuestOsConfiguration<T>, new()
+        internal static void Prepare<T>(HypervGuestOsConfiguration<T> configuration, HypervEstate estate) where T : HypervGuestOsConfiguration<T>, new()
         {
             configuration.DataSourceType = HypervGuestOsConfigurationDataSourceType.Cluster;
             configuration.ClusterConnection = new StorableConnectionData { Host = "localhost", Credential = HypervEstate.HostCredential };
@@ -34,9 +34,9 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             configuration.AdministratorName = "Administrator";
             configuration.AdministratorPassword = Secure("Guest-Pa55");
             configuration.DcsAdminPassword = Secure("Dcs-Pa55");
-            configuration.SysprepIsoPath = _estate.SysprepIso;
+            configuration.SysprepIsoPath = estate.SysprepIso;
             configuration.SysprepImageName = "Windows Server 2025 Datacenter";
-            configuration.SmpInstallerPath = _estate.SmpPackage;
+            configuration.SmpInstallerPath = estate.SmpPackage;
             configuration.AutoCreatePool = true;
             configuration.LogFolder = Path.GetTempPath();
             configuration.MirrorBandwidthWeight = 40;
@@ -51,7 +51,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             Estate.Current.AddCluster("hvcluster", string.Empty, "localhost", "127.0.0.1");
             var template = _estate.Open<LoopbackHypervDeploymentTemplate>();
             var configuration = template.Configuration;
-            Prepare(configuration);
+            Prepare(configuration, _estate);
             configuration.CreateVirtualDisk = true;
             configuration.FormatVirtualDisk = true;
             configuration.VirtualDiskName = "Shared";
@@ -104,7 +104,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             var newNode = _estate.AddHost("127.0.0.1");
             var cluster = Estate.Current.AddCluster("hvcluster", string.Empty, "localhost");
             var deployment = _estate.Open<LoopbackHypervDeploymentTemplate>().Configuration;
-            Prepare(deployment);
+            Prepare(deployment, _estate);
             Assert.True(_estate.RunStep("QueryData"), _estate.Failures());
             UseCustomAddresses(deployment);
             foreach (var step in new[] { "LoadXmlConfiguration", "BuildWorkflow", "Deploy", "ConfigureHvsan" })
@@ -118,7 +118,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             newNode.Cluster = cluster;
             var template = _estate.Open<LoopbackHypervScalabilityTemplate>();
             var configuration = template.Configuration;
-            Prepare(configuration);
+            Prepare(configuration, _estate);
             configuration.InitialConnection = new StorableConnectionData { Host = "127.50.0.101", Credential = new NetworkCredential(@".\DcsAdmin", "Dcs-Pa55") };
             configuration.HostCredential = HypervEstate.HostCredential;
             Assert.True(_estate.RunStep("Discover"), _estate.Failures());
@@ -186,7 +186,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             _estate.AddHost("127.0.0.1");
             Estate.Current.AddCluster("hvcluster", string.Empty, "localhost", "127.0.0.1");
             var template = _estate.Open<LoopbackHypervDeploymentTemplate>();
-            Prepare(template.Configuration);
+            Prepare(template.Configuration, _estate);
             Assert.True(_estate.RunStep("QueryData"), _estate.Failures());
             UseCustomAddresses(template.Configuration);
             Assert.True(_estate.RunStep("LoadXmlConfiguration"), _estate.Failures());

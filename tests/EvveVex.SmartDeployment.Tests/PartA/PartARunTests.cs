@@ -36,11 +36,11 @@ namespace EvveVex.SmartDeployment.Tests.PartA
     [Collection("Estate")]
     public class PartARunTests
     {
-        private static readonly NetworkCredential Admin = new NetworkCredential("administrator", "Admin-Password1");
+        internal static readonly NetworkCredential Admin = new NetworkCredential("administrator", "Admin-Password1");
 
         private static readonly MainTemplateDepot Depot = new MainTemplateDepot();
 
-        private static Dictionary<string, string> Package(string name, string version, string upgradeCode) => new Dictionary<string, string>
+        internal static Dictionary<string, string> Package(string name, string version, string upgradeCode) => new Dictionary<string, string>
         {
             ["ProductName"] = name,
             ["ProductVersion"] = version,
@@ -89,13 +89,13 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             return machine;
         }
 
-        private const string DcsAdminPassword = "DcsAdmin-Password1";
+        internal const string DcsAdminPassword = "DcsAdmin-Password1";
 
         /// <summary>
         /// A storage server already running the EvveVex server (15.0.900.0) in a group of its own,
         /// with the DcsAdmin account of the group.
         /// </summary>
-        private static EstateMachine GroupMember(Estate estate, string name)
+        internal static EstateMachine GroupMember(Estate estate, string name)
         {
             var machine = StorageServer(estate, name);
             var server = EstateServerGroup.Install(machine, new System.Version(15, 0, 900, 0), "Standard");
@@ -205,7 +205,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
             }
         }
 
-        private const string ServerUpgradeCode = "{3D3B5A5E-6B0A-4E5B-9C77-0B8C2A1D4E10}";
+        internal const string ServerUpgradeCode = "{3D3B5A5E-6B0A-4E5B-9C77-0B8C2A1D4E10}";
 
         /// <summary>
         /// The installer of the EvveVex server installs it on the server, whose restart the template
