@@ -8,6 +8,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
         None,
         Add,
         Remove,
-        Edit
+        Edit,
+        AddOrUpdate = Add
     }
 }

@@ -22,6 +22,26 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
         /// <summary>
         /// Has no summary, unlike the other scenarios; it is listed after the update scenario.
         /// </summary>
-        DownloadFiles
+        DownloadFiles,
+
+        /// <summary>
+        /// A deployment run on a workshop machine; the wizard checks for it when it fills the VM settings.
+        /// </summary>
+        Workshop,
+
+        /// <summary>
+        /// Names the wizard uses for the scenarios above.
+        /// </summary>
+        Deployment = HvsanDeployment,
+        DeploymentScenario = HvsanDeployment,
+        DeployCluster = HvsanDeployment,
+        Scalability = HvsanScalability,
+        ScalabilityScenario = HvsanScalability,
+        ScalabilityHostDeployment = HvsanScalability,
+        AddNode = HvsanScalability,
+        Update = HvsanUpdate,
+        UpdateScenario = HvsanUpdate,
+        UpdateHvsan = HvsanUpdate,
+        DownloadInstallationMedia = DownloadFiles
     }
 }

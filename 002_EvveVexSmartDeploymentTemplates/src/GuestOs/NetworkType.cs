@@ -21,6 +21,9 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
 
         /// <summary>  EvveVex storage network (for iSCSI targets).</summary>
         [Description("Front-End")]
-        Target
+        Target,
+
+        [Description("Internal")]
+        Internal
     }
 }

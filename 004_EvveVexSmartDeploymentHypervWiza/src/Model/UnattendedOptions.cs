@@ -9,6 +9,7 @@ using EvveVex.SmartDeployment.Telemetry.Common.Clients;
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
+using Parser = CommandLine.Parser;
 
 namespace EvveVex.SmartDeployment.HypervWizard.Model
 {
@@ -17,6 +18,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.Model
         DesktopExperience,
         Core,
         All,
+        Desktop = DesktopExperience,
     };
 
     public enum WinVersion
@@ -26,6 +28,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.Model
         Server2022,
         Server2025,
         All,
+        None,
     }
 
     /// <summary>

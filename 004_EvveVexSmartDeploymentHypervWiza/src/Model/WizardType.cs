@@ -10,6 +10,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.Model
         UnattendedDownload,
         LoadTemplate,
         DefaultUI,
-        None
+        None,
+        Standard
     };
 }

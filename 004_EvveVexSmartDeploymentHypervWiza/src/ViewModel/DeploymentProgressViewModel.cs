@@ -32,7 +32,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         public IMessageBoxService MessageBoxService { get; set; }
 
 
-        public Action CloseAction { get; set; }
+        public System.Action CloseAction { get; set; }
 
 
         public HypervServer SelectedServer { get; set; }

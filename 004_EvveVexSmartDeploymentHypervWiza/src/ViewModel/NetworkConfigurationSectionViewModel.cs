@@ -11,6 +11,8 @@ using EvveVex.SmartDeployment.HypervWizard.ViewModel.Template;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate;
 using EvveVex.SmartDeployment.Templates.Helpers;
+using NetworkConfiguration = EvveVex.SmartDeployment.Templates.GuestOs.NetworkConfiguration;
+using VirtualSwitchConfiguration = EvveVex.SmartDeployment.Templates.GuestOs.VirtualSwitchConfiguration;
 
 namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
 {

@@ -401,7 +401,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
 
             // The controller configuration and the displayed list are swapped at the same index,
             // so the update loop and the configuration keep the same order.
-            ReorderList(_controller.Configuration.Servers, index, offset);
+            ReorderList((IList)_controller.Configuration.Servers, index, offset);
             ReorderList(Servers, index, offset);
             // Selection follows the moved item, so repeated Up or Down keeps moving the same
             // server.

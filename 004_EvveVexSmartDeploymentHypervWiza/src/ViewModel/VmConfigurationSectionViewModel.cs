@@ -196,7 +196,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
                 nameof(config.LanguagePackTag),
                 nameof(config.AdministratorPassword),
                 nameof(config.DcsAdminPassword),
-                nameof(config.ComputerName),
+                "ComputerName",
             };
             return config.Validate().Where(r => tags.Contains(r.Name));
         }

@@ -10,5 +10,10 @@ namespace EvveVex.SmartDeployment.Engine.Common
         /// server before the server is updated.
         /// </summary>
         public const string UserInterfaceProcessName = "DcsConsole.exe";
+
+        /// <summary>
+        /// The tag naming the component that runs the templates (the unattended wizard sets it).
+        /// </summary>
+        public static string UI_COMPONENT_NAME { get; set; }
     }
 }

@@ -52,7 +52,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel.Template
 
 		public RelayCommand SaveConfigSectionCommand { get; set; }
 
-		public Action CloseAction { get; set; }
+		public System.Action CloseAction { get; set; }
 
 		public ConfigurationSectionViewModel ConfigurationSectionViewModelItem
 		{
@@ -175,7 +175,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel.Template
 		public void ConfigurationSectionEditShow()
 		{
 
-			_configuration = Cluster.GetInstance().CloneConfiguration();
+			_configuration = (IHypervGuestOsConfiguration)Cluster.GetInstance().CloneConfiguration();
 			// Sets the field directly, so no change notification is raised for either editing
 			// flag.
 			_canEditVmResources = Cluster.GetInstance().TemplateCtrl.CanEditVmResources();
