@@ -9,10 +9,8 @@ using System.Windows.Shell;
 using EvveVex.Integrations.Common.Core;
 using EvveVex.SmartDeployment.Actions.GuestOs;
 using EvveVex.SmartDeployment.Clients.Common;
-using EvveVex.SmartDeployment.Clients.Common.Models;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;
-using EvveVex.SmartDeployment.Engine.Templates;
 using EvveVex.SmartDeployment.Extensions.Controllers;
 using EvveVex.SmartDeployment.HypervWizard.Helper;
 using EvveVex.SmartDeployment.HypervWizard.Model;
@@ -26,7 +24,6 @@ using EvveVex.SmartDeployment.Templates.Helpers;
 using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Telemetry.Common;
 using EvveVex.SmartDeployment.Telemetry.Common.Clients;
-using EvveVex.SmartDeployment.Telemetry.Common.Extention;
 
 namespace EvveVex.SmartDeployment.HypervWizard.View
 {
