@@ -160,7 +160,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
                     WizardController.GetInstance().ShowPage(this, WizardPage.BunchOfHostsWindow, null);
                     break;
                 }
-                case HypervGuestOsConfigurationDataSourceType.Clyster:
+                case HypervGuestOsConfigurationDataSourceType.Cluster:
                 {
                     WizardController.GetInstance().ShowPage(this, WizardPage.LoginWindow, null);
                     break;
@@ -311,7 +311,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
                 {
                     var optionArray = new SelectionOptionViewModel[]
                     {
-                        new SelectionOptionViewModel((int)HypervGuestOsConfigurationDataSourceType.Clyster, Properties.Resources.ConnectionTypeCluster),
+                        new SelectionOptionViewModel((int)HypervGuestOsConfigurationDataSourceType.Cluster, Properties.Resources.ConnectionTypeCluster),
                         new SelectionOptionViewModel((int)HypervGuestOsConfigurationDataSourceType.BunchOfHosts, Properties.Resources.ConnectionTypeBunchOfHosts),
                     };
                     var vm         = new SelectionViewModel(Properties.Resources.ConnectionTypeDisplayName,
