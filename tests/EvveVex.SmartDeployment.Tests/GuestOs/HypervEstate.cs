@@ -14,6 +14,7 @@ using EvveVex.SmartDeployment.Engine.Workflow.States;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.GuestOs;
+using EvveVex.SmartDeployment.Tests.PartA;
 using HypervXmlConfigurationTemplate = EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate.HypervXmlConfigurationTemplate;
 using Xunit;
 
@@ -113,7 +114,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             SysprepIso = Path.Combine(_folder, "install.iso");
             File.WriteAllBytes(SysprepIso, Encoding.ASCII.GetBytes("an installation image of Windows"));
             SmpPackage = Path.Combine(_folder, "smp.msi");
-            WriteMsi(SmpPackage, new Dictionary<string, string>
+            DepotRun.WriteMsiTo(SmpPackage, new Dictionary<string, string>
             {
                 ["ProductName"] = "EvveVex Storage Management Provider",
                 ["Manufacturer"] = "EvveVex",
@@ -254,52 +255,6 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
         {
             return string.Join("; ", Engine.Template.Actions.AllNodes.Where(a => a.Data is OperationAction op && op.IsBad)
                 .Select(a => a.NameKey + ": " + ((OperationAction)a.Data).Details.Text));
-        }
-
-        // A Windows Installer package with only its Property table, as the reader of the library
-        // reads it: string pool, string data and the table's two columns of string references.
-        private static void WriteMsi(string path, IDictionary<string, string> properties)
-        {
-            var strings = new List<string>();
-            int Reference(string s) { strings.Add(s); return strings.Count; }
-            var rows = properties.Select(p => (Reference(p.Key), Reference(p.Value))).ToList();
-            var pool = new MemoryStream();
-            var data = new MemoryStream();
-            pool.Write(BitConverter.GetBytes(0u));
-            foreach (var s in strings)
-            {
-                var bytes = Encoding.Latin1.GetBytes(s);
-                pool.Write(BitConverter.GetBytes((ushort)bytes.Length));
-                pool.Write(BitConverter.GetBytes((ushort)1));
-                data.Write(bytes);
-            }
-            var table = new MemoryStream();
-            foreach (var row in rows)
-                table.Write(BitConverter.GetBytes((ushort)row.Item1));
-            foreach (var row in rows)
-                table.Write(BitConverter.GetBytes((ushort)row.Item2));
-            using (var root = OpenMcdf.RootStorage.Create(path))
-            {
-                foreach (var (name, content) in new[] { ("_StringPool", pool), ("_StringData", data), ("Property", table) })
-                {
-                    using (var stream = root.CreateStream(StreamName(name)))
-                        stream.Write(content.ToArray());
-                }
-            }
-        }
-
-        private static string StreamName(string table)
-        {
-            int Index(char c) => c >= '0' && c <= '9' ? c - '0' : c >= 'A' && c <= 'Z' ? c - 'A' + 10 : c >= 'a' && c <= 'z' ? c - 'a' + 36 : c == '.' ? 62 : c == '_' ? 63 : -1;
-            var name = new StringBuilder().Append((char)0x4840);
-            for (var i = 0; i < table.Length; i++)
-            {
-                if (i + 1 < table.Length)
-                    name.Append((char)(0x3800 + Index(table[i]) + (Index(table[++i]) << 6)));
-                else
-                    name.Append((char)(0x4800 + Index(table[i])));
-            }
-            return name.ToString();
         }
     }
 }
