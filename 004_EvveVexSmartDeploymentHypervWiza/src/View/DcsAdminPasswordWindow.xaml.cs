@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using EvveVex.SmartDeployment.HypervWizard.Helper;
 using EvveVex.SmartDeployment.HypervWizard.ViewModel;
 
 namespace EvveVex.SmartDeployment.HypervWizard.View
@@ -9,7 +8,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
     /// <summary>
     /// Interaction logic for DcsAdminPasswordWindow.xaml
     /// </summary>
-    public partial class DcsAdminPasswordWindow : Window, IMessageBoxService
+    public partial class DcsAdminPasswordWindow : Window
     {
         /// <summary>
         /// Builds the window from its XAML.
@@ -28,7 +27,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ViewModel.CloseAction = Close;
-            ViewModel.MessageBoxService = this;
+            ViewModel.MessageBoxService = new WindowMessageBoxService(this);
         }
 
         /// <summary>
@@ -53,22 +52,6 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
         private void RepeatPassword_PasswordChanged(object sender, RoutedEventArgs e)
         {
             ViewModel.RepeatPassword = ((PasswordBox)sender).SecurePassword;
-        }
-
-        /// <summary>
-        /// Shows a message owned by this window.
-        /// </summary>
-        public MessageBoxResult Show(string message, string caption)
-        {
-            return MessageBox.Show(this, message, caption);
-        }
-
-        /// <summary>
-        /// Shows a message with the given buttons and image, owned by this window.
-        /// </summary>
-        public MessageBoxResult Show(string message, string caption, MessageBoxButton button, MessageBoxImage image)
-        {
-            return MessageBox.Show(this, message, caption, button, image);
         }
     }
 }

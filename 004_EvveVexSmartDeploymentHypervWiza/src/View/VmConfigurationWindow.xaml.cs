@@ -1,4 +1,5 @@
 using System.Windows;
+using EvveVex.SmartDeployment.HypervWizard.ViewModel.Template;
 
 namespace EvveVex.SmartDeployment.HypervWizard.View
 {
@@ -13,6 +14,18 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
         public VmConfigurationWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The section closes the window once saved and shows its messages through it; closing
+        /// the window drops the edits that were not saved.
+        /// </summary>
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            var section = (ConfigurationSectionViewModel)DataContext;
+            section.CloseAction = Close;
+            section.MessageBoxService = new WindowMessageBoxService(this);
+            Closing += section.SectionConfigurationWindow_Closing;
         }
     }
 }
