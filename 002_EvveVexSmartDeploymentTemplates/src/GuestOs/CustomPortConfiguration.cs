@@ -90,8 +90,8 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
 
                 case nameof(DnsServers):
                     // Store joins the addresses with ", ", so each item is trimmed before parsing.
-                    // An empty stored list fails to parse rather than yielding an empty array.
-                    DnsServers = RestoreString(value).Split(',').Select(item => IPAddress.Parse(item.Trim())).ToArray();
+                    // An empty stored list gives an empty array.
+                    DnsServers = RestoreString(value).Split(',', StringSplitOptions.RemoveEmptyEntries).Select(item => IPAddress.Parse(item.Trim())).ToArray();
                     break;
 
                 case nameof(BandwidthWeight):

@@ -90,7 +90,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
 					DefaultGateway = IPAddress.Parse(RestoreString(value));
 					break;
 				case __DnsServers:
-					DnsServers = RestoreString(value).Split(',').Select(item => IPAddress.Parse(item.Trim())).ToArray();
+					DnsServers = RestoreString(value).Split(',', StringSplitOptions.RemoveEmptyEntries).Select(item => IPAddress.Parse(item.Trim())).ToArray();
 					break;
 				case __UseDhcp:
 					UseDhcp = RestoreValue<bool>(value);

@@ -28,7 +28,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.Model
         Server2022,
         Server2025,
         All,
-        None,
+        None = Server2016,
     }
 
     /// <summary>

@@ -42,10 +42,10 @@ namespace EvveVex.SmartDeployment.Extensions.Downloader
         public static string SmpInstallerUrl => FileUrl("EvveVexStorageManagementProvider.msi");
 
         /// <summary>The host integration kit installer.</summary>
-        public static string WikInstallerUrl => FileUrl("EvveVexHostIntegrationKit.exe");
+        public static string WikInstallerUrl => FileUrl("EvveVexHostIntegrationKit.msi");
 
         /// <summary>The EvveVex server installer.</summary>
-        public static string HvsanInstallerUrl => FileUrl("EvveVexServer.exe");
+        public static string HvsanInstallerUrl => FileUrl("EvveVexServerSetup.exe");
 
         /// <summary>
         /// The components that the EvveVex server installer reads from its own folder; each is saved
@@ -57,26 +57,26 @@ namespace EvveVex.SmartDeployment.Extensions.Downloader
             FileUrl("components/EvveVexServerTools.zip"),
         };
 
-        /// <summary>The system image of the EvveVex server VMs without a Windows version of their own (desktop experience).</summary>
-        public static string HvsanImageUrl => FileUrl("EvveVexServer.vhdx");
+        /// <summary>The installation image of the EvveVex server VMs without a Windows version of their own (desktop experience).</summary>
+        public static string HvsanImageUrl => FileUrl("EvveVexServer.iso");
 
-        /// <summary>The system image on Windows Server 2019 with desktop experience.</summary>
-        public static string Hvsan2019ImageUrl => FileUrl("EvveVexServer2019.vhdx");
+        /// <summary>The installation image on Windows Server 2019 with desktop experience.</summary>
+        public static string Hvsan2019ImageUrl => FileUrl("EvveVexServer2019.iso");
 
-        /// <summary>The system image on Windows Server 2019 Core.</summary>
-        public static string Hvsan2019CoreImageUrl => FileUrl("EvveVexServer2019Core.vhdx");
+        /// <summary>The installation image on Windows Server 2019 Core.</summary>
+        public static string Hvsan2019CoreImageUrl => FileUrl("EvveVexServerCore2019.iso");
 
-        /// <summary>The system image on Windows Server 2022 with desktop experience.</summary>
-        public static string Hvsan2022ImageUrl => FileUrl("EvveVexServer2022.vhdx");
+        /// <summary>The installation image on Windows Server 2022 with desktop experience.</summary>
+        public static string Hvsan2022ImageUrl => FileUrl("EvveVexServer2022.iso");
 
-        /// <summary>The system image on Windows Server 2022 Core.</summary>
-        public static string Hvsan2022CoreImageUrl => FileUrl("EvveVexServer2022Core.vhdx");
+        /// <summary>The installation image on Windows Server 2022 Core.</summary>
+        public static string Hvsan2022CoreImageUrl => FileUrl("EvveVexServerCore2022.iso");
 
-        /// <summary>The system image on Windows Server 2025 with desktop experience.</summary>
-        public static string Hvsan2025ImageUrl => FileUrl("EvveVexServer2025.vhdx");
+        /// <summary>The installation image on Windows Server 2025 with desktop experience.</summary>
+        public static string Hvsan2025ImageUrl => FileUrl("EvveVexServer2025.iso");
 
-        /// <summary>The system image on Windows Server 2025 Core.</summary>
-        public static string Hvsan2025CoreImageUrl => FileUrl("EvveVexServer2025Core.vhdx");
+        /// <summary>The installation image on Windows Server 2025 Core.</summary>
+        public static string Hvsan2025CoreImageUrl => FileUrl("EvveVexServerCore2025.iso");
 
         /// <summary>
         /// Whether the download server answers at AzureBaseUrl (any HTTP answer counts, a folder

@@ -94,7 +94,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
         /// A download server on 127.0.0.1 that serves one file under any name, with its Content-MD5;
         /// the first BrokenTransfers GETs send half of it and break off.
         /// </summary>
-        private sealed class FileServer : IDisposable
+        internal sealed class FileServer : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly byte[] _content;

@@ -108,7 +108,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
         /// processors and virtual disk, a management network on custom loopback addresses on a
         /// switch of each host, and loopback target and mirror networks on a second one.
         /// </summary>
-        private static string ConfigurationXml(string[] hosts)
+        internal static string ConfigurationXml(string[] hosts)
         {
             string Each(Func<string, int, string> line) => string.Concat(hosts.Select((host, i) => line(host, i)));
             string Network(string name, string attributes, Func<string, int, string> binding) =>
