@@ -10,6 +10,7 @@ using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS;
+using EvveVex.SmartDeployment.Tests.GuestOs;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Templates
@@ -170,7 +171,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             configuration.CustomPorts = customPorts.ToArray();
         }
 
-        [MetaFact]
+        [NeedsFragmentsFact]
         public void AnEvveVexServerIsDeployedOnTheNode()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
@@ -208,7 +209,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
         /// planned or made on the node.
         /// </summary>
-        [MetaFact]
+        [NeedsFragmentsFact]
         public void AMissingDcsAdminPasswordIsCaughtBeforeTheDeployment()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))

@@ -7,33 +7,10 @@ using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Engine.Workflow.States;
-using EvveVex.SmartDeployment.Templates;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Templates
 {
-    /// <summary>
-    /// A fact that loads template metas: every template's meta goes through the fragment processor,
-    /// which reads all the fragments it knows (issue 14's among them), so the fact is skipped until
-    /// the resources hold them.
-    /// </summary>
-    public sealed class MetaFactAttribute : FactAttribute
-    {
-        private static readonly string[] ProcessorFragments =
-        {
-            "ClusterVD_fragment", "ClusterStorage_fragment", "Share_fragment", "CSV", "VM_fragment", "ScaleoutShare_fragment",
-            "UpdateValidation_fragment", "UpdateExecution_fragment", "HostIntegration_fragment", "VdiVolume_fragment",
-            "SmpProviderNode_fragment", "SmpStorageArray_fragment"
-        };
-
-        public MetaFactAttribute()
-        {
-            var missing = ProcessorFragments.Where(name => Resources.ResourceManager.GetString(name) == null).ToArray();
-            if (missing.Length > 0)
-                Skip = "The fragment processor needs the metas " + string.Join(", ", missing) + ".";
-        }
-    }
-
     /// <summary>
     /// A template run through WinEngine, from a depot that the test declares (as a caller of the
     /// library would for a template that no depot of the project lists).

@@ -109,7 +109,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         {
             public List<string> Messages { get; } = new List<string>();
 
-            /// <summary>Whether the main window was closed (an unattended run ends so when it fails).</summary>
+            /// <summary>Whether the run closed its window (an unattended deploy or update does so when it fails).</summary>
             public bool Closed { get; set; }
 
             private TaskCompletionSource<bool> _message = new TaskCompletionSource<bool>();
@@ -269,12 +269,10 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             var machine = PartARunTests.GroupMember(Estate.Current, "127.0.0.5");
             var admin = PartARunTests.Admin;
             Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", PartARunTests.DcsAdminPassword, "-h", "0", "-v", "0");
-            // The new installer and its components in the settings' folder, as the download verb
-            // leaves them.
-            var installer = Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath);
-            DepotRun.WriteMsiTo(installer, PartARunTests.Package("EvveVex Storage Server", "15.0.1000.0", PartARunTests.ServerUpgradeCode));
-            foreach (var component in DownloadManager.HvsanComponentsUrls)
-                File.WriteAllText(Path.Combine(Path.GetDirectoryName(installer), Path.GetFileName(component)), component);
+            // The media in the settings' folder, as the download verb leaves them, the installer
+            // that of a newer server.
+            PlaceOlderMedia();
+            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), PartARunTests.Package("EvveVex Storage Server", "15.0.1000.0", PartARunTests.ServerUpgradeCode));
 
             // MainWindow.Window_Loaded for the update verb.
             StartWizard();
@@ -287,8 +285,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             controller.Configuration.WaitHostsDelay = (int)args.WaitHostsDelay;
             controller.Configuration.WaitVirtualDisksDelay = (int)args.WaitVirtualDisksDelay;
             controller.Configuration.InitialServer = new StorableConnectionData { Host = args.HostName, Credential = args.Credential };
-            var closed = false;
-            var main = new MainViewModel { CloseAction = () => closed = true, DialogService = _services, MessageBoxService = _services };
+            var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
             main.UpdateViewModel = new UpdateTemplateViewModel(controller, main) { MessageBoxService = _services, DialogService = _services, TestConnectionEnabled = false };
             var finished = false;
             main.UpdateViewModel.OnUpdateFinish += (sender, e) => finished = true;
@@ -298,7 +295,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             await Assert.ThrowsAsync<TypeInitializationException>(() => main.DeployCommand.ExecuteAsync(null).WaitAsync(Timeout));
 
             Assert.True(finished);
-            Assert.False(closed);
+            Assert.False(_services.Closed);
             Assert.Empty(_services.Messages);
             Assert.True(controller.TemplateCompleted);
             Assert.Equal(new Version(15, 0, 1000, 0), machine.EvveVex.Server.ProductBuild);
@@ -328,12 +325,11 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             var content = Enumerable.Range(0, 100_000).Select(i => (byte)(i % 253)).ToArray();
             using var server = new DownloadManagerTests.FileServer(content, MD5.HashData(content));
             DownloadManager.AzureBaseUrl = server.BaseUrl;
-            var closed = false;
 
-            var download = new DownloadViewModel { CloseAction = () => closed = true, MessageBoxService = _services };
+            var download = new DownloadViewModel { CloseAction = () => _services.Closed = true, MessageBoxService = _services };
             await download.DownloadFilesAsync().WaitAsync(Timeout);
 
-            Assert.True(closed);
+            Assert.True(_services.Closed);
             Assert.Empty(_services.Messages);
             Assert.Equal(100, download.TotalProgressValue);
             Assert.All(media, file => Assert.Equal(content, File.ReadAllBytes(file)));
@@ -354,12 +350,11 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             using var server = new DownloadManagerTests.FileServer(content, MD5.HashData(content)) { BrokenTransfers = int.MaxValue };
             DownloadManager.AzureBaseUrl = server.BaseUrl;
             DownloadManager.RetryCount = 0;
-            var closed = false;
 
-            var download = new DownloadViewModel { CloseAction = () => closed = true, MessageBoxService = _services };
+            var download = new DownloadViewModel { CloseAction = () => _services.Closed = true, MessageBoxService = _services };
             await download.DownloadFilesAsync().WaitAsync(Timeout);
 
-            Assert.True(closed);
+            Assert.True(_services.Closed);
             Assert.Empty(_services.Messages);
             Assert.NotEqual(Resources.DownloadCompletedTitle, download.CurrentProgressTitle);
             Assert.Equal(2, server.Requests.Count(request => request.StartsWith("GET")));
