@@ -9,6 +9,7 @@ using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Engine.Workflow.States;
 using EvveVex.SmartDeployment.Stubs.Estate;
+using EvveVex.SmartDeployment.Tests.PartA;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.ClusterStorage
@@ -102,52 +103,8 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         /// </summary>
         public static string WriteServerInstaller(Version version)
         {
-            var properties = new[]
-            {
-                new[] { "ProductName", "EvveVex Storage Server" },
-                new[] { "Manufacturer", "EvveVex" },
-                new[] { "ProductVersion", version.ToString() },
-                new[] { "UpgradeCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" },
-                new[] { "ProductCode", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}" }
-            };
-            var strings = properties.SelectMany(p => p).Distinct().ToList();
-            var pool = new MemoryStream();
-            var data = new MemoryStream();
-            var writer = new BinaryWriter(pool);
-            writer.Write(1252u);
-            foreach (var text in strings)
-            {
-                var bytes = System.Text.Encoding.Latin1.GetBytes(text);
-                writer.Write((ushort)bytes.Length);
-                writer.Write((ushort)1);
-                data.Write(bytes, 0, bytes.Length);
-            }
-            var table = new MemoryStream();
-            var tableWriter = new BinaryWriter(table);
-            foreach (var column in new[] { 0, 1 })
-                foreach (var property in properties)
-                    tableWriter.Write((ushort)(strings.IndexOf(property[column]) + 1));
-
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi");
-            using (var root = OpenMcdf.RootStorage.Create(path))
-            {
-                foreach (var (name, content) in new[] { ("_StringPool", pool), ("_StringData", data), ("Property", table) })
-                    using (var stream = root.CreateStream(TableStreamName(name)))
-                        stream.Write(content.ToArray(), 0, (int)content.Length);
-            }
-            return path;
-        }
-
-        // The name Windows Installer gives a table's stream: 0x4840, then the name two characters
-        // to one.
-        private static string TableStreamName(string table)
-        {
-            int Index(char c) => c >= '0' && c <= '9' ? c - '0' : c >= 'A' && c <= 'Z' ? c - 'A' + 10
-                : c >= 'a' && c <= 'z' ? c - 'a' + 36 : c == '.' ? 62 : 63;
-            var name = new System.Text.StringBuilder().Append((char)0x4840);
-            for (var i = 0; i < table.Length; i++)
-                name.Append(i + 1 < table.Length ? (char)(0x3800 + Index(table[i]) + (Index(table[++i]) << 6)) : (char)(0x4800 + Index(table[i])));
-            return name.ToString();
+            return DepotRun.WriteMsiTo(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi"),
+                PartARunTests.Package("EvveVex Storage Server", version.ToString(), "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"));
         }
 
         public static ClusterStorageRun Start(TemplateDepot depot, Type templateType) => new ClusterStorageRun(depot, templateType);
