@@ -208,7 +208,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS {
 					NTree<EvveVex.SmartDeployment.Engine.Model.Action> switchesRoot = hypervisorAction.AllNodes.First(s => SwitchesTagKey.Equals(s.Data.Tag));
 
 					Tuple<NTree<Step>, NTree<EvveVex.SmartDeployment.Engine.Model.Action>> switchMap = StepActionMap.First(a =>
-						SwitchesTag.Equals(a.Item2.Data.Tag));
+						a.Item2 == switchesRoot);
 
 					#region ADDSWITCHES
 
@@ -234,8 +234,8 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS {
 					NTree<EvveVex.SmartDeployment.Engine.Model.Action> adaptersRoot = hypervisorAction.AllNodes.First(s => HypervisorAdaptersTagKey.Equals(s.Data.Tag));
 					NTree<EvveVex.SmartDeployment.Engine.Model.Action> hostAdaptersRoot = hypervisorAction.AllNodes.First(s => HypervisorHostAdaptersTagKey.Equals(s.Data.Tag));
 
-					Tuple<NTree<Step>, NTree<EvveVex.SmartDeployment.Engine.Model.Action>> adapterMap = StepActionMap.First(a => HypervisorAdaptersTag.Equals(a.Item2.Data.Tag));
-					Tuple<NTree<Step>, NTree<EvveVex.SmartDeployment.Engine.Model.Action>> hostAdapterMap = StepActionMap.First(a => HypervisorHostAdaptersTag.Equals(a.Item2.Data.Tag));
+					Tuple<NTree<Step>, NTree<EvveVex.SmartDeployment.Engine.Model.Action>> adapterMap = StepActionMap.First(a => a.Item2 == adaptersRoot);
+					Tuple<NTree<Step>, NTree<EvveVex.SmartDeployment.Engine.Model.Action>> hostAdapterMap = StepActionMap.First(a => a.Item2 == hostAdaptersRoot);
 
 					#region ADDADAPTERS
 					foreach (VirtualPortConfiguration port in ports) {

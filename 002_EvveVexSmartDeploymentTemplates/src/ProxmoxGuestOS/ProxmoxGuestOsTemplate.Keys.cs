@@ -3,9 +3,8 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
     public abstract partial class ProxmoxGuestOsTemplate<T> : GuestOsTemplate<T, XmlTemplate.ProxmoxXmlConfigurationTemplate>
         where T : ProxmoxGuestOsConfiguration<T>, new()
     {
-        // BuildWorkflow finds the roots it fills by these tags, and the step map entries of those
-        // same roots by the *Tag names: a root and its map entry are one node, so both names carry
-        // the tag that the meta gives the node, and the one the method binding looks for.
+        // BuildWorkflow finds the roots it fills by the tags that the meta gives them; the step map
+        // entries of a task's bridges and adapters are those of the roots found under the task.
 
         protected const string HypervisorsTagKey = HypervisorsTag;
 
@@ -13,14 +12,8 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 
         protected const string SwitchesTagKey = NetworkBridgesTag;
 
-        protected const string SwitchesTag = NetworkBridgesTag;
-
         protected const string HypervisorAdaptersTagKey = AdaptersTag;
 
-        protected const string HypervisorAdaptersTag = AdaptersTag;
-
         protected const string HypervisorHostAdaptersTagKey = HostAdaptersTag;
-
-        protected const string HypervisorHostAdaptersTag = HostAdaptersTag;
     }
 }

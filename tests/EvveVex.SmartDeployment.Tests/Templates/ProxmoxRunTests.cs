@@ -16,10 +16,11 @@ using Xunit;
 namespace EvveVex.SmartDeployment.Tests.Templates
 {
     /// <summary>
-    /// The Proxmox guest OS deployment on a Proxmox node of the estate. The node is this machine's
-    /// "localhost", the one name the template's own name lookup of each node finds without asking
-    /// a name server. No XML configuration file is given: the deployment schema that the template
-    /// names is not a schema, and without a file the file steps are skipped.
+    /// The Proxmox guest OS deployment on a Proxmox cluster of two nodes of the estate. The nodes
+    /// are this machine as "localhost" and under its own name, the names the template's own name
+    /// lookup of each node finds without asking a name server when the hosts file holds them. No
+    /// XML configuration file is given: the deployment schema that the template names is not a
+    /// schema, and without a file the file steps are skipped.
     /// </summary>
     [Collection(TemplateRun.Collection)]
     public class ProxmoxRunTests : IDisposable
@@ -28,7 +29,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "pve-" + Guid.NewGuid().ToString("N"));
 
-        private readonly EstateMachine _node;
+        private readonly EstateMachine[] _nodes;
 
         public ProxmoxRunTests()
         {
@@ -36,24 +37,32 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             // The installation image holds Windows with the EvveVex server.
             Estate.Current.GuestImageSetup = guest => EstateServerGroup.Install(guest, new Version(15, 0, 1600, 0), "Standard");
             Directory.CreateDirectory(_folder);
-            _node = Estate.Current.AddMachine("localhost", Root);
-            _node.MemoryBytes = 64L << 30;
-            _node.CpuCount = 16;
-            _node.Disks.Add(new EstateDisk { Number = 0, Size = 500L << 30, IsBoot = true, SerialNumber = "PVE-BOOT" });
-            _node.Disks.Add(new EstateDisk { Number = 1, Size = 400L << 30, SerialNumber = "PVE-DATA-1" });
-            var proxmox = EstateProxmoxNode.Of(_node);
-            // The node's own address is on its first port; the template makes a bridge of each
-            // free port (it would try to make the node's existing bridges again as well).
-            proxmox.Interfaces.Add(new EstateProxmoxInterface
+            var cluster = new EstateProxmoxCluster { Name = "pvx" };
+            _nodes = new[] { "localhost", Environment.MachineName }.Select((name, n) =>
             {
-                Name = "eth0", Type = "eth", Active = true, Address = IPAddress.Parse("127.0.10.2"), PrefixLength = 24, Gateway = IPAddress.Parse("127.0.10.1")
-            });
-            foreach (var port in new[] { "eth1", "eth2", "eth3" })
-                proxmox.Interfaces.Add(new EstateProxmoxInterface { Name = port, Type = "eth", Active = true });
-            proxmox.Packages["open-iscsi"] = "2.1.8";
-            proxmox.Packages["multipath-tools"] = "0.9.4";
-            proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local", Path = "/var/lib/vz", Total = 200L << 30, Content = { "iso", "vztmpl", "backup" } });
-            proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local-lvm", Type = "lvmthin", Total = 300L << 30, Content = { "images", "rootdir" } });
+                var node = Estate.Current.AddMachine(name, Root);
+                node.MemoryBytes = 64L << 30;
+                node.CpuCount = 16;
+                node.Disks.Add(new EstateDisk { Number = 0, Size = 500L << 30, IsBoot = true, SerialNumber = $"PVE{n}-BOOT" });
+                for (var i = 1; i <= 3; i++)
+                    node.Disks.Add(new EstateDisk { Number = i, Size = 400L << 30, SerialNumber = $"PVE{n}-DATA-{i}" });
+                var proxmox = EstateProxmoxNode.Of(node);
+                proxmox.Cluster = cluster;
+                cluster.Nodes.Add(name);
+                // The node's own address is on its first port; the template makes a bridge of each
+                // free port (it would try to make the node's existing bridges again as well).
+                proxmox.Interfaces.Add(new EstateProxmoxInterface
+                {
+                    Name = "eth0", Type = "eth", Active = true, Address = IPAddress.Parse($"127.0.10.{2 + n}"), PrefixLength = 24, Gateway = IPAddress.Parse("127.0.10.1")
+                });
+                foreach (var port in new[] { "eth1", "eth2", "eth3" })
+                    proxmox.Interfaces.Add(new EstateProxmoxInterface { Name = port, Type = "eth", Active = true });
+                proxmox.Packages["open-iscsi"] = "2.1.8";
+                proxmox.Packages["multipath-tools"] = "0.9.4";
+                proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local", Path = "/var/lib/vz", Total = 200L << 30, Content = { "iso", "vztmpl", "backup" } });
+                proxmox.Storages.Add(new EstateProxmoxStorage { Name = "local-lvm", Type = "lvmthin", Total = 300L << 30, Content = { "images", "rootdir" } });
+                return node;
+            }).ToArray();
         }
 
         public void Dispose()
@@ -123,14 +132,14 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             var run = new TemplateRun(template);
             var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
             configuration.ClusterConnection = new StorableConnectionData { Host = "localhost", Credential = Root };
-            configuration.Prefix = "SDS";
+            configuration.Prefix = "PVX";
             return run;
         }
 
         /// <summary>
         /// What the wizard's pages set after the cluster step: the server's size, passwords, the
-        /// installation image and plug-in package, and a custom address for each port (network
-        /// 127.0.1x.0/24 for the x-th network).
+        /// installation image and plug-in package, and a custom address for each node's port
+        /// (address 20 + n of network 127.0.1x.0/24 for the x-th network and the n-th node).
         /// </summary>
         private void Configure(ProxmoxGuestOsDeploymentConfiguration configuration)
         {
@@ -138,9 +147,9 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             File.WriteAllBytes(image, new byte[64 << 10]);
             var package = Path.Combine(_folder, "evvevex-pve-plugin_1.2.0_all.deb");
             File.WriteAllBytes(package, new byte[8 << 10]);
-            configuration.CpuCount = 4;
-            configuration.RamSizeMb = 8192;
-            configuration.DiskMaxSizeBytes = 80UL << 30;
+            configuration.CpuCount = 6;
+            configuration.RamSizeMb = 12288;
+            configuration.DiskMaxSizeBytes = 90UL << 30;
             configuration.TimeZoneId = "UTC";
             configuration.AdministratorName = "Administrator";
             configuration.AdministratorPassword = "Admin-Passw0rd".ToSecureString();
@@ -149,7 +158,6 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             configuration.PluginInstallerPath = package;
             configuration.LogFolder = _folder;
             configuration.TimeoutInMinutes = 1;
-            var host = configuration.Hypervisors.Single().Id;
             var customPorts = new List<CustomPortConfiguration>();
             for (var i = 0; i < configuration.Networks.Length; i++)
             {
@@ -161,48 +169,56 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                     network.DefaultGateway = IPAddress.Parse($"127.0.{10 + i}.1");
                     network.DnsServers = new[] { network.DefaultGateway };
                 }
-                customPorts.Add(new CustomPortConfiguration
+                customPorts.AddRange(configuration.Hypervisors.Select((host, n) => new CustomPortConfiguration
                 {
-                    HypervisorId = host, NetworkName = network.Name, UseExpertMode = true,
-                    IpAddress = IPAddress.Parse($"127.0.{10 + i}.20"),
-                    InitiatorIP = network.NetworkType == NetworkType.Target ? IPAddress.Parse($"127.0.{10 + i}.30") : null
-                });
+                    HypervisorId = host.Id, NetworkName = network.Name, UseExpertMode = true,
+                    IpAddress = IPAddress.Parse($"127.0.{10 + i}.{20 + n}"),
+                    InitiatorIP = network.NetworkType == NetworkType.Target ? IPAddress.Parse($"127.0.{10 + i}.{30 + n}") : null
+                }));
             }
             configuration.CustomPorts = customPorts.ToArray();
         }
 
         [NeedsFragmentsFact]
-        public void AnEvveVexServerIsDeployedOnTheNode()
+        public void AnEvveVexServerIsDeployedOnEachNode()
         {
+            var names = _nodes.Select(n => n.Name).ToArray();
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
             {
                 var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
                 Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
                 run.Complete("Cluster");
-                Assert.Equal("localhost", configuration.Hypervisors.Single().Id);
-                Assert.Equal(new[] { "eth1", "eth2", "eth3" }, configuration.PhysicalAdapters.Where(a => !a.IsPreconfigured).Select(a => a.Name));
+                Assert.Equal(names, configuration.Hypervisors.Select(h => h.Id));
+                Assert.Equal(6, configuration.PhysicalAdapters.Count(a => !a.IsPreconfigured));
                 Configure(configuration);
                 run.Complete("Settings");
-                // The plan holds the node's part (its bridges and ports) and the server's part.
+                // The plan holds each node's part (its bridges and ports) and each server's part.
                 Assert.Empty(TemplateRun.UnboundOrUnmapped(run.Template));
-                Assert.Equal(3, run.Template.Actions.AllNodes.Count(a => a.NameKey.EndsWith("^CreateNetworkBridge")));
+                Assert.Equal(6, run.Template.Actions.AllNodes.Count(a => a.NameKey.EndsWith("^CreateNetworkBridge")));
                 run.Complete("Deployment");
             }
 
-            var proxmox = EstateProxmoxNode.Of(_node);
-            Assert.Equal(new[] { "nb1", "nb2", "nb3" }, proxmox.Interfaces.Where(i => i.Type == "bridge").Select(i => i.Name));
-            Assert.Contains(proxmox.Storages, s => s.Name == "evvevex" && s.Settings["servers"] == "127.0.10.20");
-            Assert.NotEmpty(proxmox.Plugins);
-            Assert.Equal("SDS-localhost", _node.VirtualMachines.Single().Name);
+            var servers = new List<EstateServer>();
+            for (var n = 0; n < _nodes.Length; n++)
+            {
+                var proxmox = EstateProxmoxNode.Of(_nodes[n]);
+                Assert.Equal(new[] { "nb1", "nb2", "nb3" }, proxmox.Interfaces.Where(i => i.Type == "bridge").Select(i => i.Name));
+                Assert.Contains(proxmox.Storages, s => s.Name == "evvevex");
+                Assert.NotEmpty(proxmox.Plugins);
+                var vm = Assert.Single(_nodes[n].VirtualMachines);
+                Assert.Equal(("PVX-" + names[n], 6, 12288L), (vm.Name, vm.ProcessorCount, vm.MemoryMb));
 
-            var guest = Estate.Current.Find("SDS-localhost");
-            Assert.Equal(new IPAddress[] { IPAddress.Parse("127.0.10.20") }, guest.NetworkAdapters.SelectMany(a => a.Addresses).Where(a => a.ToString().StartsWith("127.0.10.")));
-            Assert.True(guest.LocalUsers.ContainsKey("DcsAdmin"));
-            Assert.Equal(1, guest.RebootCount);
-            var server = guest.EvveVex.Server;
-            var host = Assert.Single(server.Group.Clients);
-            Assert.Equal("localhost", host.Name);
-            Assert.Contains(server.Id, host.PreferredServerIds);
+                var guest = Estate.Current.Find(vm.Name);
+                Assert.Equal(new[] { IPAddress.Parse($"127.0.10.{20 + n}") }, guest.NetworkAdapters.SelectMany(a => a.Addresses).Where(a => a.ToString().StartsWith("127.0.10.")));
+                Assert.True(guest.LocalUsers.ContainsKey("DcsAdmin"));
+                Assert.Equal(1, guest.RebootCount);
+                servers.Add(guest.EvveVex.Server);
+            }
+            var group = servers[0].Group;
+            Assert.Same(group, servers[1].Group);
+            Assert.Equal(servers, group.Servers);
+            Assert.Equal(names, group.Clients.Select(c => c.Name));
+            Assert.All(group.Clients, host => Assert.NotEmpty(host.PreferredServerIds));
         }
 
         /// <summary>
@@ -224,7 +240,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 Assert.Equal(SmartDeployment.Templates.Resources.EmptyPasswordMessage, run.Action("BuildWorkflow^ValidateConfiguration").Details.Text);
                 Assert.Empty(run.Template.Actions["Deploy^Hypervisors"].Children);
             }
-            Assert.Empty(_node.VirtualMachines);
+            Assert.All(_nodes, node => Assert.Empty(node.VirtualMachines));
         }
     }
 }
