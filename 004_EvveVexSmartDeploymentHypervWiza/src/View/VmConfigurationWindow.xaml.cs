@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using EvveVex.SmartDeployment.HypervWizard.ViewModel;
 using EvveVex.SmartDeployment.HypervWizard.ViewModel.Template;
 
 namespace EvveVex.SmartDeployment.HypervWizard.View
@@ -26,6 +28,22 @@ namespace EvveVex.SmartDeployment.HypervWizard.View
             section.CloseAction = Close;
             section.MessageBoxService = new WindowMessageBoxService(this);
             Closing += section.SectionConfigurationWindow_Closing;
+        }
+
+        /// <summary>
+        /// A password box does not bind, so the entered password is handed to the view model.
+        /// </summary>
+        private void VmPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((VmConfigurationSectionViewModel)DataContext).VmPassword = ((PasswordBox)sender).SecurePassword;
+        }
+
+        /// <summary>
+        /// Hands the DcsAdmin password to the view model.
+        /// </summary>
+        private void DcsAdminPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((VmConfigurationSectionViewModel)DataContext).DcsAdminPassword = ((PasswordBox)sender).SecurePassword;
         }
     }
 }

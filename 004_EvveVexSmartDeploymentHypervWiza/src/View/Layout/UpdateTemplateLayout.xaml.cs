@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using EvveVex.SmartDeployment.HypervWizard.ViewModel;
 
 namespace EvveVex.SmartDeployment.HypervWizard.View.Layout
 {
@@ -13,6 +15,14 @@ namespace EvveVex.SmartDeployment.HypervWizard.View.Layout
         public UpdateTemplateLayout()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// A password box does not bind, so the entered password is handed to the view model.
+        /// </summary>
+        private void Password_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((UpdateTemplateViewModel)DataContext).Password = ((PasswordBox)sender).SecurePassword;
         }
     }
 }
