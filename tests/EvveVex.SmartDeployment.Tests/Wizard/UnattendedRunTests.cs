@@ -155,12 +155,12 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         }
 
         /// <summary>
-        /// MainWindow.Window_Loaded for the deploy and addnode verbs: the scenario and Windows
-        /// version of the command line, the template, its settings with the command line's
-        /// passwords and file, the sign-in of LoginViewModel, the inventory settings and the
-        /// configuration sections; then the installation files and the deploy command.
+        /// MainWindow.Window_Loaded for the deploy and addnode verbs up to the main view: the
+        /// scenario and Windows version of the command line, the template, its settings with the
+        /// command line's passwords and file, the sign-in of LoginViewModel, the inventory settings
+        /// and the configuration sections.
         /// </summary>
-        private async Task RunDeployAddAsync()
+        private async Task QueryAsync()
         {
             StartWizard();
             var args = (UnattendedDeployAdd)Parser.CommandParameters;
@@ -200,7 +200,15 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             foreach (var host in cluster.Configuration.Hypervisors.Cast<HypervHostConfiguration>())
                 host.VirtualMachineDirectory = Settings.Default.HostDatastore;
             new DeploymentConfigurationSectionViewModel(_services, _services);
+        }
 
+        /// <summary>
+        /// The rest of MainWindow.Window_Loaded for the deploy and addnode verbs: the installation
+        /// files and the deploy command.
+        /// </summary>
+        private async Task RunDeployAddAsync()
+        {
+            await QueryAsync();
             var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
             await main.DownloadInstallationFilesAsync().WaitAsync(Timeout);
             await main.DeployCommand.ExecuteAsync(null).WaitAsync(Timeout);
@@ -366,6 +374,45 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Start("download", "-t", "Core", "-w", "Server2016");
 
             Assert.Equal(Resources.Server2016NotSupported, Assert.Throws<Exception>(() => new DownloadViewModel()).Message);
+        }
+
+        /// <summary>
+        /// The work under the main menu's Save and Load (their file dialogs need the Windows
+        /// desktop): the configuration queried from a cluster of two hosts, saved and then
+        /// changed, loads back from the saved file with its VM names, resources, networks and
+        /// their switches.
+        /// </summary>
+        [Fact]
+        public async Task ASavedConfigurationLoadsBackWithItsVmNamesResourcesAndNetworks()
+        {
+            var hosts = new[] { "localhost", "127.0.0.1" };
+            foreach (var host in hosts)
+                _estate.AddHost(host);
+            Estate.Current.AddCluster("hvcluster", string.Empty, hosts);
+            Start("deploy", "-f", WriteHostFile(WizardControllerTests.ConfigurationXml(hosts), hosts[0], "HvsanDeployment"),
+                "-p", "Dcs-Pa55", "-d", "Guest-Pa55", "-c", "hvadmin", "Host-Pa55");
+            await QueryAsync();
+            var configuration = Cluster.GetInstance().Configuration;
+            string Shown() => string.Join("; ", configuration.Hypervisors.Select(h => h.Id + " " + h.ComputerName)
+                .Append($"{configuration.CpuCount} {configuration.RamSizeMb} {configuration.DiskMaxSizeBytes}")
+                .Concat(configuration.Networks.Select(n => $"{n.Name} {n.NetworkType} {n.UseDhcp} {n.Network}/{n.Cidr} {n.DefaultGateway}"))
+                .Concat(configuration.NetworkBindings.Select(b => $"{b.HypervisorId} {b.NetworkName} {configuration.VirtualSwitches.Single(s => s.Id == b.VirtualSwitchId).Name}"))
+                .OrderBy(line => line, StringComparer.Ordinal));
+            var saved = Shown();
+            var file = Path.Combine(_folder, "saved.xml");
+
+            ((IGuestOsConfiguration<EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate.HypervXmlConfigurationTemplate>)configuration).SaveToXmlTemplate(file);
+            configuration.CpuCount = 1;
+            configuration.RamSizeMb = 1024;
+            foreach (var host in configuration.Hypervisors)
+                host.ComputerName = "EVX-Z";
+            configuration.Networks = Array.Empty<NetworkConfiguration>();
+            configuration.NetworkBindings = Array.Empty<NetworkBinding>();
+            await Cluster.GetInstance().LoadXmlConfiguration(file).WaitAsync(Timeout);
+
+            Assert.Equal(saved, Shown());
+            Assert.All(new[] { "localhost EVX-localhost", "4 16384 107374182400", "target1 Target False 127.60.0.0/24", "127.0.0.1 mirror1 vswitch2" },
+                part => Assert.Contains(part, saved));
         }
     }
 }
