@@ -9,7 +9,7 @@ using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Engine.Workflow.States;
 using EvveVex.SmartDeployment.Stubs.Estate;
-using EvveVex.SmartDeployment.Tests.PartA;
+using EvveVex.SmartDeployment.Tests.ServerTemplates;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.ClusterStorage
@@ -104,7 +104,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         public static string WriteServerInstaller(Version version)
         {
             return DepotRun.WriteMsiTo(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msi"),
-                PartARunTests.Package("EvveVex Storage Server", version.ToString(), "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"));
+                ServerTemplateRunTests.Package("EvveVex Storage Server", version.ToString(), "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}"));
         }
 
         public static ClusterStorageRun Start(TemplateDepot depot, Type templateType) => new ClusterStorageRun(depot, templateType);

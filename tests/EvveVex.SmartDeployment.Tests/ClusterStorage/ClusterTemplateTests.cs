@@ -32,10 +32,15 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 
         private static readonly Version Build = new Version(15, 0, 900, 0);
 
-        internal static bool NamesStayLocal =>
+        /// <summary>
+        /// Fails, with the reason, unless this machine's name resolves to a loopback address through
+        /// the hosts file (not on Windows), so that the templates' look-up of it stays on this machine.
+        /// </summary>
+        internal static void AssertNamesStayLocal() => Assert.True(
             !OperatingSystem.IsWindows() && File.Exists("/etc/hosts")
             && File.ReadAllLines("/etc/hosts").Select(line => line.Split('#')[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
-                .Any(fields => fields.Length > 1 && fields[0].StartsWith("127.") && fields.Skip(1).Contains(Environment.MachineName, StringComparer.OrdinalIgnoreCase));
+                .Any(fields => fields.Length > 1 && fields[0].StartsWith("127.") && fields.Skip(1).Contains(Environment.MachineName, StringComparer.OrdinalIgnoreCase)),
+            "This machine's name " + Environment.MachineName + " is on no 127.x line of /etc/hosts (or this is Windows): its look-up would leave this machine.");
 
         private static EstateMachine[] NewEstate()
         {
@@ -83,7 +88,8 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
 
         private static void RunCluster(Type templateType, Action<BaseOsConfiguration> configure, Action<EstateMachine[]> check)
         {
-            if (!NamesStayLocal || !Machine.CanPing(ScaleoutFileServer))
+            AssertNamesStayLocal();
+            if (!Machine.CanPing(ScaleoutFileServer))
                 return;
             var machines = NewEstate();
             var installer = ClusterStorageRun.WriteServerInstaller(Build);

@@ -1,7 +1,7 @@
 using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.Cluster.CSV;
 using EvveVex.SmartDeployment.Templates.Cluster.Share;
-using EvveVex.SmartDeployment.Tests.PartA;
+using EvveVex.SmartDeployment.Tests.ServerTemplates;
 using Xunit;
 using ShareConfiguration = EvveVex.SmartDeployment.Templates.Cluster.Share.Configuration;
 

@@ -34,7 +34,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
             Tools.WriteTelemetryLog("Section edited",
                 new TmyEventParam { Name = "CpuCount", Value = 4 },
                 new TmyEventParam { Name = "AdministratorPassword", Value = password },
-                new TmyEventParam { Name = "Hosts", Value = new[] { new Tools.HypervizorComputerName { Id = "h1", ComputerName = "SSY-01" } } });
+                new TmyEventParam { Name = "Hosts", Value = new[] { new Tools.HypervizorComputerName { Id = "h1", ComputerName = "EVVEVEX-HV01" } } });
             Tools.WriteTelemetryLog("Wizard finished");
 
             var export = new FileInfo(Path.Combine(_folder, "plugin", "SmartDeploymentEvents.json"));
@@ -46,7 +46,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
             var edited = events[1].GetProperty("Params");
             Assert.Equal(4, edited.GetProperty("CpuCount").GetInt32());
             Assert.Equal("<hidden>", edited.GetProperty("AdministratorPassword").GetString());
-            Assert.Equal("SSY-01", edited.GetProperty("Hosts")[0].GetProperty("ComputerName").GetString());
+            Assert.Equal("EVVEVEX-HV01", edited.GetProperty("Hosts")[0].GetProperty("ComputerName").GetString());
             Assert.DoesNotContain("Secret1!", File.ReadAllText(Tools.LogFilePath));
         }
 

@@ -12,7 +12,7 @@ using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Tests.GuestOs;
-using EvveVex.SmartDeployment.Tests.PartA;
+using EvveVex.SmartDeployment.Tests.ServerTemplates;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Extensions
@@ -155,7 +155,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
             Assert.True(controller.TemplateCompleted);
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public async Task TheDeploymentControllerLoadsTheFileQueriesTheHostsAndDeploys()
         {
             await Deploy("localhost", "127.0.0.1");
@@ -168,7 +168,7 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
             Assert.All(new[] { "localhost", "127.0.0.1" }, name => Assert.Contains(Estate.Current.Find(name).Hyperv.Switches, s => s.Name == "Back"));
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public async Task TheScalabilityControllerDiscoversTheDeploymentAndQueriesItsNewNode()
         {
             await Deploy("localhost");
@@ -198,19 +198,19 @@ namespace EvveVex.SmartDeployment.Tests.Extensions
         [Fact]
         public async Task TheUpdateControllerConnectsAndUpdatesTheServer()
         {
-            var machine = PartARunTests.GroupMember(Estate.Reset(), "127.0.0.5");
+            var machine = ServerTemplateRunTests.GroupMember(Estate.Reset(), "127.0.0.5");
             AssertSucceeded(await Open<UpdateTemplate>(new HypervTemplateDepot()));
             var controller = new UpdateTemplateController(_engine);
             var configuration = controller.Configuration;
             configuration.WaitHostsDelay = 0;
             configuration.WaitVirtualDisksDelay = 0;
 
-            configuration.InitialServer = new StorableConnectionData { Host = "127.0.0.5", Credential = PartARunTests.Admin };
+            configuration.InitialServer = new StorableConnectionData { Host = "127.0.0.5", Credential = ServerTemplateRunTests.Admin };
             AssertSucceeded(await controller.Connect().WaitAsync(Timeout));
             var server = Assert.Single(configuration.Servers);
             Assert.True(controller.CanEditInitialServer());
 
-            configuration.InstallerPath = DepotRun.WriteMsiTo(_file + ".msi", PartARunTests.Package("EvveVex Storage Server", "15.0.1000.0", PartARunTests.ServerUpgradeCode));
+            configuration.InstallerPath = DepotRun.WriteMsiTo(_file + ".msi", ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
             AssertSucceeded(await controller.__PreUpdate_1().WaitAsync(Timeout));
             AssertSucceeded(await controller.__PreUpdate_2().WaitAsync(Timeout));
             Assert.False(controller.CanEditInitialServer());

@@ -12,9 +12,8 @@ using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Engine.Workflow.States;
 using EvveVex.SmartDeployment.Stubs.Estate;
-using EvveVex.SmartDeployment.Templates;
 using EvveVex.SmartDeployment.Templates.GuestOs;
-using EvveVex.SmartDeployment.Tests.PartA;
+using EvveVex.SmartDeployment.Tests.ServerTemplates;
 using HypervXmlConfigurationTemplate = EvveVex.SmartDeployment.Templates.GuestOs.XmlTemplate.HypervXmlConfigurationTemplate;
 using Xunit;
 
@@ -54,8 +53,9 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
     }
 
     /// <summary>
-    /// The depot that the tests declare: the guest OS templates, which no depot of the library
-    /// lists yet.
+    /// The depot that the tests declare: the Hyper-V templates with the loopback ranges above (as
+    /// HypervTemplateDepot lists them for the wizard, without those ranges) and the vSphere guest OS
+    /// template, which no depot of the library lists.
     /// </summary>
     public class GuestOsTestDepot : TemplateDepot
     {
@@ -67,27 +67,6 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
         };
 
         public override TemplateMetadata SelectionTemplate => null;
-    }
-
-    /// <summary>
-    /// A fact that needs the fragment table of the library, which holds the storage fragments
-    /// of issue 14: until they are in the resources every template with fragments fails to load.
-    /// </summary>
-    public sealed class NeedsFragmentsFactAttribute : FactAttribute
-    {
-        private static readonly string[] Fragments =
-        {
-            "ClusterVD_fragment", "ClusterStorage_fragment", "Share_fragment", "CSV", "VM_fragment", "ScaleoutShare_fragment",
-            "UpdateValidation_fragment", "UpdateExecution_fragment", "HostIntegration_fragment", "VdiVolume_fragment",
-            "SmpProviderNode_fragment", "SmpStorageArray_fragment"
-        };
-
-        public NeedsFragmentsFactAttribute()
-        {
-            var missing = Fragments.Where(name => Resources.ResourceManager.GetString(name) == null).ToArray();
-            if (missing.Length > 0)
-                Skip = "The fragment table needs " + string.Join(", ", missing) + " (issue 14).";
-        }
     }
 
     /// <summary>

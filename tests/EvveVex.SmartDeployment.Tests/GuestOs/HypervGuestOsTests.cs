@@ -43,7 +43,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             configuration.TargetBandwidthWeight = 30;
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void DeploysTheServersOfATwoHostCluster()
         {
             _estate.AddHost("localhost");
@@ -97,7 +97,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             Assert.Equal(2, disk.ServedTo.Count);
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void AddsANodeToADeployment()
         {
             _estate.AddHost("localhost");
@@ -150,7 +150,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             Assert.True(unbound.Count == 0, "Unbound actions: " + string.Join(", ", unbound));
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void TheGuestOsTemplatesLoadTheirMetasAndBindEveryAction()
         {
             foreach (var metadata in new GuestOsTestDepot().Templates)
@@ -168,7 +168,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             }
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void TheVimGuestOsTemplateRunsItsStepsThroughTheEngine()
         {
             var template = _estate.Open<VimGuestOsTemplate>();
@@ -179,7 +179,7 @@ namespace EvveVex.SmartDeployment.Tests.GuestOs
             Assert.Equal("Finish", _estate.Engine.StepDriver.SelectedStep.NameKey);
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void AVirtualMachineTooBigForItsHostsIsCaughtBeforeAnythingIsMade()
         {
             _estate.AddHost("localhost");

@@ -171,7 +171,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             configuration.CustomPorts = customPorts.ToArray();
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void AnEvveVexServerIsDeployedOnTheNode()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
@@ -209,7 +209,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
         /// planned or made on the node.
         /// </summary>
-        [NeedsFragmentsFact]
+        [Fact]
         public void AMissingDcsAdminPasswordIsCaughtBeforeTheDeployment()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))

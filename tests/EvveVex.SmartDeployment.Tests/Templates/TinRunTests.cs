@@ -7,7 +7,6 @@ using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.Test;
 using EvveVex.SmartDeployment.Templates.Tin;
-using EvveVex.SmartDeployment.Tests.GuestOs;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Templates
@@ -51,7 +50,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             return machine;
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void TheTrialDeploysOnThisMachineAsHypervHost()
         {
             var machine = AddThisMachine();
@@ -82,7 +81,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Assert.Equal("TinCommonNode44-grafana.sh", tin.Find("linuxclient").ProvisionedScripts.Last());
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void TheTrialDeploysOnAnEsxHost()
         {
             var machine = AddThisMachine();
@@ -116,7 +115,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// A mistyped password of the ESX host: the host step fails on its connection and stays,
         /// and nothing is deployed.
         /// </summary>
-        [NeedsFragmentsFact]
+        [Fact]
         public void AWrongEsxPasswordKeepsTheHostStep()
         {
             AddThisMachine().Products.Add(new EstateProduct { Name = "PowerCLI", Version = new Version(12, 0), UpgradeCode = new TinEsxDeploymentConfiguration().PowerCliUpgradeCode });

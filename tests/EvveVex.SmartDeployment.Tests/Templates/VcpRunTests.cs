@@ -10,7 +10,6 @@ using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.vCenterPlugin;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
-using EvveVex.SmartDeployment.Tests.GuestOs;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Templates
@@ -78,7 +77,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             return run;
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void ThePluginIsInstalledOnEveryServerAndItsUpdatePlanned()
         {
             using (var run = Run<VCPConfiguration>(typeof(VCPTemplate), Setup("4.0.0.0")))
@@ -114,7 +113,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// <summary>
         /// The licence left unaccepted: the licence step fails and stays, and nothing is installed.
         /// </summary>
-        [NeedsFragmentsFact]
+        [Fact]
         public void AnUnacceptedLicenceKeepsTheLicenceStep()
         {
             using (var run = Run<VCPConfiguration>(typeof(VCPTemplate), Setup("4.0.0.0")))

@@ -21,7 +21,7 @@ using EvveVex.SmartDeployment.Templates.GuestOs;
 using EvveVex.SmartDeployment.Tests.ClusterStorage;
 using EvveVex.SmartDeployment.Tests.Extensions;
 using EvveVex.SmartDeployment.Tests.GuestOs;
-using EvveVex.SmartDeployment.Tests.PartA;
+using EvveVex.SmartDeployment.Tests.ServerTemplates;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Wizard
@@ -227,7 +227,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.False(_services.Closed);
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public async Task TheDeployVerbDeploysTheServersOfTheHostFile()
         {
             await DeployAsync("localhost", "127.0.0.1");
@@ -239,7 +239,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal("Shared", Assert.Single(group.VirtualDisks).Name);
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public async Task TheAddNodeVerbAddsTheNewNodesServerToTheDeployment()
         {
             await DeployAsync("localhost");
@@ -266,13 +266,13 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         [Fact]
         public async Task TheUpdateVerbUpdatesTheServersOfTheServerGroup()
         {
-            var machine = PartARunTests.GroupMember(Estate.Current, "127.0.0.5");
-            var admin = PartARunTests.Admin;
-            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", PartARunTests.DcsAdminPassword, "-h", "0", "-v", "0");
+            var machine = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.5");
+            var admin = ServerTemplateRunTests.Admin;
+            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", ServerTemplateRunTests.DcsAdminPassword, "-h", "0", "-v", "0");
             // The media in the settings' folder, as the download verb leaves them, the installer
             // that of a newer server.
             PlaceOlderMedia();
-            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), PartARunTests.Package("EvveVex Storage Server", "15.0.1000.0", PartARunTests.ServerUpgradeCode));
+            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
 
             // MainWindow.Window_Loaded for the update verb.
             StartWizard();

@@ -74,7 +74,7 @@ namespace EvveVex.SmartDeployment.Templates.Cluster.TwoShares
         public void TryCreateSharesAndFileServers(string step, Configuration config)
         {
             // Share steps are keyed as siblings of the given step: "<parent key>^Share", or just
-            // "^Share" when the parent is the root.
+            // "Share" when the parent is the root.
             NTree<Action> node = Parent.Actions[step].Parent;
             var prefix = node.IsRoot ? string.Empty : node.NameKey + "^";
 

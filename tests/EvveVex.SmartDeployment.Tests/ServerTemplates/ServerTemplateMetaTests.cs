@@ -18,13 +18,13 @@ using EvveVex.SmartDeployment.Templates.Update;
 using EvveVex.SmartDeployment.Templates.VasaProvider;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.PartA
+namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 {
     /// <summary>
     /// The metas of the selection, Simple, SSV, console, host integration, SMP, VASA provider and
     /// update templates agree with the templates' code.
     /// </summary>
-    public class PartAMetaTests
+    public class ServerTemplateMetaTests
     {
         public static IEnumerable<object[]> Templates => new[]
         {
@@ -43,7 +43,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
         }
 
         /// <summary>
-        /// The test templates of this part load and bind; their preset configurations validate.
+        /// Their test templates of TestTemplateDepot load and bind; their preset configurations validate.
         /// </summary>
         [Fact]
         public void TheTestTemplatesLoadBindAndValidate()

@@ -4,7 +4,7 @@ using System.Linq;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Depot;
 
-namespace EvveVex.SmartDeployment.Tests.PartA
+namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 {
     /// <summary>
     /// Checks that a template's meta and its code agree: loading the template binds every key its

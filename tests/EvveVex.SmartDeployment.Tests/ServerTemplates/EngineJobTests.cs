@@ -13,7 +13,7 @@ using EvveVex.SmartDeployment.Templates.Depot;
 using EvveVex.SmartDeployment.Templates.Selection;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.PartA
+namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 {
     /// <summary>
     /// The engine's job with the program's depot: WinEngine started as the program starts it

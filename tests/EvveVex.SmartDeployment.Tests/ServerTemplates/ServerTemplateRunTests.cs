@@ -27,14 +27,15 @@ using VDiskAddConfiguration = EvveVex.SmartDeployment.Templates.SSV.VDiskAdd.Con
 using InstallConfiguration = EvveVex.SmartDeployment.Templates.SSV.Install.Configuration;
 using Xunit;
 
-namespace EvveVex.SmartDeployment.Tests.PartA
+namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 {
     /// <summary>
-    /// Short runs of the templates of MainTemplateDepot whose metas are in part A, each on an
-    /// estate of loopback-named machines, and harmless mistakes their validation catches.
+    /// Short runs of the EvveVex server templates of MainTemplateDepot (SSV, console, SMP, VASA
+    /// provider, update, host integration), each on an estate of loopback-named machines, and
+    /// harmless mistakes their validation catches.
     /// </summary>
     [Collection("Estate")]
-    public class PartARunTests
+    public class ServerTemplateRunTests
     {
         internal static readonly NetworkCredential Admin = new NetworkCredential("administrator", "Admin-Password1");
 
@@ -293,8 +294,7 @@ namespace EvveVex.SmartDeployment.Tests.PartA
         [Fact]
         public void HAPairMakesAPairOfTwoServers()
         {
-            if (!ClusterStorage.ClusterTemplateTests.NamesStayLocal)
-                return;
+            ClusterStorage.ClusterTemplateTests.AssertNamesStayLocal();
             var estate = Estate.Reset();
             var first = StorageServer(estate, System.Environment.MachineName);
             var second = StorageServer(estate, "localhost");

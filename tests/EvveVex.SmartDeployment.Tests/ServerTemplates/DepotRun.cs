@@ -12,7 +12,7 @@ using EvveVex.SmartDeployment.Engine.Workflow.States;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 
-namespace EvveVex.SmartDeployment.Tests.PartA
+namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 {
     /// <summary>
     /// A template of a depot run through WinEngine as the program runs it, its state stored to a
