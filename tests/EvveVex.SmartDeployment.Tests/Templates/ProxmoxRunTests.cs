@@ -10,7 +10,6 @@ using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Config;
 using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS;
-using EvveVex.SmartDeployment.Tests.GuestOs;
 using Xunit;
 
 namespace EvveVex.SmartDeployment.Tests.Templates
@@ -179,7 +178,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             configuration.CustomPorts = customPorts.ToArray();
         }
 
-        [NeedsFragmentsFact]
+        [Fact]
         public void AnEvveVexServerIsDeployedOnEachNode()
         {
             var names = _nodes.Select(n => n.Name).ToArray();
@@ -225,7 +224,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
         /// planned or made on the node.
         /// </summary>
-        [NeedsFragmentsFact]
+        [Fact]
         public void AMissingDcsAdminPasswordIsCaughtBeforeTheDeployment()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
