@@ -25,8 +25,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void TwoSharesMakesAnSmbAndAnNfsShareOnTheCluster()
         {
-            if (!Machine.CanPing(ScaleoutFileServer))
-                return;
+            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
             var local = ClusterStorageRun.NewCluster();
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(TwoSharesTemplate)))
             {
@@ -66,8 +65,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void VmMakesAHighlyAvailableVirtualMachineOnAScaleOutShare()
         {
-            if (!Machine.CanPing(ScaleoutFileServer))
-                return;
+            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
             var local = ClusterStorageRun.NewCluster(hyperv: true);
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(VmTemplate)))
             {

@@ -89,8 +89,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         private static void RunCluster(Type templateType, Action<BaseOsConfiguration> configure, Action<EstateMachine[]> check)
         {
             AssertNamesStayLocal();
-            if (!Machine.CanPing(ScaleoutFileServer))
-                return;
+            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
             var machines = NewEstate();
             var installer = ClusterStorageRun.WriteServerInstaller(Build);
             try
