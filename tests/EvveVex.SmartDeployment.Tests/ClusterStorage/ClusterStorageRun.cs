@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using EvveVex.SmartDeployment.Actions;
+using EvveVex.SmartDeployment.Engine.Common.Helpers;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Depot;
 using EvveVex.SmartDeployment.Engine.Workflow;
@@ -23,6 +24,16 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
     {
         public const string Domain = "evvevex.test";
         public const string SecondNode = "node2";
+
+        // The scale-out file server answers pings as a loopback address.
+        public const string ScaleoutFileServer = "127.0.0.9";
+
+        /// <summary>
+        /// Fails, with the reason, when the scale-out file server's address answers no ping, so
+        /// that a run which needs it does not pass without running.
+        /// </summary>
+        public static void AssertScaleoutFileServerAnswers() =>
+            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
 
         private sealed class RunEngine : WinEngine
         {

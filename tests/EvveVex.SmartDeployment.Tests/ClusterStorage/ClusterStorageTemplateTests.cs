@@ -1,6 +1,5 @@
 using System.Linq;
 using EvveVex.SmartDeployment.Actions;
-using EvveVex.SmartDeployment.Engine.Common.Helpers;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using TwoSharesConfiguration = EvveVex.SmartDeployment.Templates.Cluster.TwoShares.Configuration;
@@ -19,13 +18,10 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
     [Collection(EstateCollection.Name)]
     public class ClusterStorageTemplateTests
     {
-        // The scale-out file server answers pings as a loopback address.
-        private const string ScaleoutFileServer = "127.0.0.9";
-
         [Fact]
         public void TwoSharesMakesAnSmbAndAnNfsShareOnTheCluster()
         {
-            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
+            ClusterStorageRun.AssertScaleoutFileServerAnswers();
             var local = ClusterStorageRun.NewCluster();
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(TwoSharesTemplate)))
             {
@@ -34,7 +30,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 configuration.ShareSelected = true;
                 configuration.ScaleoutShareConfiguration.StorageDiskName = "SmbData";
                 configuration.ScaleoutShareConfiguration.StorageDiskSize = "10";
-                configuration.ScaleoutShareConfiguration.ScaleoutFileServerName = ScaleoutFileServer;
+                configuration.ScaleoutShareConfiguration.ScaleoutFileServerName = ClusterStorageRun.ScaleoutFileServer;
                 configuration.ShareConfiguration.StorageDiskName = "NfsData";
                 configuration.ShareConfiguration.StorageDiskSize = "20";
                 configuration.ShareConfiguration.FileServerName = "nfs1";
@@ -53,7 +49,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             }
 
             var cluster = local.Cluster;
-            Assert.Contains(cluster.Groups, g => g.Name == ScaleoutFileServer && g.Type == ClusterGroupType.ScaleOutFileServer);
+            Assert.Contains(cluster.Groups, g => g.Name == ClusterStorageRun.ScaleoutFileServer && g.Type == ClusterGroupType.ScaleOutFileServer);
             Assert.Contains(cluster.Groups, g => g.Name == "nfs1" && g.Type == ClusterGroupType.FileServer);
             var group = local.EvveVex.Server.Group;
             Assert.Equal(new[] { "NfsData", "SmbData" }, group.VirtualDisks.Select(d => d.Name).OrderBy(n => n));
@@ -65,14 +61,14 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         [Fact]
         public void VmMakesAHighlyAvailableVirtualMachineOnAScaleOutShare()
         {
-            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
+            ClusterStorageRun.AssertScaleoutFileServerAnswers();
             var local = ClusterStorageRun.NewCluster(hyperv: true);
             using (var run = ClusterStorageRun.Start(new MainTemplateDepot(), typeof(VmTemplate)))
             {
                 var configuration = (VmConfiguration)run.Template.Configuration;
                 configuration.StorageDiskName = "vm1";
                 configuration.StorageDiskSize = "40";
-                configuration.ScaleoutFileServerName = ScaleoutFileServer;
+                configuration.ScaleoutFileServerName = ClusterStorageRun.ScaleoutFileServer;
 
                 run.RunTo("Done");
                 Assert.True(run.Engine.TemplateCompleted);
@@ -80,7 +76,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
             }
 
             var cluster = local.Cluster;
-            Assert.Contains(cluster.Groups, g => g.Name == ScaleoutFileServer && g.Type == ClusterGroupType.ScaleOutFileServer);
+            Assert.Contains(cluster.Groups, g => g.Name == ClusterStorageRun.ScaleoutFileServer && g.Type == ClusterGroupType.ScaleOutFileServer);
             Assert.Contains(cluster.Groups, g => g.Name == "vm1" && g.Type == ClusterGroupType.VirtualMachine);
             Assert.Contains(cluster.Disks, d => d.IsSharedVolume && d.SharedVolumePath == @"C:\ClusterStorage\Volume1");
             Assert.Contains(local.VirtualMachines, m => m.Name == "vm1");
@@ -98,7 +94,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 var configuration = (VmConfiguration)run.Template.Configuration;
                 configuration.StorageDiskName = "vm1";
                 configuration.StorageDiskSize = "40";
-                configuration.ScaleoutFileServerName = ScaleoutFileServer;
+                configuration.ScaleoutFileServerName = ClusterStorageRun.ScaleoutFileServer;
 
                 run.RunTo("VirtualMachine");
                 Assert.Equal(ActionBlockRunResult.Failed, run.RunSelectedStep());

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using EvveVex.SmartDeployment.Actions;
-using EvveVex.SmartDeployment.Engine.Common.Helpers;
 using EvveVex.SmartDeployment.Stubs.Estate;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.Share;
 using EvveVex.SmartDeployment.Templates.Cluster.BaseOs.VDI;
@@ -26,9 +25,6 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
     public class ClusterTemplateTests
     {
         private const string Password = "Dcs-Admin1";
-
-        // The scale-out file server answers pings as a loopback address.
-        private const string ScaleoutFileServer = "127.0.0.9";
 
         private static readonly Version Build = new Version(15, 0, 900, 0);
 
@@ -89,7 +85,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
         private static void RunCluster(Type templateType, Action<BaseOsConfiguration> configure, Action<EstateMachine[]> check)
         {
             AssertNamesStayLocal();
-            Assert.True(Machine.CanPing(ScaleoutFileServer), "The scale-out file server's address " + ScaleoutFileServer + " answers no ping here.");
+            ClusterStorageRun.AssertScaleoutFileServerAnswers();
             var machines = NewEstate();
             var installer = ClusterStorageRun.WriteServerInstaller(Build);
             try
@@ -127,7 +123,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 shares.ShareSelected = false;
                 shares.ScaleoutShareConfiguration.StorageDiskName = "SmbData";
                 shares.ScaleoutShareConfiguration.StorageDiskSize = "10";
-                shares.ScaleoutShareConfiguration.ScaleoutFileServerName = ScaleoutFileServer;
+                shares.ScaleoutShareConfiguration.ScaleoutFileServerName = ClusterStorageRun.ScaleoutFileServer;
             }, machines =>
             {
                 Assert.Contains(machines[0].Cluster.Groups, g => g.Type == ClusterGroupType.ScaleOutFileServer);
@@ -144,7 +140,7 @@ namespace EvveVex.SmartDeployment.Tests.ClusterStorage
                 var vm = ((VmClusterConfiguration)configuration).VMConfiguration;
                 vm.StorageDiskName = "vm1";
                 vm.StorageDiskSize = "40";
-                vm.ScaleoutFileServerName = ScaleoutFileServer;
+                vm.ScaleoutFileServerName = ClusterStorageRun.ScaleoutFileServer;
             }, machines =>
             {
                 Assert.All(machines, m => Assert.Contains("Hyper-V", m.Features));
