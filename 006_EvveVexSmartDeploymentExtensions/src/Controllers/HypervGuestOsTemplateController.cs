@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Threading.Tasks;
+using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
 
 namespace EvveVex.SmartDeployment.Extensions.Controllers
@@ -23,7 +25,13 @@ namespace EvveVex.SmartDeployment.Extensions.Controllers
         public T Configuration => (T)TemplateConfiguration;
 
         /// <inheritdoc />
-        public Task<StepRunResult> LoadXmlConfiguration() => RunCommandAsync(new[] { "LoadXmlConfiguration" });
+        /// <remarks>
+        /// The engine runs only unfinished actions, so each load makes the load's actions not
+        /// started again before they run: every load reads its own file.
+        /// </remarks>
+        public Task<StepRunResult> LoadXmlConfiguration() => RunCommandAsync(new[] { "LoadXmlConfiguration" },
+            step => EngineController.Engine.Template.Actions.TryFindByNameKey("LoadXmlConfiguration").AllNodes
+                .Select(action => action.Data).OfType<OperationAction>().ToList().ForEach(action => action.Reset()));
 
         /// <inheritdoc />
         public Task<StepRunResult> QueryData() => RunCommandAsync(new[] { "QueryData" });

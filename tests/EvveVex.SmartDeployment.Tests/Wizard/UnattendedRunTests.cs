@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Xml.Linq;
 using EvveVex.SmartDeployment.Engine.Workflow;
 using EvveVex.SmartDeployment.Extensions.Controllers;
 using EvveVex.SmartDeployment.Extensions.Downloader;
@@ -413,6 +414,24 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal(saved, Shown());
             Assert.All(new[] { "localhost EVX-localhost", "4 16384 107374182400", "target1 Target False 127.60.0.0/24", "127.0.0.1 mirror1 vswitch2" },
                 part => Assert.Contains(part, saved));
+
+            // Each load reads its own file: a second file loads, and a file too old is refused.
+            string Variant(string name, string cpu, string vmName, string version)
+            {
+                var document = XDocument.Load(file);
+                document.Root.Element("VM").SetAttributeValue("CPU", cpu);
+                document.Descendants().First(element => element.Attribute("VmName") != null).SetAttributeValue("VmName", vmName);
+                document.Root.SetAttributeValue("Version", version);
+                var path = Path.Combine(_folder, name);
+                document.Save(path);
+                return path;
+            }
+            var version = XDocument.Load(file).Root.Attribute("Version").Value;
+            await Cluster.GetInstance().LoadXmlConfiguration(Variant("second.xml", "3", "SL-EVX-EAST", version)).WaitAsync(Timeout);
+            Assert.Equal(3, configuration.CpuCount);
+            Assert.Contains(configuration.Hypervisors, host => host.ComputerName == "SL-EVX-EAST");
+            var refused = await Assert.ThrowsAnyAsync<Exception>(() => Cluster.GetInstance().LoadXmlConfiguration(Variant("old.xml", "2", "EVX-OLD", "1.0.1")).WaitAsync(Timeout));
+            Assert.Contains("version 1.0.1 is no longer supported", refused.Message);
         }
     }
 }
