@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Model.Config;
 
 namespace EvveVex.SmartDeployment.Extensions.Controllers
@@ -30,8 +29,7 @@ namespace EvveVex.SmartDeployment.Extensions.Controllers
         /// started again before they run: every load reads its own file.
         /// </remarks>
         public Task<StepRunResult> LoadXmlConfiguration() => RunCommandAsync(new[] { "LoadXmlConfiguration" },
-            step => EngineController.Engine.Template.Actions.TryFindByNameKey("LoadXmlConfiguration").AllNodes
-                .Select(action => action.Data).OfType<OperationAction>().ToList().ForEach(action => action.Reset()));
+            step => Operations("LoadXmlConfiguration").ToList().ForEach(action => action.Reset()));
 
         /// <inheritdoc />
         public Task<StepRunResult> QueryData() => RunCommandAsync(new[] { "QueryData" });

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
@@ -70,9 +71,16 @@ namespace EvveVex.SmartDeployment.Extensions.Controllers
         /// </summary>
         protected bool NotStarted(string actionKey)
         {
+            return Operations(actionKey).All(action => action.Status == OperationActionStatus.NotStarted);
+        }
+
+        /// <summary>
+        /// The operations under the key; none if the template has no action of that key.
+        /// </summary>
+        protected IEnumerable<OperationAction> Operations(string actionKey)
+        {
             var node = EngineController.Engine.Template.Actions.TryFindByNameKey(actionKey);
-            return node == null || node.AllNodes.Select(action => action.Data).OfType<OperationAction>()
-                .All(action => action.Status == OperationActionStatus.NotStarted);
+            return node == null ? Enumerable.Empty<OperationAction>() : node.AllNodes.Select(action => action.Data).OfType<OperationAction>();
         }
     }
 }
