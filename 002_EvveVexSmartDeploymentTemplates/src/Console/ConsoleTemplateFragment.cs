@@ -88,7 +88,7 @@ namespace EvveVex.SmartDeployment.Templates.Console
             // Two hosts entered under different names can resolve to the same FQDN, for example
             // "srv1" and "srv1.corp.local". The second install would then target the same machine
             // twice.
-            if (configuration.ConsoleHosts.Count(h => h.DnsName.Equals(hostData.DnsName)) > 1)
+            if (configuration.ConsoleHosts.Count(h => h.DnsName.Equals(hostData.DnsName, StringComparison.OrdinalIgnoreCase)) > 1)
             {
               Parent.Details.Text = string.Format(Resources.HostAlreadyExistsMessage, hostData.Host);
 
