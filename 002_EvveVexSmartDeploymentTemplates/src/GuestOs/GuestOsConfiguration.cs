@@ -1104,7 +1104,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
                     {
                         VirtualSwitchConfiguration cVirtualSwitch = new VirtualSwitchConfiguration
                         {
-                            HypervisorId = s.Host,
+                            HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, s.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? s.Host,
                             Id = $"{Guid.NewGuid()}",
                             Name = s.Name,
                             BandwidthReservationMode = BandwidthReservationMode.Automatic,
@@ -1136,7 +1136,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
             {
                 return new NetworkBinding
                 {
-                    HypervisorId = nb.Binding.Host,
+                    HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
                     NetworkName = nb.Network.Name,
                     VirtualSwitchId = VirtualSwitches.FirstOrDefault(s => string.Equals(s.Name, nb.Binding.VirtualSwitch, StringComparison.OrdinalIgnoreCase) &&
                                                                           string.Equals(s.HypervisorId, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id
@@ -1155,7 +1155,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
             })).Where(nb => !string.IsNullOrWhiteSpace(nb.Binding.IP))
               .Select(nb => new CustomPortConfiguration
               {
-                  HypervisorId = nb.Binding.Host,
+                  HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
                   NetworkName = nb.Network.Name,
                   IpAddress = IPAddress.Parse(nb.Binding.IP)
               })
