@@ -221,7 +221,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
                             {
                                 Host = host,
                                 VirtualSwitch = VirtualSwitches.Where(sw => sw.Id == nb.VirtualSwitchId).Select(sw => sw.Name).First(),
-                                IP = CustomPorts?.Where(port => string.Equals(port.NetworkName, net.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(port.HypervisorId, host, StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.IpAddress.ToString()
+                                IP = CustomPorts?.Where(port => string.Equals(port.NetworkName, net.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(port.HypervisorId, nb.HypervisorId, StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.IpAddress.ToString()
                             };
                         }).ToArray()
                     };
