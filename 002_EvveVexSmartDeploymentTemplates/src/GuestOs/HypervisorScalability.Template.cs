@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Xml.Serialization;
 using EvveVex.Integrations.Common.Management;
 using EvveVex.Integrations.Common.Net;
@@ -109,10 +110,10 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
                 names.Add(hypervisor.ComputerName);
 
                 var info = Dns.GetHostEntry(hypervisor.Id);
-                // The first DNS address is taken as the host's management address. It is used
-                // below to flag the adapter carrying it, so that adapter is never given to a new
-                // switch.
-                hostIpMap.Add(hypervisor.Id, info.AddressList.First());
+                // The first IPv4 DNS address, or else the first DNS address, is taken as the host's
+                // management address. It is used below to flag the adapter carrying it, so that
+                // adapter is never given to a new switch.
+                hostIpMap.Add(hypervisor.Id, info.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? info.AddressList.First());
             }
 
             Configuration.PhysicalAdapters = Configuration.Inventory.GetItems<PhysicalAdapter>()
