@@ -130,7 +130,7 @@ namespace EvveVex.SmartDeployment.Templates.HostIntegration
                     // Duplicates are compared by fully qualified DNS name, so two different
                     // entries that resolve to one machine are rejected. The message names the
                     // first duplicate found.
-                    if (Configuration.Hosts.Count(h => h.DnsName.Equals(hostData.DnsName)) > 1)
+                    if (Configuration.Hosts.Count(h => h.DnsName.Equals(hostData.DnsName, StringComparison.OrdinalIgnoreCase)) > 1)
                     {
                         parent.Details.Text = string.Format(Resources.HostAlreadyExistsMessage, hostData.Host);
                         return OperationActionResult.Failed;
@@ -437,7 +437,7 @@ namespace EvveVex.SmartDeployment.Templates.HostIntegration
                 // to its build, and no further checks run.
                 using (var sha1 = SHA1.Create())
                 {
-                    using (var fileStream = new System.IO.FileStream(Configuration.InstallerPath, System.IO.FileMode.Open))
+                    using (var fileStream = new System.IO.FileStream(Configuration.InstallerPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                     {
                         var hash = sha1.ComputeHash(fileStream)
                             .Select(b => b.ToString(@"X2"))
