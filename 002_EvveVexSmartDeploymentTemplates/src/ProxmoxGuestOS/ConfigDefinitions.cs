@@ -386,6 +386,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
         public override void Store(StringBuilder storage)
         {
             base.Store(storage);
+            StoreString(storage, nameof(MacAddress), MacAddress);
             StoreValue(storage, nameof(IsBound), IsBound);
             StoreValue(storage, nameof(IsPreconfigured), IsPreconfigured);
             StoreValue(storage, nameof(IsActive), IsActive);
@@ -755,7 +756,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                     DefaultGateway = IPAddress.Parse(RestoreString(value));
                     break;
                 case nameof(DnsServers):
-                    DnsServers = RestoreString(value).Split(',').Select(item => IPAddress.Parse(item.Trim())).ToArray();
+                    DnsServers = RestoreString(value).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(item => IPAddress.Parse(item.Trim())).ToArray();
                     break;
                 case nameof(NetworkType):
                     this.NetworkType = RestoreEnum<NetworkType>(value);
