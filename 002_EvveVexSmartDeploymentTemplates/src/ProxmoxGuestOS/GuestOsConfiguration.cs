@@ -870,7 +870,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 					}
 
 					//	Validate that the gateway is in the right range
-					if (network.DefaultGateway != null && !ipNet.Contains(network.DefaultGateway, false))
+					if (network.DefaultGateway != null && (ipNet == null || !ipNet.Contains(network.DefaultGateway, false)))
 					{
 						var message = string.Format(ProxmoxGuestOSResources.NetConfigGatewayNotInRange, network.DefaultGateway, network.Network, network.Netmask, network.Name);
 						yield return new ValidationResult(nameof(ProxmoxGuestOSResources.NetworkSettingsTag), message);
