@@ -68,7 +68,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
             // A null list is not written, so restoring leaves StorageDevices at its default.
             if (StorageDevices != null)
             {
-                StoreString(storage, nameof(StorageDevices), StorageDevices.ToString());
+                StoreObjectArray(storage, nameof(StorageDevices), StorageDevices.ToArray());
             }
         }
         public IEnumerable<ValidationResult> Validate()
