@@ -174,10 +174,10 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                                     .First();
 
                                 // The custom port is matched by comparing its HypervisorId with
-                                // the host name found above. A missing port leaves IP, VLAN and
+                                // the binding's hypervisor id. A missing port leaves IP, VLAN and
                                 // initiator null and expert mode false.
                                 var customPort = CustomPorts?.Where(port =>
-                                        string.Equals(port.NetworkName, n.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(port.HypervisorId, host, StringComparison.OrdinalIgnoreCase))
+                                        string.Equals(port.NetworkName, n.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(port.HypervisorId, nb.HypervisorId, StringComparison.OrdinalIgnoreCase))
                                     .FirstOrDefault();
 
                                 var hostBinding = new NetworkHostBinding()
@@ -243,7 +243,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
             // A non-management network is rejected when it lacks CIDR or IP range, or when it sets
             // DNS or a gateway. Enum.Parse throws on an unknown type name.
             var invalidNetworkBindingsConfiguration = XmlConfiguration.Network.Networks
-                .Where(n => (NetworkType)Enum.Parse(typeof(NetworkType), n.Type) != NetworkType.Management &&
+                .Where(n => (string.IsNullOrEmpty(n.Type) ? NetworkType.None : (NetworkType)Enum.Parse(typeof(NetworkType), n.Type)) != NetworkType.Management &&
                             (string.IsNullOrWhiteSpace(n.CIDR) ||
                              string.IsNullOrWhiteSpace(n.IPRange) ||
                              n.DNS != null ||
