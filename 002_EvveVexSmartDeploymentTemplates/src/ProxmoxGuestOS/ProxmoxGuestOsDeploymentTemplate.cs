@@ -396,7 +396,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 
                             // Addresses already reserved by custom ports are skipped, so
                             // expert-mode ports keep theirs.
-                            if (customPorts.Any(p => addresses.Current.Equals(p.IpAddress)) == false)
+                            if (customPorts.Any(p => addresses.Current.Equals(p.IpAddress) || addresses.Current.Equals(p.InitiatorIP)) == false)
                             {
                                 try
                                 {
