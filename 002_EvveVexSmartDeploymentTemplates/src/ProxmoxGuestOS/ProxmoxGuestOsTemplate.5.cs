@@ -270,9 +270,9 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
             {
                 var task = (ProxmoxDeploymentTask)GetActionHostTask(parent);
                 var bridge = GetActionHostAdapter(task.HypervisorId, parent);
-                // The first binding that uses this bridge decides the network, so when several
+                // The first binding on this hypervisor that uses this bridge decides the network, so when several
                 // networks share a bridge, only the first one's CIDR and name are applied.
-                var netBinding = Configuration.NetworkBindings.First(n => n.NetworkBridgeId.Equals(bridge.NetworkBridgeId));
+                var netBinding = Configuration.NetworkBindings.First(n => n.HypervisorId.Equals(task.HypervisorId) && n.NetworkBridgeId.Equals(bridge.NetworkBridgeId));
 
                 var network = Configuration.Networks.First(n => n.Name.Equals(netBinding.NetworkName));
                 var networkBridge = Configuration.NetworkBridges.First(s => s.HypervisorId.Equals(task.HypervisorId) && s.Id.Equals(bridge.NetworkBridgeId));
