@@ -72,8 +72,8 @@ namespace EvveVex.SmartDeployment.Templates.SMP
         }
 
         /// <summary>
-        /// Reads StorageArrayConnection.Host without a null check, so a skipped array with no
-        /// connection throws here.
+        /// Reads StorageArrayConnection.Host with a null check, so a skipped array with no
+        /// connection gives a server group entry without a host.
         /// </summary>
         public override ConfigurationReport GetSummary(string summaryName)
             => new ConfigurationReport
@@ -81,7 +81,7 @@ namespace EvveVex.SmartDeployment.Templates.SMP
                 Items =
                     {
                         new ConfigurationReportItem {Name = ConfigurationBase.SMP_HOST_NAME, Description = NodeConnection.Host},
-                        new ConfigurationReportItem {Name = ConfigurationBase.SERVERGROUP, Description = StorageArrayConnection.Host}
+                        new ConfigurationReportItem {Name = ConfigurationBase.SERVERGROUP, Description = StorageArrayConnection?.Host}
                     }
             };
     }
