@@ -24,11 +24,11 @@ namespace EvveVex.SmartDeployment.Templates.Selection
 			if (string.IsNullOrWhiteSpace(ProductId) && !OpenSavedTemplate)
 				yield return new ValidationResult("Product", Resources.InvalidProductMessage);
 
-			// Category and template are always required, even when opening a saved template.
-			if (string.IsNullOrWhiteSpace(CategoryId))
+			// Category and template are required unless opening a saved template.
+			if (string.IsNullOrWhiteSpace(CategoryId) && !OpenSavedTemplate)
 				yield return new ValidationResult("Category", Resources.InvalidCategoryMessage);
 
-			if (string.IsNullOrWhiteSpace(TemplateId))
+			if (string.IsNullOrWhiteSpace(TemplateId) && !OpenSavedTemplate)
 				yield return new ValidationResult("Template", Resources.InvalidTemplateMessage);
 		}
 	}
