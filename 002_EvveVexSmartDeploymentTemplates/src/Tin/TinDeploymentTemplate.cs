@@ -452,9 +452,9 @@ namespace EvveVex.SmartDeployment.Templates.Tin
             parent.Details = string.Format(BaseOsResources.RamPrerequisite, 11m, ramSize);
 
             // A failed prerequisite is still passed when the measured GiB reach 11, and in that
-            // case the failed state is returned as is. Otherwise the step fails.
+            // case the step succeeds. Otherwise the step fails.
             if (result.State == Common.Entity.ResultState.Success || 11 <= ramSize)
-                return FromResultState(result.State);
+                return OperationActionResult.Success;
             else
                 return OperationActionResult.Failed;
         }
