@@ -167,8 +167,8 @@ namespace EvveVex.SmartDeployment.Templates.Tin
 
         /// <summary>
         /// Copies images from images\&lt;subfolder&gt; beside the executing assembly into
-        /// machines\&lt;vmName&gt;, attached to the selected switch; the action's result is ignored
-        /// and success is always returned.
+        /// machines\&lt;vmName&gt;, attached to the selected switch; the action's result state is
+        /// returned.
         /// </summary>
         private OperationActionResult DeployHvVm(string vmName,
             string imagesSubfolder = "win",
@@ -181,7 +181,7 @@ namespace EvveVex.SmartDeployment.Templates.Tin
             var srcPath = Path.Combine(root, $"images\\{imagesSubfolder}\\");
             var destPath = Path.Combine(root, $"machines\\{vmName}\\");
 
-            new TinHypervDeployAction
+            var result = new TinHypervDeployAction
             {
                 SrcPath = srcPath,
                 DestPath = destPath,
@@ -192,7 +192,7 @@ namespace EvveVex.SmartDeployment.Templates.Tin
                 SwitchName = Configuration.SelectedInventoryItem.Name
             }.Execute();
 
-            return OperationActionResult.ResultSuccessful;
+            return FromResultState(result.State);
         }
 
         /// <summary>
