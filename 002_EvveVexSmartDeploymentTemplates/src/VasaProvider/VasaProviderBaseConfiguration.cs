@@ -67,6 +67,7 @@ namespace EvveVex.SmartDeployment.Templates.VasaProvider
         public override void Store(StringBuilder storage)
         {
             base.Store(storage);
+            StorableItem.StoreString(storage, nameof(Port), Port.ToString());
             // A null InstallerVersion is skipped and leaves the restored value null.
             if (InstallerVersion != null)
                 StorableItem.StoreString(storage, nameof(InstallerVersion), InstallerVersion.ToString());
@@ -86,6 +87,10 @@ namespace EvveVex.SmartDeployment.Templates.VasaProvider
 
             switch (name)
             {
+                case nameof(Port):
+                    if (ushort.TryParse(StorableItem.RestoreString(value), out ushort port))
+                        Port = port;
+                    break;
                 case nameof(InstallerVersion):
                     // An unparseable stored version is ignored and the property keeps its current
                     // value.
