@@ -64,6 +64,11 @@ namespace EvveVex.SmartDeployment.Templates.VasaProvider
                 };
 
                 var prerequisiteResult = prerequisite.Execute();
+                if (prerequisiteResult.State != ResultState.Success)
+                {
+                    return OperationActionResult.Fail;
+                }
+
                 // These values also feed the summary report, so a skipped connection step leaves
                 // them empty there.
                 Configuration.ServerGroupAlias = prerequisiteResult.ServerGroup.Alias;
