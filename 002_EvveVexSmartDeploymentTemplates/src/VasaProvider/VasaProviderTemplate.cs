@@ -499,12 +499,12 @@ namespace EvveVex.SmartDeployment.Templates.VasaProvider
                 actionKey,
                 (parent, e) =>
                 {
-                    // The array is registered using the active provider host as the array host and
-                    // the node connection host as the provider host.
+                    // The array is registered using the node connection host as the array host and
+                    // the active provider host as the provider host.
                     var registerArray = new RegisterStorageArrayInstallAction
                     {
-                        StorageArrayHost = Configuration.ProviderActiveHost,
-                        VasaProviderHost = Configuration.NodeConnection.Host,
+                        StorageArrayHost = Configuration.NodeConnection.Host,
+                        VasaProviderHost = Configuration.ProviderActiveHost,
                         Port = Configuration.Port
                     };
                     var result = registerArray.Execute();
