@@ -82,8 +82,11 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
                     ComputerName = base.Configuration.NodeConnection.Host,
                     Credential = base.Configuration.NodeConnection.Credential
                 }.Execute();
-                // The state of the result is not checked here, so ServerGroup is read from any
-                // result the prerequisite returns.
+                // ServerGroup is read only from a result that succeeded.
+                if (executiveConnectionResult.State != ResultState.Succeeded)
+                {
+                    return OperationActionResult.Failed;
+                }
                 base.Configuration.ServerGroupAlias = executiveConnectionResult.ServerGroup.Alias;
                 base.Configuration.ServerGroupHostNames = executiveConnectionResult.ServerGroup.HostNames;
                 return OperationActionResult.Completed;
