@@ -224,7 +224,7 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
 
                 // Checked again right before updating, since the version may have changed after
                 // CheckVCPInstalled ran; a server at or above the installer version fails here.
-                if (productResult.State == ResultState.Succeeded && productResult.DetectedVersion.CompareTo(Configuration.InstallerVersion) >= 0)
+                if (productResult.State == ResultState.Succeeded && Configuration.InstallerVersion != null && productResult.DetectedVersion.CompareTo(Configuration.InstallerVersion) >= 0)
                 {
                     parent.Details = string.Format(VCPResources.VCPNotUpgradableMessage, Configuration.InstallerVersion);
                     return OperationActionResult.Failed;
