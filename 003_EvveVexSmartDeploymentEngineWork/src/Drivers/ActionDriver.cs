@@ -208,6 +208,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
             {
                 // Stays Failed if the parallel query throws.
                 var runResult = ActionBlockRunResult.Failed;
+                var cancelRequested = false;
                 try
                 {
                     runResult = actionListsData
@@ -220,7 +221,10 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
                             // Each list gets its own arguments, so a cancel request in one list
                             // stops only that list.
                             var blockArgs = new ActionResultArguments();
-                            return runGroups(actionData.Groups, blockArgs);
+                            var blockResult = runGroups(actionData.Groups, blockArgs);
+                            if (blockArgs.Request == ActionResultRequest.Cancel)
+                                cancelRequested = true;
+                            return blockResult;
                         })
                         .Aggregate(
                             ActionBlockRunResult.Success,
@@ -244,9 +248,11 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
 
                 Engine.CompleteAbort();
                 IsActionBlockRunning = false;
-                // Completion is reported with fresh arguments, so per-list requests are not passed
-                // on.
+                // Completion is reported with fresh arguments; a cancel request from any list is
+                // passed on.
                 var e = new ActionResultArguments();
+                if (cancelRequested)
+                    e.Request = ActionResultRequest.Cancel;
                 fireActionBlockCompleted(runResult, e);
 
             });
