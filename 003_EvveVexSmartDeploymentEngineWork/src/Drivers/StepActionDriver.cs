@@ -143,8 +143,20 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
 
             if (rebootedAction == null) return;
 
-            // First throws if none of the action's steps triggers actions.
-            var rebootedStep = StepActionMap.GetSteps(rebootedAction).First(step => step.Data.TriggersAction);
+            // An action mapped only to plain steps is run by the following step that triggers actions.
+            var rebootedStep = StepActionMap.GetSteps(rebootedAction).FirstOrDefault(step => step.Data.TriggersAction);
+
+            if (rebootedStep == null)
+            {
+                rebootedStep = StepActionMap.GetSteps(rebootedAction).FirstOrDefault();
+
+                while (rebootedStep != null && !rebootedStep.Data.TriggersAction)
+                {
+                    rebootedStep = Steps.Next(rebootedStep, null);
+                }
+
+                if (rebootedStep == null) return;
+            }
 
             // Immediate actions resume at the step that triggered them.
             if (!(rebootedAction.Data is OperationAction op) || !op.IsDeferred)
@@ -281,6 +293,12 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
             
             // The running step is excluded so its own actions are not part of the deferred batch.
             triggeredDeferredActionSteps.Remove(RunningStep);
+
+            // With no earlier step that triggers actions nothing deferred waits; an empty block on
+            // the running step completes at once and moves on, as an immediate step without
+            // actions does.
+            if (triggeredDeferredActionSteps.Count == 0)
+                return RunStepsBlockAsync(new List<NTree<Step>> { RunningStep }, a => false, false);
                 
             return RunStepsBlockAsync(triggeredDeferredActionSteps, actionsFilter, true);
         }
