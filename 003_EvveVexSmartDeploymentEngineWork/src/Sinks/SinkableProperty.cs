@@ -21,8 +21,8 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Sinks
             private set
             {
                 // A value that was never initialised always fires the event. For a reference T, a
-                // null _data would throw here.
-                if (!_data.Equals(value) || !_init)
+                // null _data is compared without throwing.
+                if (!_init || !object.Equals(_data, value))
                 {
                     _data = value;
                     _init = true;
