@@ -67,6 +67,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
           }
           else
           {
+            _isDefaultCredentials = false;
             _clusterUserName = parameters.Credential.UserName;
             _clusterPassword = parameters.Credential.SecurePassword;
           }
@@ -276,9 +277,9 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
       {
         IsLoggedIn = false;
         ProgressStatusText = Resources.StatusLoginFailed;
-        if (Wizard.GetInstance().WizardType == WizardType.Standard)
+        if (Wizard.GetInstance().WizardType == WizardType.UnattendedDeployAdd)
         {
-          // In a Standard run a failed login ends the process with exit code -1, so the message
+          // In an unattended run a failed login ends the process with exit code -1, so the message
           // box below is shown only for the other wizard types.
           Environment.Exit(-1);
         }
