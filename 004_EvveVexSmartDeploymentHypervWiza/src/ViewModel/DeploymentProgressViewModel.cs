@@ -20,6 +20,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
     {
         private bool _isDeployProgress = true;
         private HypervServer[] _servers;
+        private bool _abortRequested;
 
         public DeploymentProgressViewModel()
         {
@@ -77,7 +78,17 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         /// <summary>
         /// Determines if user requested to abort the deployment in progress.
         /// </summary>
-        public bool AbortRequested { get; set; }
+        public bool AbortRequested
+        {
+            get => _abortRequested;
+
+            set
+            {
+                _abortRequested = value;
+                RaisePropertyChanged("AbortRequested");
+                RaisePropertyChanged("ExitButtonEnabled");
+            }
+        }
 
         /// <summary>
         /// While deploying, the button reads Abort only if abort is enabled; otherwise it reads
