@@ -64,6 +64,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
                     }
                     else
                     {
+                        _isDefaultCredentials = false;
                         _clusterUserName = unattendedParams.Credential.UserName;
                         _clusterPassword = unattendedParams.Credential.SecurePassword;
                     }
