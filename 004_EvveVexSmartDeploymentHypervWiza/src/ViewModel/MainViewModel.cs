@@ -419,6 +419,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
                     }
 
                     CloseAction();
+                    return;
                 }
 
                 if (Cluster.GetInstance().Scenario == HypervGuestOsConfigurationScenario.UpdateHvsan)
@@ -440,6 +441,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
                             }
 
                             CloseAction();
+                            return;
                         }
 
                         UpdateViewModel.InstallerPath = installerPath;
