@@ -34,6 +34,9 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
             {
                 _uiEnabled = value;
                 RaisePropertyChanged("UiEnabled");
+                RaisePropertyChanged("LoadEnabled");
+                RaisePropertyChanged("SaveEnabled");
+                RaisePropertyChanged("DeployEnabled");
             }
         }
 
@@ -77,6 +80,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
             {
                 _deployInProgress = value;
                 RaisePropertyChanged("DeployInProgress");
+                RaisePropertyChanged("SaveEnabled");
                 RaisePropertyChanged("DeployEnabled");
                 RaisePropertyChanged("LoadEnabled");
                 RaisePropertyChanged("UiEnabled");
