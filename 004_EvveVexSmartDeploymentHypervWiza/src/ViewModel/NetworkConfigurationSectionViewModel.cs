@@ -126,7 +126,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         {
             // Editing requires VM resources to be editable and the selected host not to be a
             // read-only discovered host.
-            get { return CanEditVmResources && !_selectedHost.IsReadOnly; }
+            get { return CanEditVmResources && _selectedHost != null && !_selectedHost.IsReadOnly; }
         }
 
         public string[] NetworkTypes
