@@ -637,6 +637,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         public string Server { get => _server; 
             set {
                 _server = value;
+                _connected = false;
                 RaisePropertyChanged(nameof(Server));
                 TestConnectionCommand.RaiseCanExecuteChanged();
                 UpdateCommand.RaiseCanExecuteChanged();
@@ -647,6 +648,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         public string UserName { get => _userName;
             set {
                 _userName = value;
+                _connected = false;
                 RaisePropertyChanged(nameof(UserName));
                 TestConnectionCommand.RaiseCanExecuteChanged();
                 UpdateCommand.RaiseCanExecuteChanged();
@@ -657,6 +659,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
         public SecureString Password { get => _password; 
             set {
                 _password = value;
+                _connected = false;
                 RaisePropertyChanged(nameof(Password));
                 TestConnectionCommand.RaiseCanExecuteChanged();
                 UpdateCommand.RaiseCanExecuteChanged();
@@ -667,6 +670,7 @@ namespace EvveVex.SmartDeployment.HypervWizard.ViewModel
             get => _useDefaultCredentials;
             set {
                 _useDefaultCredentials = value;
+                _connected = false;
                 RaisePropertyChanged(nameof(UseDefaultCredentials));
                 TestConnectionCommand.RaiseCanExecuteChanged();
                 UpdateCommand.RaiseCanExecuteChanged();
