@@ -58,7 +58,7 @@ namespace EvveVex.SmartDeployment.Templates.SMP
                     return OperationActionResult.Skipped;
 
                 foreach (var provider in Configuration.Providers)
-                    if (Configuration.Providers.Count(p => p.DnsName.Equals(provider.DnsName)) > 1)
+                    if (Configuration.Providers.Count(p => p.DnsName.Equals(provider.DnsName, StringComparison.OrdinalIgnoreCase)) > 1)
                     {
                         parent.Details.Text = string.Format(Resources.HostAlreadyExistsMessage, provider.Host);
                         return OperationActionResult.Failed;
