@@ -1629,7 +1629,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                 // New bridges get a fresh GUID as their Id and are marked for creation.
                 var net = new NetworkBridgeConfiguration()
                 {
-                    HypervisorId = newBridge.Host,
+                    HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, newBridge.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? newBridge.Host,
                     Id = $"{Guid.NewGuid()}",
                     Name = newBridge.Name,
                     IsReadOnly=false,
@@ -1670,7 +1670,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                              {
                                  // A binding whose bridge name is not found gets a null
                                  // NetworkBridgeId. Validate reports this as a missing bridge.
-                                 HypervisorId = p.Binding.Host,
+                                 HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, p.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? p.Binding.Host,
                                  NetworkName = p.Network.Name,
                                  NetworkBridgeId = NetworkBridges.FirstOrDefault(s => string.Equals(s.Name, p.Binding.NetworkBridge, StringComparison.OrdinalIgnoreCase) 
                                                                                     &&  string.Equals(s.HypervisorId, p.Binding.Host, StringComparison.OrdinalIgnoreCase) )?.Id
@@ -1686,7 +1686,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                           ).Select(nb => new CustomPortConfiguration
 						  {
 
-							  HypervisorId = nb.Binding.Host,
+							  HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
 							  NetworkName = nb.Network.Name,
 							  UseExpertMode = nb.Binding.ExpertMode.Value,
 							  IpAddress = (nb.Binding.IP == null ? (IPAddress)null : IPAddress.Parse(nb.Binding.IP)),
