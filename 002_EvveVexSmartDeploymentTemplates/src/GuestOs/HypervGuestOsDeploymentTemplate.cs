@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace EvveVex.SmartDeployment.Templates.GuestOs
@@ -414,9 +415,9 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
         hypervisor.ComputerName = GetNextComputerName(stringList, item.Id);
         stringList.Add(hypervisor.ComputerName);
         IPHostEntry hostEntry = Dns.GetHostEntry(hypervisor.Id);
-        // Add throws on a duplicate hypervisor id. Only the first DNS address is kept, and an
-        // adapter counts as management when its IPv4 list holds that address.
-        hostIpMap.Add(hypervisor.Id, hostEntry.AddressList.First());
+        // Add throws on a duplicate hypervisor id. The first IPv4 DNS address, or else the first
+        // DNS address, is kept; an adapter counts as management when its IPv4 list holds it.
+        hostIpMap.Add(hypervisor.Id, hostEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? hostEntry.AddressList.First());
       }
       Configuration.PhysicalAdapters = Configuration.Inventory.GetItems<PhysicalAdapter>().Select(a => new PhysicalAdapterConfiguration()
       {
