@@ -171,12 +171,11 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
 					yield return new ValidationResult(__NetworkSettingsTag, message);
 				}
 			}
-			// Reached with a null Network as well, since the null check above only yields a result
-			// and does not stop the iteration.
+			// With a null Network there is no range, so the gateway counts as out of range.
 			if (!UseDhcp && NetworkType == NetworkType.Management)
 			{
-				IPNetwork net = new IPNetwork(Network, Cidr);
-				if (DefaultGateway == null || !net.Contains(DefaultGateway, true))
+				IPNetwork net = Network == null ? null : new IPNetwork(Network, Cidr);
+				if (DefaultGateway == null || net == null || !net.Contains(DefaultGateway, true))
 				{
 					string message = string.Format(GuestOsResources.NetConfigInvalidGateway, Name);
 					yield return new ValidationResult(__NetworkSettingsTag, message);
