@@ -235,7 +235,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs {
 
             // Ensure physical configuration has been specified
             var unknownTypes = XmlConfiguration.Network.Networks
-                .Where(n => (NetworkType)Enum.Parse(typeof(NetworkType), n.Type) != NetworkType.Management &&
+                .Where(n => (string.IsNullOrEmpty(n.Type) ? NetworkType.None : (NetworkType)Enum.Parse(typeof(NetworkType), n.Type)) != NetworkType.Management &&
                             (n.DHCP.GetValueOrDefault() || string.IsNullOrWhiteSpace(n.CIDR) || string.IsNullOrWhiteSpace(n.IPRange) || n.DNS != null || !string.IsNullOrEmpty(n.Gateway)))
                 .ToArray();
             // Every network except Management must use a static CIDR and IP range, and must not
