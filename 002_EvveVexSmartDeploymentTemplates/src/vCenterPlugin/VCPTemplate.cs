@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EvveVex.SmartDeployment.Actions.Update;
 using EvveVex.SmartDeployment.Actions.Validation;
+using EvveVex.SmartDeployment.Common.Entity;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Common.Collections;
 using EvveVex.SmartDeployment.Engine.Model;
@@ -55,6 +56,10 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
                     Credential = Configuration.NodeConnection.Credential
                 };
                 ExecutiveConnectionResult r = check.Execute();
+                if (r.State != ResultState.Succeeded)
+                {
+                    return OperationActionResult.Failed;
+                }
                 Configuration.ServerGroupAlias = r.ServerGroup.Alias;
                 Configuration.ServerGroupHostNames = r.ServerGroup.HostNames;
 

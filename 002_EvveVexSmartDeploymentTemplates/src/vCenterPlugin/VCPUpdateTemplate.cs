@@ -54,6 +54,10 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
                 prereq.Credential = Configuration.NodeConnection.Credential;
 
                 var result = prereq.Execute();
+                if (result.State != ResultState.Succeeded)
+                {
+                    return OperationActionResult.Failed;
+                }
 
                 // If configuration.UpdateVCPServersMapping is null from a setup guide, set a value with hostname from ServerGroup
                 Configuration.ServerGroupAlias = result.ServerGroup.Alias;
