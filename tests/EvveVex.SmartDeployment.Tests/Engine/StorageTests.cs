@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using EvveVex.SmartDeployment.Engine.Common;
 using EvveVex.SmartDeployment.Engine.Model;
+using EvveVex.SmartDeployment.Templates.ProxmoxGuestOS;
 using Xunit;
+using ProxmoxNetworkConfiguration = EvveVex.SmartDeployment.Templates.ProxmoxGuestOS.NetworkConfiguration;
 
 namespace EvveVex.SmartDeployment.Tests.Engine
 {
@@ -83,6 +87,34 @@ namespace EvveVex.SmartDeployment.Tests.Engine
             Assert.Equal(item.When, copy.When);
             Assert.Equal(10.5m, copy.Size);
             Assert.Equal(OperationActionResult.Warning, copy.Result);
+        }
+
+        [Fact]
+        public void ProxmoxPoolDevicesAndAnEmptyDnsListSurviveStoreAndRestore()
+        {
+            var pool = new PoolConfiguration
+            {
+                HostName = "localhost",
+                MaxTier = 2,
+                StorageDevices = new List<PoolStorageDeviceItem> { new PoolStorageDeviceItem { Name = "sdb", Id = "disk-1", Tier = 1, MaxTier = 2, ActualCapacity = 400, IsSelected = true } }
+            };
+            var network = new ProxmoxNetworkConfiguration { Name = "Management", NetworkType = NetworkType.Management, DnsServers = new IPAddress[0] };
+
+            var poolCopy = StorableItem.RestoreObject<PoolConfiguration>(StoreAndReadValue(pool));
+            var networkCopy = StorableItem.RestoreObject<ProxmoxNetworkConfiguration>(StoreAndReadValue(network));
+
+            var device = Assert.Single(poolCopy.StorageDevices);
+            Assert.Equal(("sdb", "disk-1", 1, 400d, true), (device.Name, device.Id, device.Tier, device.ActualCapacity, device.IsSelected));
+            Assert.Equal("Management", networkCopy.Name);
+            Assert.Empty(networkCopy.DnsServers);
+        }
+
+        private static string StoreAndReadValue(StorableObject item)
+        {
+            var storage = new StringBuilder();
+            StorableItem.StoreObject(storage, "Item", item);
+            StorableItem.TryParsePair(storage.ToString().TrimEnd('\n'), out _, out var value);
+            return value;
         }
 
         [Fact]
