@@ -221,6 +221,38 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         }
 
         /// <summary>
+        /// A bridge id found on both nodes (as the ids of bridges made outside the template are
+        /// their names), with the management network on it on the first node and a target network
+        /// on the second: the second node's bridge is given the target network.
+        /// </summary>
+        [Fact]
+        public void EachNodesBridgeIsGivenTheNetworkBoundToItOnThatNode()
+        {
+            string bridgeName, targetName;
+            using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
+            {
+                var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
+                run.Complete("Cluster");
+                var (first, second) = (_nodes[0].Name, _nodes[1].Name);
+                var management = configuration.Networks.Single(n => n.NetworkType == NetworkType.Management).Name;
+                var sharedId = configuration.NetworkBindings.Single(b => b.HypervisorId == first && b.NetworkName == management).NetworkBridgeId;
+                targetName = configuration.Networks.First(n => n.NetworkType == NetworkType.Target).Name;
+                var oldId = configuration.NetworkBindings.Single(b => b.HypervisorId == second && b.NetworkName == targetName).NetworkBridgeId;
+                var bridge = configuration.NetworkBridges.Single(b => b.HypervisorId == second && b.Id == oldId);
+                bridge.Id = sharedId;
+                bridgeName = bridge.Name;
+                foreach (var binding in configuration.NetworkBindings.Where(b => b.HypervisorId == second && b.NetworkBridgeId == oldId))
+                    binding.NetworkBridgeId = sharedId;
+                configuration.PhysicalAdapters.Single(a => a.HypervisorId == second && a.NetworkBridgeId == oldId).NetworkBridgeId = sharedId;
+                Configure(configuration);
+                run.Complete("Settings");
+                run.Complete("Deployment");
+            }
+
+            Assert.Equal(targetName, EstateProxmoxNode.Of(_nodes[1]).Interfaces.Single(i => i.Name == bridgeName).Comments);
+        }
+
+        /// <summary>
         /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
         /// planned or made on the node.
         /// </summary>
