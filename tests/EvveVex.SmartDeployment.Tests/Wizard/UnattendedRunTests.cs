@@ -276,26 +276,8 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         public async Task TheUpdateVerbUpdatesTheServersOfTheServerGroup()
         {
             var machine = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.5");
-            var admin = ServerTemplateRunTests.Admin;
-            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", ServerTemplateRunTests.DcsAdminPassword, "-h", "0", "-v", "0");
-            // The media in the settings' folder, as the download verb leaves them, the installer
-            // that of a newer server.
-            PlaceOlderMedia();
-            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
-
-            // MainWindow.Window_Loaded for the update verb.
-            StartWizard();
-            var cluster = Cluster.GetInstance();
-            cluster.Scenario = HypervGuestOsConfigurationScenario.Update;
-            await cluster.Initialize().WaitAsync(Timeout);
-            var controller = new UpdateTemplateController(WizardController.GetInstance().EngineController);
-            var args = (UnattendedUpdate)Parser.CommandParameters;
-            controller.Configuration.IgnoreProductType = true;
-            controller.Configuration.WaitHostsDelay = (int)args.WaitHostsDelay;
-            controller.Configuration.WaitVirtualDisksDelay = (int)args.WaitVirtualDisksDelay;
-            controller.Configuration.InitialServer = new StorableConnectionData { Host = args.HostName, Credential = args.Credential };
-            var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
-            main.UpdateViewModel = new UpdateTemplateViewModel(controller, main) { MessageBoxService = _services, DialogService = _services, TestConnectionEnabled = false };
+            var (main, controller) = await StartUpdateAsync();
+            main.UpdateViewModel.TestConnectionEnabled = false;
             var finished = false;
             main.UpdateViewModel.OnUpdateFinish += (sender, e) => finished = true;
             await main.DownloadInstallationFilesAsync().WaitAsync(Timeout);
@@ -309,6 +291,61 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.True(controller.TemplateCompleted);
             Assert.Equal(new Version(15, 0, 1000, 0), machine.EvveVex.Server.ProductBuild);
             Assert.True(machine.EvveVex.Server.IsRunning);
+        }
+
+        /// <summary>
+        /// A server entered after Test Connection reached another one is the one updated: the
+        /// update connects to it afresh instead of running on the first one's group.
+        /// </summary>
+        [Fact]
+        public async Task TheUpdateRunsOnTheServerEnteredAfterTestConnection()
+        {
+            var first = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.5");
+            var second = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.6");
+            var (main, _) = await StartUpdateAsync();
+            var update = main.UpdateViewModel;
+            var finished = false;
+            update.OnUpdateFinish += (sender, e) => finished = true;
+            // Test Connection reaches the first server; its clean-up, which needs the Windows
+            // desktop, fails before it ends the command, so the test ends it.
+            await Assert.ThrowsAsync<TypeInitializationException>(() => update.TestConnectionCommand.ExecuteAsync(null).WaitAsync(Timeout));
+            typeof(UpdateTemplateViewModel).GetProperty(nameof(update.CommandRunning)).SetValue(update, false);
+            Assert.StartsWith("127.0.0.5", Assert.Single(update.Servers).Name);
+            update.Server = "127.0.0.6";
+            await main.DownloadInstallationFilesAsync().WaitAsync(Timeout);
+            await Assert.ThrowsAsync<TypeInitializationException>(() => main.DeployCommand.ExecuteAsync(null).WaitAsync(Timeout));
+
+            Assert.True(finished);
+            Assert.Empty(_services.Messages);
+            Assert.Equal(new Version(15, 0, 1000, 0), second.EvveVex.Server.ProductBuild);
+            Assert.Equal(new Version(15, 0, 900, 0), first.EvveVex.Server.ProductBuild);
+        }
+
+        /// <summary>
+        /// MainWindow.Window_Loaded for the update verb of 127.0.0.5, with the media in the
+        /// settings' folder, as the download verb leaves them, the installer that of a newer
+        /// server.
+        /// </summary>
+        private async Task<(MainViewModel Main, UpdateTemplateController Controller)> StartUpdateAsync()
+        {
+            var admin = ServerTemplateRunTests.Admin;
+            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", ServerTemplateRunTests.DcsAdminPassword, "-h", "0", "-v", "0");
+            PlaceOlderMedia();
+            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
+
+            StartWizard();
+            var cluster = Cluster.GetInstance();
+            cluster.Scenario = HypervGuestOsConfigurationScenario.Update;
+            await cluster.Initialize().WaitAsync(Timeout);
+            var controller = new UpdateTemplateController(WizardController.GetInstance().EngineController);
+            var args = (UnattendedUpdate)Parser.CommandParameters;
+            controller.Configuration.IgnoreProductType = true;
+            controller.Configuration.WaitHostsDelay = (int)args.WaitHostsDelay;
+            controller.Configuration.WaitVirtualDisksDelay = (int)args.WaitVirtualDisksDelay;
+            controller.Configuration.InitialServer = new StorableConnectionData { Host = args.HostName, Credential = args.Credential };
+            var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
+            main.UpdateViewModel = new UpdateTemplateViewModel(controller, main) { MessageBoxService = _services, DialogService = _services };
+            return (main, controller);
         }
 
         /// <summary>
