@@ -248,6 +248,27 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal("Shared", Assert.Single(group.VirtualDisks).Name);
         }
 
+        /// <summary>
+        /// With no media in the settings' folder and no download server answering, the deploy
+        /// verb closes without deploying.
+        /// </summary>
+        [Fact]
+        public async Task TheDeployVerbClosesWithoutDeployingWhenTheMediaCannotBeDownloaded()
+        {
+            var hosts = new[] { "localhost", "127.0.0.1" };
+            foreach (var host in hosts)
+                _estate.AddHost(host);
+            Estate.Current.AddCluster("hvcluster", string.Empty, hosts);
+            var file = WriteHostFile(WizardControllerTests.ConfigurationXml(hosts), hosts[0], "HvsanDeployment");
+
+            Start("deploy", "-f", file, "-p", "Dcs-Pa55", "-d", "Guest-Pa55", "-c", "hvadmin", "Host-Pa55");
+            await RunDeployAddAsync();
+
+            Assert.True(_services.Closed);
+            Assert.Empty(_services.Messages);
+            Assert.All(hosts, host => Assert.Empty(Estate.Current.Find(host).VirtualMachines));
+        }
+
         [Fact]
         public async Task TheAddNodeVerbAddsTheNewNodesServerToTheDeployment()
         {
