@@ -439,7 +439,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         /// The work under the main menu's Save and Load (their file dialogs need the Windows
         /// desktop): the configuration queried from a cluster of two hosts, saved and then
         /// changed, loads back from the saved file with its VM names, resources, networks and
-        /// their switches.
+        /// their switches, also when the file writes the host names in another case.
         /// </summary>
         [Fact]
         public async Task ASavedConfigurationLoadsBackWithItsVmNamesResourcesAndNetworks()
@@ -472,6 +472,18 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal(saved, Shown());
             Assert.All(new[] { "localhost EVX-localhost", "4 16384 107374182400", "target1 Target False 127.60.0.0/24", "127.0.0.1 mirror1 vswitch2" },
                 part => Assert.Contains(part, saved));
+
+            // Host names written in another case load as the hypervisors they name.
+            var validated = configuration.Validate().Select(result => result.ToString()).ToArray();
+            var upper = XDocument.Load(file);
+            foreach (var attribute in upper.Descendants().Attributes().Where(a => a.Name == "Host" || a.Name == "HostName"))
+                attribute.Value = attribute.Value.ToUpperInvariant();
+            var upperFile = Path.Combine(_folder, "upper.xml");
+            upper.Save(upperFile);
+            await Cluster.GetInstance().LoadXmlConfiguration(upperFile).WaitAsync(Timeout);
+            Assert.Equal(validated, configuration.Validate().Select(result => result.ToString()));
+            Assert.All(configuration.VirtualSwitches, s => Assert.Contains(configuration.Hypervisors, h => h.Id == s.HypervisorId));
+            Assert.Equal(saved, Shown());
 
             // Each load reads its own file: a second file loads, and a file too old is refused.
             string Variant(string name, string cpu, string vmName, string version)
