@@ -254,10 +254,11 @@ namespace EvveVex.SmartDeployment.Tests.Templates
 
         /// <summary>
         /// The DcsAdmin password left out: the check of the settings catches it, and nothing is
-        /// planned or made on the node.
+        /// planned or made on the node. The management network's address left out (its gateway
+        /// given) is reported by the check as well.
         /// </summary>
         [Fact]
-        public void AMissingDcsAdminPasswordIsCaughtBeforeTheDeployment()
+        public void AMissingDcsAdminPasswordOrNetworkAddressIsCaughtBeforeTheDeployment()
         {
             using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
             {
@@ -270,6 +271,10 @@ namespace EvveVex.SmartDeployment.Tests.Templates
                 Assert.Equal("Settings", run.SelectedStep);
                 Assert.Equal(SmartDeployment.Templates.Resources.EmptyPasswordMessage, run.Action("BuildWorkflow^ValidateConfiguration").Details.Text);
                 Assert.Empty(run.Template.Actions["Deploy^Hypervisors"].Children);
+
+                var management = configuration.Networks.Single(n => n.NetworkType == NetworkType.Management);
+                management.Network = null;
+                Assert.Contains(configuration.Validate(), r => r.Message.Contains(management.Name));
             }
             Assert.All(_nodes, node => Assert.Empty(node.VirtualMachines));
         }
