@@ -81,6 +81,31 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Assert.Equal("TinCommonNode44-grafana.sh", tin.Find("linuxclient").ProvisionedScripts.Last());
         }
 
+        /// <summary>
+        /// The Linux image is missing: the Linux client's deploy fails, and so does the deployment.
+        /// </summary>
+        [Fact]
+        public void AMissingLinuxImageFailsTheHypervDeployment()
+        {
+            var machine = AddThisMachine();
+            machine.Features.Add("Hyper-V");
+            machine.Features.Add("Hyper-V-PowerShell");
+            machine.Hyperv.Switches.Add(new EstateVirtualSwitch { Name = "Trial switch" });
+            File.Delete(Path.Combine(_imageFolders[1], "system.vhdx"));
+
+            using (var run = new TemplateRun(typeof(TinHypervDeploymentTestTemplate)))
+            {
+                var configuration = ((TinHypervDeploymentTestTemplate)run.Template).Configuration;
+                run.Complete("Host");
+                configuration.SelectedInventoryItem = configuration.InventoryItems[0];
+
+                Assert.Equal(ActionBlockRunResult.Failed, run.RunTo("Deployment"));
+                Assert.True(run.Action("Deploy^RunBatch^Batch4").IsBad);
+            }
+
+            Assert.DoesNotContain("evvevex_linuxclient", machine.VirtualMachines.Select(v => v.Name));
+        }
+
         [Fact]
         public void TheTrialDeploysOnAnEsxHost()
         {
