@@ -590,12 +590,41 @@ namespace EvveVex.SmartDeployment.Tests.ServerTemplates
                 VasaSettings(run, first, "2.1.0.0");
                 Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
             }
-            var two = Machine(estate, second, null);
-            var server = new EstateServer(second, group) { ProductBuild = new System.Version(15, 0, 900, 0), ProductType = "Standard" };
+            return (one, JoinedServer(estate, group, second));
+        }
+
+        /// <summary>A new server of the estate joined to the group, running the EvveVex server.</summary>
+        private static EstateMachine JoinedServer(Estate estate, EstateServerGroup group, string name)
+        {
+            var machine = Machine(estate, name, null);
+            var server = new EstateServer(name, group) { ProductBuild = new System.Version(15, 0, 900, 0), ProductType = "Standard" };
             group.Servers.Add(server);
-            two.EvveVex.Server = server;
-            two.Services[EstateServer.ServiceName] = new EstateService(EstateServer.ServiceName, System.ServiceProcess.ServiceStartMode.Automatic, System.ServiceProcess.ServiceControllerStatus.Running);
-            return (one, two);
+            machine.EvveVex.Server = server;
+            machine.Services[EstateServer.ServiceName] = new EstateService(EstateServer.ServiceName, System.ServiceProcess.ServiceStartMode.Automatic, System.ServiceProcess.ServiceControllerStatus.Running);
+            return machine;
+        }
+
+        /// <summary>
+        /// The VASA provider installed on a group of two servers from its second server: the group
+        /// is registered as a storage array with the active provider, the first server's.
+        /// </summary>
+        [Fact]
+        public void VasaProviderRegistersTheArrayWithTheActiveProvider()
+        {
+            var estate = Estate.Reset();
+            var one = Machine(estate, "vasa-5", null);
+            var group = EstateServerGroup.Install(one, new System.Version(15, 0, 900, 0), "Standard").Group;
+            group.MirrorTrunkMappingEnabled = true;
+            var two = JoinedServer(estate, group, "vasa-6");
+            estate.AddVCenter("vcenter-1", VCenterAdmin);
+            using (var run = new DepotRun(Depot, typeof(VasaProviderTemplate)))
+            {
+                var configuration = VasaSettings(run, "vasa-6", "2.1.0.0");
+                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
+                Assert.Equal("vasa-5", configuration.ProviderActiveHost);
+            }
+            Assert.Contains(one.EvveVex.VasaProvider.StorageArrays, array => array.StartsWith("vasa-6"));
+            Assert.Empty(two.EvveVex.VasaProvider.StorageArrays);
         }
 
         /// <summary>
