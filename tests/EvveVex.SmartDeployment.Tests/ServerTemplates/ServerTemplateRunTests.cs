@@ -551,7 +551,8 @@ namespace EvveVex.SmartDeployment.Tests.ServerTemplates
 
         /// <summary>
         /// The VASA provider installed on the server of a group and registered in vCenter; its
-        /// licence left unaccepted is caught first.
+        /// licence left unaccepted is caught first, and the run, stored and loaded again from its
+        /// file, keeps the port chosen.
         /// </summary>
         [Fact]
         public void VasaProviderInstallsAndRegistersTheProvider()
@@ -568,10 +569,17 @@ namespace EvveVex.SmartDeployment.Tests.ServerTemplates
                 Assert.Equal("Eula", run.Engine.StepDriver.SelectedStep.NameKey);
 
                 configuration.EulaAccepted = true;
-                Assert.True(ActionBlockRunResult.Success == run.RunToEnd(), run.Failures());
-                Assert.True(run.Template.Completed);
+                configuration.Port = 8445;
+                run.Engine.Store();
+                using (var resumed = new DepotRun(Depot, run))
+                {
+                    Assert.Equal(8445, ((VasaProviderConfiguration)resumed.Template.Configuration).Port);
+                    Assert.True(ActionBlockRunResult.Success == resumed.RunToEnd(), resumed.Failures());
+                    Assert.True(resumed.Template.Completed);
+                }
             }
             Assert.Equal(new System.Version(2, 1, 0, 0), server.EvveVex.VasaProvider.Version);
+            Assert.Equal(8445, server.EvveVex.VasaProvider.Port);
             Assert.Contains(estate.VCenters.Single().VasaProviders, provider => provider.Host.StartsWith("vasa-1"));
         }
 
