@@ -25,15 +25,36 @@ namespace EvveVex.SmartDeployment.Tests.Engine
             }
         }
 
+        /// <summary>
+        /// The test template with steps and a map of a test's own, on the same actions.
+        /// </summary>
+        public class LayoutTestTemplate : EngineTestTemplate
+        {
+            public static string StepsMeta;
+
+            public static string MapMeta;
+
+            public override string[] Meta => new[] { StepsMeta + ".\n" + TestMeta.Split(".\n")[1] + ".\n" + MapMeta };
+        }
+
+        private class LayoutTestDepot : TemplateDepot
+        {
+            public override TemplateMetadata[] Templates { get; } = { new TemplateMetadata { Type = typeof(LayoutTestTemplate), Title = "Layout test" } };
+
+            public override TemplateMetadata SelectionTemplate => null;
+        }
+
         private readonly EngineTestDepot _depot = new EngineTestDepot();
+        private readonly LayoutTestDepot _layoutDepot = new LayoutTestDepot();
         private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + FileNameController.Extension);
 
         public void Dispose() => File.Delete(_path);
 
-        private TestEngine NewEngine()
+        private TestEngine NewEngine(TemplateDepot depot = null)
         {
-            var engine = new TestEngine(_depot, _path);
-            engine.FromState(EngineState.GetNew(_depot.Templates[0]));
+            depot = depot ?? _depot;
+            var engine = new TestEngine(depot, _path);
+            engine.FromState(EngineState.GetNew(depot.Templates[0]));
             engine.Mount();
             return engine;
         }
@@ -91,6 +112,33 @@ namespace EvveVex.SmartDeployment.Tests.Engine
             Assert.Equal("Done", resumed.StepDriver.SelectedStep.NameKey);
             Assert.True(resumed.TemplateCompleted);
             Assert.False(resumed.StepActionDriver.IsStepEnabled(resumed.StepDriver.Steps["Install"]));
+        }
+
+        /// <summary>
+        /// An action mapped to a plain step runs with the next step that triggers actions, and
+        /// after its reboot resumes there.
+        /// </summary>
+        [Fact]
+        public void AnActionOfAPlainStepResumesAfterARebootAtTheStepThatRunsIt()
+        {
+            LayoutTestTemplate.StepsMeta = "\tWelcome|Title=Welcome\n\tCheck|Title=Check|TriggersAction\n\tPrepare|Title=Prepare\n\tInstall|Title=Install|TriggersAction\n\tDone|Title=Done\n";
+            LayoutTestTemplate.MapMeta = "Check\n\tChecks(Connect)\nPrepare\n\tSetup(Copy Reboot)\n";
+            EngineTestTemplate.Connect = parent => OperationActionResult.Success;
+            var engine = NewEngine(_layoutDepot);
+            engine.StepDriver.Next();
+            RunSelectedStep(engine);
+            engine.StepDriver.Next();
+            Assert.Equal("Install", engine.StepDriver.SelectedStep.NameKey);
+
+            RunSelectedStep(engine);
+            Assert.Equal(OperationActionResult.Rebooted, ((OperationAction)engine.Template.Actions["Setup^Reboot"].Data).Result);
+            engine.Store();
+
+            var resumed = new TestEngine(_layoutDepot, _path);
+            resumed.LoadAfterRebootSuspended(_path);
+            Assert.Equal("Install", resumed.StepDriver.SelectedStep.NameKey);
+            RunSelectedStep(resumed);
+            Assert.Equal("Done", resumed.StepDriver.SelectedStep.NameKey);
         }
 
         [Fact]
