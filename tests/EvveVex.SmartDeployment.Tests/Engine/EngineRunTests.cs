@@ -141,6 +141,23 @@ namespace EvveVex.SmartDeployment.Tests.Engine
             Assert.Equal("Done", resumed.StepDriver.SelectedStep.NameKey);
         }
 
+        /// <summary>
+        /// A step of deferred execution with no step before it that triggers actions has nothing
+        /// to run: it completes and the wizard moves on.
+        /// </summary>
+        [Fact]
+        public void ADeferredStepWithNothingDeferredBeforeItMovesOn()
+        {
+            LayoutTestTemplate.StepsMeta = "\tWelcome|Title=Welcome\n\tStart|Title=Start|TriggersAction|TriggersDeferredExecution\n\tDone|Title=Done\n";
+            LayoutTestTemplate.MapMeta = "";
+            var engine = NewEngine(_layoutDepot);
+            engine.StepDriver.Next();
+
+            RunSelectedStep(engine);
+            Assert.False(engine.StepActionDriver.IsStepRunning);
+            Assert.Equal("Done", engine.StepDriver.SelectedStep.NameKey);
+        }
+
         [Fact]
         public void AFailedValidationKeepsTheStepUntilItPasses()
         {
