@@ -54,6 +54,10 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
                 prereq.Credential = Configuration.NodeConnection.Credential;
 
                 var result = prereq.Execute();
+                if (result.State != ResultState.Succeeded)
+                {
+                    return OperationActionResult.Failed;
+                }
 
                 // If configuration.UpdateVCPServersMapping is null from a setup guide, set a value with hostname from ServerGroup
                 Configuration.ServerGroupAlias = result.ServerGroup.Alias;
@@ -224,7 +228,7 @@ namespace EvveVex.SmartDeployment.Templates.vCenterPlugin
 
                 // Checked again right before updating, since the version may have changed after
                 // CheckVCPInstalled ran; a server at or above the installer version fails here.
-                if (productResult.State == ResultState.Succeeded && productResult.DetectedVersion.CompareTo(Configuration.InstallerVersion) >= 0)
+                if (productResult.State == ResultState.Succeeded && Configuration.InstallerVersion != null && productResult.DetectedVersion.CompareTo(Configuration.InstallerVersion) >= 0)
                 {
                     parent.Details = string.Format(VCPResources.VCPNotUpgradableMessage, Configuration.InstallerVersion);
                     return OperationActionResult.Failed;

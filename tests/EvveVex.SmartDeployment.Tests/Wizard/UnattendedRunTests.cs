@@ -248,6 +248,27 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal("Shared", Assert.Single(group.VirtualDisks).Name);
         }
 
+        /// <summary>
+        /// With no media in the settings' folder and no download server answering, the deploy
+        /// verb closes without deploying.
+        /// </summary>
+        [Fact]
+        public async Task TheDeployVerbClosesWithoutDeployingWhenTheMediaCannotBeDownloaded()
+        {
+            var hosts = new[] { "localhost", "127.0.0.1" };
+            foreach (var host in hosts)
+                _estate.AddHost(host);
+            Estate.Current.AddCluster("hvcluster", string.Empty, hosts);
+            var file = WriteHostFile(WizardControllerTests.ConfigurationXml(hosts), hosts[0], "HvsanDeployment");
+
+            Start("deploy", "-f", file, "-p", "Dcs-Pa55", "-d", "Guest-Pa55", "-c", "hvadmin", "Host-Pa55");
+            await RunDeployAddAsync();
+
+            Assert.True(_services.Closed);
+            Assert.Empty(_services.Messages);
+            Assert.All(hosts, host => Assert.Empty(Estate.Current.Find(host).VirtualMachines));
+        }
+
         [Fact]
         public async Task TheAddNodeVerbAddsTheNewNodesServerToTheDeployment()
         {
@@ -276,26 +297,8 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         public async Task TheUpdateVerbUpdatesTheServersOfTheServerGroup()
         {
             var machine = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.5");
-            var admin = ServerTemplateRunTests.Admin;
-            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", ServerTemplateRunTests.DcsAdminPassword, "-h", "0", "-v", "0");
-            // The media in the settings' folder, as the download verb leaves them, the installer
-            // that of a newer server.
-            PlaceOlderMedia();
-            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
-
-            // MainWindow.Window_Loaded for the update verb.
-            StartWizard();
-            var cluster = Cluster.GetInstance();
-            cluster.Scenario = HypervGuestOsConfigurationScenario.Update;
-            await cluster.Initialize().WaitAsync(Timeout);
-            var controller = new UpdateTemplateController(WizardController.GetInstance().EngineController);
-            var args = (UnattendedUpdate)Parser.CommandParameters;
-            controller.Configuration.IgnoreProductType = true;
-            controller.Configuration.WaitHostsDelay = (int)args.WaitHostsDelay;
-            controller.Configuration.WaitVirtualDisksDelay = (int)args.WaitVirtualDisksDelay;
-            controller.Configuration.InitialServer = new StorableConnectionData { Host = args.HostName, Credential = args.Credential };
-            var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
-            main.UpdateViewModel = new UpdateTemplateViewModel(controller, main) { MessageBoxService = _services, DialogService = _services, TestConnectionEnabled = false };
+            var (main, controller) = await StartUpdateAsync();
+            main.UpdateViewModel.TestConnectionEnabled = false;
             var finished = false;
             main.UpdateViewModel.OnUpdateFinish += (sender, e) => finished = true;
             await main.DownloadInstallationFilesAsync().WaitAsync(Timeout);
@@ -309,6 +312,61 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.True(controller.TemplateCompleted);
             Assert.Equal(new Version(15, 0, 1000, 0), machine.EvveVex.Server.ProductBuild);
             Assert.True(machine.EvveVex.Server.IsRunning);
+        }
+
+        /// <summary>
+        /// A server entered after Test Connection reached another one is the one updated: the
+        /// update connects to it afresh instead of running on the first one's group.
+        /// </summary>
+        [Fact]
+        public async Task TheUpdateRunsOnTheServerEnteredAfterTestConnection()
+        {
+            var first = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.5");
+            var second = ServerTemplateRunTests.GroupMember(Estate.Current, "127.0.0.6");
+            var (main, _) = await StartUpdateAsync();
+            var update = main.UpdateViewModel;
+            var finished = false;
+            update.OnUpdateFinish += (sender, e) => finished = true;
+            // Test Connection reaches the first server; its clean-up, which needs the Windows
+            // desktop, fails before it ends the command, so the test ends it.
+            await Assert.ThrowsAsync<TypeInitializationException>(() => update.TestConnectionCommand.ExecuteAsync(null).WaitAsync(Timeout));
+            typeof(UpdateTemplateViewModel).GetProperty(nameof(update.CommandRunning)).SetValue(update, false);
+            Assert.StartsWith("127.0.0.5", Assert.Single(update.Servers).Name);
+            update.Server = "127.0.0.6";
+            await main.DownloadInstallationFilesAsync().WaitAsync(Timeout);
+            await Assert.ThrowsAsync<TypeInitializationException>(() => main.DeployCommand.ExecuteAsync(null).WaitAsync(Timeout));
+
+            Assert.True(finished);
+            Assert.Empty(_services.Messages);
+            Assert.Equal(new Version(15, 0, 1000, 0), second.EvveVex.Server.ProductBuild);
+            Assert.Equal(new Version(15, 0, 900, 0), first.EvveVex.Server.ProductBuild);
+        }
+
+        /// <summary>
+        /// MainWindow.Window_Loaded for the update verb of 127.0.0.5, with the media in the
+        /// settings' folder, as the download verb leaves them, the installer that of a newer
+        /// server.
+        /// </summary>
+        private async Task<(MainViewModel Main, UpdateTemplateController Controller)> StartUpdateAsync()
+        {
+            var admin = ServerTemplateRunTests.Admin;
+            Start("update", "-a", "127.0.0.5", "-c", admin.UserName, admin.Password, "-p", ServerTemplateRunTests.DcsAdminPassword, "-h", "0", "-v", "0");
+            PlaceOlderMedia();
+            DepotRun.WriteMsiTo(Path.GetFullPath(Settings.Default.EvveVexServerInstallerPath), ServerTemplateRunTests.Package("EvveVex Storage Server", "15.0.1000.0", ServerTemplateRunTests.ServerUpgradeCode));
+
+            StartWizard();
+            var cluster = Cluster.GetInstance();
+            cluster.Scenario = HypervGuestOsConfigurationScenario.Update;
+            await cluster.Initialize().WaitAsync(Timeout);
+            var controller = new UpdateTemplateController(WizardController.GetInstance().EngineController);
+            var args = (UnattendedUpdate)Parser.CommandParameters;
+            controller.Configuration.IgnoreProductType = true;
+            controller.Configuration.WaitHostsDelay = (int)args.WaitHostsDelay;
+            controller.Configuration.WaitVirtualDisksDelay = (int)args.WaitVirtualDisksDelay;
+            controller.Configuration.InitialServer = new StorableConnectionData { Host = args.HostName, Credential = args.Credential };
+            var main = new MainViewModel { CloseAction = () => _services.Closed = true, DialogService = _services, MessageBoxService = _services };
+            main.UpdateViewModel = new UpdateTemplateViewModel(controller, main) { MessageBoxService = _services, DialogService = _services };
+            return (main, controller);
         }
 
         /// <summary>
@@ -381,7 +439,7 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
         /// The work under the main menu's Save and Load (their file dialogs need the Windows
         /// desktop): the configuration queried from a cluster of two hosts, saved and then
         /// changed, loads back from the saved file with its VM names, resources, networks and
-        /// their switches.
+        /// their switches, also when the file writes the host names in another case.
         /// </summary>
         [Fact]
         public async Task ASavedConfigurationLoadsBackWithItsVmNamesResourcesAndNetworks()
@@ -414,6 +472,18 @@ namespace EvveVex.SmartDeployment.Tests.Wizard
             Assert.Equal(saved, Shown());
             Assert.All(new[] { "localhost EVX-localhost", "4 16384 107374182400", "target1 Target False 127.60.0.0/24", "127.0.0.1 mirror1 vswitch2" },
                 part => Assert.Contains(part, saved));
+
+            // Host names written in another case load as the hypervisors they name.
+            var validated = configuration.Validate().Select(result => result.ToString()).ToArray();
+            var upper = XDocument.Load(file);
+            foreach (var attribute in upper.Descendants().Attributes().Where(a => a.Name == "Host" || a.Name == "HostName"))
+                attribute.Value = attribute.Value.ToUpperInvariant();
+            var upperFile = Path.Combine(_folder, "upper.xml");
+            upper.Save(upperFile);
+            await Cluster.GetInstance().LoadXmlConfiguration(upperFile).WaitAsync(Timeout);
+            Assert.Equal(validated, configuration.Validate().Select(result => result.ToString()));
+            Assert.All(configuration.VirtualSwitches, s => Assert.Contains(configuration.Hypervisors, h => h.Id == s.HypervisorId));
+            Assert.Equal(saved, Shown());
 
             // Each load reads its own file: a second file loads, and a file too old is refused.
             string Variant(string name, string cpu, string vmName, string version)
