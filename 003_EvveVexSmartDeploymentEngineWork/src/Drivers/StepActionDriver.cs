@@ -310,7 +310,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
         private bool RunStepsBlockAsync(
             List<NTree<Step>> steps, 
             Func<NTree<Action>, bool> actionsFilter, 
-            bool __lock
+            bool deferredRun
         )
         {
             // Index of the step being run; runNextStep and the completion handler share it through
@@ -373,7 +373,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
                     // After a successful deferred run the actions are switched to Immediate, so
                     // IsStepEnabled no longer keeps the step open and a later deferred run skips
                     // them.
-                    if (result == ActionBlockRunResult.Success && __lock)
+                    if (result == ActionBlockRunResult.Success && deferredRun)
                     {
                         step.Data.ShowProgress = false;
 
@@ -401,7 +401,7 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
                         ActionDriver.OnActionBlockCompleted -= ActionBlockCompleted;
                         FireStepsBlockCompleted(steps, result, e);
                         
-                        if (result == ActionBlockRunResult.Success && __lock)
+                        if (result == ActionBlockRunResult.Success && deferredRun)
                         {
                             RunningStep.Data.ShowProgress = false;
                         }
