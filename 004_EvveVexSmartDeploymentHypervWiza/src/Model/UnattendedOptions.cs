@@ -70,8 +70,8 @@ namespace EvveVex.SmartDeployment.HypervWizard.Model
         public UnattendedBase CommandParameters { get; set; }
 
         /// <summary>
-        /// Returns true only when the interactive UI should open with a template preloaded; false
-        /// for the bare wizard and for every unattended verb. Template or scenario problems surface
+        /// Returns true when the interactive UI opens: the bare wizard, or one with a template
+        /// preloaded; false for every unattended verb. Template or scenario problems surface
         /// as ArgumentException.
         /// </summary>
         public bool ParseArgumets(string[] args)
