@@ -144,19 +144,11 @@ namespace EvveVex.SmartDeployment.Engine.Workflow.Drivers
             if (rebootedAction == null) return;
 
             // An action mapped only to plain steps is run by the following step that triggers actions.
-            var rebootedStep = StepActionMap.GetSteps(rebootedAction).FirstOrDefault(step => step.Data.TriggersAction);
+            var mappedSteps = StepActionMap.GetSteps(rebootedAction);
+            var rebootedStep = mappedSteps.FirstOrDefault(TriggersAction)
+                               ?? Steps.Next(mappedSteps.FirstOrDefault(), TriggersAction);
 
-            if (rebootedStep == null)
-            {
-                rebootedStep = StepActionMap.GetSteps(rebootedAction).FirstOrDefault();
-
-                while (rebootedStep != null && !rebootedStep.Data.TriggersAction)
-                {
-                    rebootedStep = Steps.Next(rebootedStep, null);
-                }
-
-                if (rebootedStep == null) return;
-            }
+            if (rebootedStep == null) return;
 
             // Immediate actions resume at the step that triggered them.
             if (!(rebootedAction.Data is OperationAction op) || !op.IsDeferred)
