@@ -982,6 +982,15 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
         }
 
         /// <summary>
+        /// The id of the hypervisor that a template names, matched without regard to case; a name
+        /// that matches none is kept as it is.
+        /// </summary>
+        private string HypervisorIdOf(string host)
+        {
+            return Hypervisors.FirstOrDefault(h => string.Equals(h.Id, host, StringComparison.OrdinalIgnoreCase))?.Id ?? host;
+        }
+
+        /// <summary>
         /// Applies the loaded XML template on top of the current settings. Hypervisors, physical
         /// adapters, networks and Inventory must already be filled in, because the template is only
         /// matched against them. Any unknown name stops the load with an XmlSchemaException.
@@ -1104,7 +1113,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
                     {
                         VirtualSwitchConfiguration cVirtualSwitch = new VirtualSwitchConfiguration
                         {
-                            HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, s.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? s.Host,
+                            HypervisorId = HypervisorIdOf(s.Host),
                             Id = $"{Guid.NewGuid()}",
                             Name = s.Name,
                             BandwidthReservationMode = BandwidthReservationMode.Automatic,
@@ -1136,7 +1145,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
             {
                 return new NetworkBinding
                 {
-                    HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
+                    HypervisorId = HypervisorIdOf(nb.Binding.Host),
                     NetworkName = nb.Network.Name,
                     VirtualSwitchId = VirtualSwitches.FirstOrDefault(s => string.Equals(s.Name, nb.Binding.VirtualSwitch, StringComparison.OrdinalIgnoreCase) &&
                                                                           string.Equals(s.HypervisorId, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id
@@ -1155,7 +1164,7 @@ namespace EvveVex.SmartDeployment.Templates.GuestOs
             })).Where(nb => !string.IsNullOrWhiteSpace(nb.Binding.IP))
               .Select(nb => new CustomPortConfiguration
               {
-                  HypervisorId = Hypervisors.FirstOrDefault(h => string.Equals(h.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
+                  HypervisorId = HypervisorIdOf(nb.Binding.Host),
                   NetworkName = nb.Network.Name,
                   IpAddress = IPAddress.Parse(nb.Binding.IP)
               })

@@ -1399,6 +1399,15 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 		public abstract void SaveToXmlTemplate(string fileName, bool isSaveExpertPoolConfigEnabled);
 
 		/// <summary>
+		/// The id of the hypervisor that a template names, matched without regard to case; a name
+		/// that matches none is kept as it is.
+		/// </summary>
+		private string HypervisorIdOf(string host)
+		{
+			return Hypervisors.FirstOrDefault(h => string.Equals(h.Id, host, StringComparison.OrdinalIgnoreCase))?.Id ?? host;
+		}
+
+		/// <summary>
 		/// Reloads the xml configuration
 		/// </summary>
 		public virtual void LoadXmlConfiguration(bool isLoadExpertPoolConfigEnabled)
@@ -1629,7 +1638,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                 // New bridges get a fresh GUID as their Id and are marked for creation.
                 var net = new NetworkBridgeConfiguration()
                 {
-                    HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, newBridge.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? newBridge.Host,
+                    HypervisorId = HypervisorIdOf(newBridge.Host),
                     Id = $"{Guid.NewGuid()}",
                     Name = newBridge.Name,
                     IsReadOnly=false,
@@ -1670,7 +1679,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                              {
                                  // A binding whose bridge name is not found gets a null
                                  // NetworkBridgeId. Validate reports this as a missing bridge.
-                                 HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, p.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? p.Binding.Host,
+                                 HypervisorId = HypervisorIdOf(p.Binding.Host),
                                  NetworkName = p.Network.Name,
                                  NetworkBridgeId = NetworkBridges.FirstOrDefault(s => string.Equals(s.Name, p.Binding.NetworkBridge, StringComparison.OrdinalIgnoreCase) 
                                                                                     &&  string.Equals(s.HypervisorId, p.Binding.Host, StringComparison.OrdinalIgnoreCase) )?.Id
@@ -1686,7 +1695,7 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                           ).Select(nb => new CustomPortConfiguration
 						  {
 
-							  HypervisorId = Hypervisors.FirstOrDefault(hv => string.Equals(hv.Id, nb.Binding.Host, StringComparison.OrdinalIgnoreCase))?.Id ?? nb.Binding.Host,
+							  HypervisorId = HypervisorIdOf(nb.Binding.Host),
 							  NetworkName = nb.Network.Name,
 							  UseExpertMode = nb.Binding.ExpertMode.Value,
 							  IpAddress = (nb.Binding.IP == null ? (IPAddress)null : IPAddress.Parse(nb.Binding.IP)),
