@@ -50,13 +50,20 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             return machine;
         }
 
-        [Fact]
-        public void TheTrialDeploysOnThisMachineAsHypervHost()
+        /// <summary>This machine with Hyper-V and one virtual switch.</summary>
+        private static EstateMachine AddThisMachineAsHypervHost()
         {
             var machine = AddThisMachine();
             machine.Features.Add("Hyper-V");
             machine.Features.Add("Hyper-V-PowerShell");
             machine.Hyperv.Switches.Add(new EstateVirtualSwitch { Name = "Trial switch" });
+            return machine;
+        }
+
+        [Fact]
+        public void TheTrialDeploysOnThisMachineAsHypervHost()
+        {
+            var machine = AddThisMachineAsHypervHost();
 
             using (var run = new TemplateRun(typeof(TinHypervDeploymentTestTemplate)))
             {
@@ -87,10 +94,7 @@ namespace EvveVex.SmartDeployment.Tests.Templates
         [Fact]
         public void AMissingLinuxImageFailsTheHypervDeployment()
         {
-            var machine = AddThisMachine();
-            machine.Features.Add("Hyper-V");
-            machine.Features.Add("Hyper-V-PowerShell");
-            machine.Hyperv.Switches.Add(new EstateVirtualSwitch { Name = "Trial switch" });
+            var machine = AddThisMachineAsHypervHost();
             File.Delete(Path.Combine(_imageFolders[1], "system.vhdx"));
 
             using (var run = new TemplateRun(typeof(TinHypervDeploymentTestTemplate)))
