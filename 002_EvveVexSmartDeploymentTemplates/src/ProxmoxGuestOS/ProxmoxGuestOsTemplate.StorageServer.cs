@@ -206,10 +206,12 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
                             continue;
                         }
                         maxTier = poolSetting.MaxTier;
-                        // A SauSize that fails to parse leaves sau at 0, not 128, because TryParse
-                        // writes zero on failure; a matching entry with valid text such as "256"
-                        // replaces the default.
-                        uint.TryParse(poolSetting.SauSize, out sau);
+                        // A SauSize that fails to parse leaves sau as it was (the default 128); a
+                        // matching entry with valid text such as "256" replaces it.
+                        if (uint.TryParse(poolSetting.SauSize, out var sauSize))
+                        {
+                            sau = sauSize;
+                        }
                         foreach (var device in poolSetting.StorageDevices)
                         {
                             if (!device.IsSelected)
@@ -326,12 +328,11 @@ namespace EvveVex.SmartDeployment.Templates.ProxmoxGuestOS
 
                     var cluster = Configuration.ServerGroupConnection;
 
-                    // Unlike the target ports above, this filter compares the port Name, not
-                    // NetworkName, against the management network names, so only ports whose own
-                    // name equals a management network name contribute an address.
+                    // Like the target ports above, the ports are matched by NetworkName, so every
+                    // port on a management network contributes an address.
                     var vms = string.Join(",",
                     Configuration.VirtualPorts.OfType<VirtualMachinePortConfiguration>()
- .Where(p => mgmtNetworkNames.Contains(p.Name)).Select(p => p.IpAddress.ToString()));
+ .Where(p => mgmtNetworkNames.Contains(p.NetworkName)).Select(p => p.IpAddress.ToString()));
 
                     var vmUsername = Configuration.AdministratorName;
                     // The administrator password is turned into plain text here because the

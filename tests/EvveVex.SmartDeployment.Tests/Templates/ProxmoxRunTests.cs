@@ -5,6 +5,7 @@ using System.Net;
 using System.Collections.Generic;
 using EvveVex.Integrations.Common.Core;
 using EvveVex.SmartDeployment.Actions.Installation;
+using EvveVex.SmartDeployment.Actions.ProxmoxGuestOs_Common;
 using EvveVex.SmartDeployment.Engine.Model;
 using EvveVex.SmartDeployment.Engine.Workflow.Drivers;
 using EvveVex.SmartDeployment.Stubs.Estate;
@@ -218,6 +219,34 @@ namespace EvveVex.SmartDeployment.Tests.Templates
             Assert.Equal(servers, group.Servers);
             Assert.Equal(names, group.Clients.Select(c => c.Name));
             Assert.All(group.Clients, host => Assert.NotEmpty(host.PreferredServerIds));
+        }
+
+        /// <summary>
+        /// Pools made by the deployment, their unit written "128 MB": each server's pool gets the
+        /// default unit of 128 MB.
+        /// </summary>
+        [Fact]
+        public void APoolWhoseUnitIsNoNumberIsMadeWithTheDefaultUnit()
+        {
+            using (var run = Run(typeof(LoopbackProxmoxDeploymentTemplate)))
+            {
+                var configuration = (ProxmoxGuestOsDeploymentConfiguration)run.Template.Configuration;
+                run.Complete("Cluster");
+                Configure(configuration);
+                configuration.AutoCreatePool = true;
+                configuration.PoolSettings = configuration.Hypervisors.Select(h => new PoolConfiguration
+                {
+                    HostName = h.Id, SauSize = "128 MB", MaxTier = 1,
+                    StorageDevices = configuration.AvailableDisks.Where(d => d.HypervisorId == h.Id).Select(d => new PoolStorageDeviceItem
+                    {
+                        Name = d.Name, Id = d.Id_Link, Tier = 1, MaxTier = 1, ActualCapacity = d.Size, IsSelected = true, SerialId = ProxmoxScsiSerialId.GenerateRandomId(20)
+                    }).ToList()
+                }).ToArray();
+                run.Complete("Settings");
+                run.Complete("Deployment");
+            }
+
+            Assert.All(_nodes, node => Assert.Equal(128u, Assert.Single(Estate.Current.Find(Assert.Single(node.VirtualMachines).Name).EvveVex.Server.Pools).Sau));
         }
 
         /// <summary>
